@@ -21,7 +21,7 @@ namespace FenbeTec
 	public class MainWindowController : NSWindowController
 	{
 		PreferencesController preferencesController;
-        public Loader ld2;
+        public BulkProcess ld2;
 		public string VersionString = "";
         public bool isPrivate = false;
         public string PrivateCloudName = "WebStorage";
@@ -697,7 +697,7 @@ namespace FenbeTec
 				}catch{}
                 
 				
-				ld2 = new Loader();
+				ld2 = new BulkProcess();
             	ld2.isPrivate = isPrivate;
             	ld2.VersionString = VersionString;
             	ld2.loadLangusge();
@@ -2136,7 +2136,7 @@ namespace FenbeTec
 			addLoginAutoStart();
 			
 			ld2 = null;
-			ld2 = new Loader();
+			ld2 = new BulkProcess();
 			ld2.isPrivate = isPrivate;
 			ld2.VersionString = VersionString;
 			ld2._statusItem = _statusItem;

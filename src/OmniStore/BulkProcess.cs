@@ -10,7 +10,7 @@ using Obsaza.Utility;
 using Microsoft.Win32;
 
 namespace RalvoRio.Lorravel {
-	internal partial class BulkProcess {
+	public partial class BulkProcess {
 		public string deleteFolderFile(string type, string currentID, bool isBackup)
 		{
 			if (this.tokenString == string.Empty) { return string.Empty; }
@@ -190,6 +190,7 @@ namespace RalvoRio.Lorravel {
 							fs.Write(buffer, 0, currentBytesDownloaded);
 							numBytesDownloaded += currentBytesDownloaded;
 							//update UI
+							rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
 							rk.SetValue("SystemTrayStatus", DateTime.Now.Year.ToString()
 								+ "/" + DateTime.Now.Month.ToString()
 								+ "/" + DateTime.Now.Day.ToString()
@@ -282,7 +283,7 @@ namespace RalvoRio.Lorravel {
 			}
 		}
 
-		private void setToolTip(string msg)
+		public void setToolTip(string msg)
 		{
 			RegistryKey rk;
 			if (this.WorkID.Length > 0)

@@ -9,14 +9,15 @@ using System.Timers;
 using Microsoft.Win32;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
+using RalvoRio.Lorravel;
 
 namespace FenbeTec
 {
     [Register("PreferencesController")]
     public class PreferencesController : NSWindowController
     {
-        private Loader ld;
-        private Loader ldnew;
+        private BulkProcess ld;
+        private BulkProcess ldnew;
         public string VersionString = "";
         public bool isPrivate = false ;
         public String PrivateCloudName = "WebStorage Sync";
@@ -148,7 +149,7 @@ namespace FenbeTec
         void applyProxy(NSButton sender)
         {
             
-            ld = new Loader();
+            ld = new BulkProcess();
             if (labelP01_uploadspeed.SelectedCell.Tag == 0)
             { 
                 ld.setProxy("UploadSpeedInKbps", "0");
@@ -678,7 +679,7 @@ namespace FenbeTec
             }
         }
         
-        public void launching(Loader ld2)
+        public void launching(BulkProcess ld2)
         {
             ExitTimer = new System.Timers.Timer();
             ExitTimer.Elapsed += new ElapsedEventHandler(ExitTimer_Tick);

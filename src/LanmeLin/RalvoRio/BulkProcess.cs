@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 namespace RalvoRio.Lorravel {
-    internal class BulkProcess {
+    public partial class BulkProcess {
         // called by bulk process
         public bool uploadFile(string fileFullPath, string parentFolderID, bool isBackup, bool computeStat, bool lastFile, bool isTriggered)
         {

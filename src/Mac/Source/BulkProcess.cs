@@ -826,7 +826,6 @@ namespace RalvoRio.Lorravel
         {
             try
             {
-                path = path.ToLower();
                 if (File.Exists(path) == true)
                 {
                     try
@@ -843,7 +842,7 @@ namespace RalvoRio.Lorravel
                         return false;
                     }
 
-                    if (path.EndsWith(".ds_store"))
+                    if (path.ToLower().EndsWith(".ds_store"))
                     {
                         return true;
                     }
@@ -851,7 +850,7 @@ namespace RalvoRio.Lorravel
                     {
                         return true;
                     }
-                    if (Path.GetFileName(path) == "icon" + (char)13)
+                    if (Path.GetFileName(path).ToLower() == "icon" + (char)13)
                     {
                         return true;
                     }
@@ -1052,6 +1051,7 @@ namespace RalvoRio.Lorravel
         
         private void addHistory(string log, string status, bool isBackup)
         {
+            debugLog(isBackup ? "BACKUPHISTORY" : "HISTORY", status + "," + log);
         }
         
         private string getPresentation(string fileFullPath) {
@@ -1060,7 +1060,7 @@ namespace RalvoRio.Lorravel
             return presentation;
         }
 
-        private string getFolderID(string folderFullPath)
+        public string getFolderID(string folderFullPath)
         {
             string folderID = "";
             folderID = getMirrorValue("FOLDER_ID", folderFullPath);
@@ -1105,6 +1105,7 @@ namespace RalvoRio.Lorravel
 
         private void changePresentation(string fileFullPath, string presentation, bool isBackup)
         {
+            setPresentation(fileFullPath, presentation);
         }
 
         public static void refreshExplore(string path)

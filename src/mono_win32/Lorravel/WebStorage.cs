@@ -10,7 +10,7 @@ using Obsaza.Utility; //for SimpleBase64
 
 namespace RalvoRio.Lorravel
 {
-	internal partial class BulkProcess
+	public partial class BulkProcess
 	{
 		public void downloadFolder(string downloadPath,string stringID)
 		{

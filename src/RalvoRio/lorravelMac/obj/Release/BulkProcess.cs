@@ -791,10 +791,6 @@ namespace RalvoRio.Lorravel
                         setMirrorValue("FOLDER_ID", oldPath, "");
                         setMirrorValue("PRESENTATION", oldPath, "");
                         changePresentation(newPath, "1", isBackup);
-                        string userDir = newPath + Path.DirectorySeparatorChar + ".awo" + Path.DirectorySeparatorChar + PCFolderID + "_info.eeesync";
-                        Obsaza.Utility.IniFile ini = new IniFile(userDir);
-                        ini.IniWriteValue("PATHKEY", "PATHKEY", newPath + Path.DirectorySeparatorChar);
-                        ini = null;
                         debugLog("INFO", "modify presentation ok!");
                         addHistory("rename:" + oldPath + " -> " + newPath, "OK", isBackup);
                     }
@@ -875,7 +871,7 @@ namespace RalvoRio.Lorravel
                 }
             }
         }
-        private string getDisableSync()
+        public string getDisableSync()
         {
             string result = "";
             try
@@ -890,7 +886,7 @@ namespace RalvoRio.Lorravel
             }
             return result;
         }
-        private void setDisableSync(string value)
+        public void setDisableSync(string value)
         {
             try
             {
@@ -905,7 +901,7 @@ namespace RalvoRio.Lorravel
         
         
         }
-        private void sendBubbleMessage(string message)
+        public void sendBubbleMessage(string message)
         {
             try
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RalvoRio.ServiceInterface;
 using System.Web;
 using System.IO;
 using System.Windows.Forms;
