@@ -232,6 +232,11 @@ namespace MonoMac.AppKit
 
 	public class NSPathControl : NSControl
 	{
+		// As one from the nib, it shows a folder (here the home folder) before the user picks one.
+		public NSPathControl ()
+		{
+			StringValue = "file://localhost" + Environment.GetFolderPath (Environment.SpecialFolder.UserProfile) + "/";
+		}
 	}
 
 	public class NSImageView : NSControl
