@@ -459,6 +459,7 @@ namespace RalvoRio.Lorravel {
 				{
 					result_int = 0;
 					result_int = this.downloadFileFromWeb(webRelayURL + "/webrelay/" + "directdownload" + "/" + tokenString + "/?fi=" + stringID + extraString, this.downloadTempPath + Path.DirectorySeparatorChar + transactionID, downloadPath,offset);
+					if (result_int == -888) { return ""; }
 					if (result_int != -999)
 					{
 						downloadState = true;

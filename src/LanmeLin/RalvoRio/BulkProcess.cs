@@ -751,6 +751,7 @@ namespace RalvoRio.Lorravel {
                                     {
                                         File.Delete(fileFullPath);
                                         File.Move(oldFilename, fileFullPath);
+                                        setMirrorValue("FILE_ID", oldFilename, "");
                                     }
                                     catch (Exception fileex)
                                     {

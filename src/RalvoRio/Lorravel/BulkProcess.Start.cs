@@ -684,12 +684,19 @@ namespace RalvoRio.Lorravel
                 for (int i = 0; i < this.loopPending.Count; i++)
                 {
                     LoopEvent pending = this.loopPending[i];
+                    if (kind == "RENAME" && pending.path == oldPath && pending.isBackup == isBackup)
+                    {
+                        //the old name's waiting change moved with it (the rename uploads the new path's changes)
+                        if (pending.kind == "RENAME") oldPath = pending.oldPath;
+                        this.loopPending.RemoveAt(i--);
+                        continue;
+                    }
                     if (pending.path == path && pending.isBackup == isBackup)
                     {
                         if (kind == "RENAME")
                         {
-                            this.loopPending.RemoveAt(i);
-                            break;
+                            this.loopPending.RemoveAt(i--);
+                            continue;
                         }
                         //a later change of a pending path: wait for it to settle, a rename stays a rename
                         pending.time = DateTime.Now;

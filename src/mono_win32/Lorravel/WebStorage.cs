@@ -155,6 +155,7 @@ namespace RalvoRio.Lorravel
 								{
 									string path = Path.GetDirectoryName(files[count]);
 									File.Move(files[count],path + Path.DirectorySeparatorChar + tmpFileName);
+									this.setMirrorValue("FILE_ID",files[count],"");
 								}
 								catch
 								{

@@ -286,7 +286,7 @@ namespace RalvoRio.Lorravel
                         if (backupFolderIDList[i] == "")
                         {
                             string currentFolderID = "";
-                            string[] subTmp = backupFolderLocalPathList[i].Split('\\');
+                            string[] subTmp = backupFolderLocalPathList[i].Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
                             currentFolderID = this.PCFolderID;
                             if (File.Exists(backupFolderLocalPathList[i]))
                             {
@@ -594,9 +594,6 @@ namespace RalvoRio.Lorravel
                         ini = null;
                         ini = new Obsaza.Utility.IniFile(recordFilePath);
                         string originalDir = Path.GetDirectoryName(key);
-                        originalDir = originalDir.Replace("=", "*?");
-                        originalDir = originalDir.Replace("[", "*<");
-                        originalDir = originalDir.Replace("]", "*>");
                         if (originalDir.EndsWith(":\\"))
                         {
                             ini.IniWriteValue("PATHKEY", "PATHKEY", originalDir);

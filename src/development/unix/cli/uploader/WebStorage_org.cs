@@ -310,6 +310,7 @@ namespace RalvoRio.Lorravel
                     {
                         debugLog("INFO", "trunk sequence:" + Convert.ToString(count1) + " has difference!, old = " + getCRC32Value(fileID, Convert.ToString(count1)) + ", new=" + newCRC32);
                         retList.Add(Convert.ToString(count1) + "|" + newCRC32);
+                        if (count1 == numOfIteration) ClearCRC32Value(fileID, count1 + 1);
                     }
                     else
                     {

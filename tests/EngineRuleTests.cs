@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Win32;
+using RalvoRio.Lorravel;
+using Xunit;
+
+namespace WebStorage.Tests
+{
+	// Rules under the sync and backup jobs whose faults the job tests would not show.
+	[Collection("cloud")]
+	public class EngineRuleTests
+	{
+		readonly CloudFixture cloud;
+
+		public EngineRuleTests(CloudFixture cloud)
+		{
+			this.cloud = cloud;
+		}
+
+		static object Call(BulkProcess engine, string method, params object[] args)
+		{
+			return typeof(BulkProcess).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(engine, args);
+		}
+
+		static void Write(string path, string text, DateTime time)
+		{
+			File.WriteAllText(path, text);
+			File.SetLastWriteTimeUtc(path, time);
+		}
+
+		// Mirror store: a folder's item values read back (= [ ] in folder and file names), follow the folder and its
+		// subfolders through a rename, and go with a deleted folder.
+		[Fact]
+		public void MirrorStoreRoundTripThroughRenameAndDelete()
+		{
+			string root = Path.Combine(Path.GetTempPath(), "t3-mirror-" + Guid.NewGuid().ToString("N"));
+			BulkProcess engine = new BulkProcess();
+			engine.userID = "mirror@example.com";
+			engine.PCFolderID = "-10000";
+			engine.mirrorFolderPath = Path.Combine(root, "aws");
+			string dir = Path.Combine(root, "Photos [2014] a=b"), renamed = Path.Combine(root, "Album [2]");
+			Directory.CreateDirectory(Path.Combine(dir, "sub"));
+			Call(engine, "setMirrorValue", "FILE_ID", Path.Combine(dir, "x[1]=y.txt"), "7");
+			Call(engine, "setMirrorValue", "FILE_ID", Path.Combine(dir, "sub", "z.txt"), "8");
+			Assert.Equal("7", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(dir, "x[1]=y.txt")));
+			Assert.Equal("8", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(dir, "sub", "z.txt")));
+
+			Directory.Move(dir, renamed);
+			Call(engine, "renameMirror", dir, renamed);
+			Assert.Equal("7", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(renamed, "x[1]=y.txt")));
+			Assert.Equal("8", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(renamed, "sub", "z.txt")));
+			Assert.Equal("", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(dir, "x[1]=y.txt")));
+
+			Call(engine, "deleteMirror", renamed);
+			Assert.Equal("", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(renamed, "x[1]=y.txt")));
+			Assert.Equal("", Call(engine, "getMirrorValue", "FILE_ID", Path.Combine(renamed, "sub", "z.txt")));
+		}
+
+		// Conflict renaming: a local file the client has no record of, whose name the server has, replaces the server's
+		// file when it is newer, and is kept as name[MACHINE]_time.ext (sent as a new file) when it is older.
+		[Fact]
+		public void UnrecordedLocalFileOverwritesWhenNewerAndIsRenamedWhenOlder()
+		{
+			string user = cloud.AddAccount("conflict");
+			string mine;
+			string other = Path.Combine(SyncTests.SavedLogin(cloud, user, out mine), "Other");
+			Directory.CreateDirectory(other);
+			DateTime server = new DateTime(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+			Write(Path.Combine(mine, "f.txt"), "server", server);
+			Write(Path.Combine(mine, "g.txt"), "server", server);
+			new BulkProcess().scanSyncFolders();
+
+			BulkProcess second = new BulkProcess();
+			second.mainSyncFolderPath = other;
+			Write(Path.Combine(other, "f.txt"), "older", server.AddMinutes(-1));
+			Write(Path.Combine(other, "g.txt"), "newer", server.AddMinutes(1));
+			second.scanSyncFolders();
+			string copy = "f[" + Environment.MachineName + "]_" + (server.AddMinutes(-1) - new DateTime(1970, 1, 1)).TotalSeconds + ".txt";
+			Assert.Equal(new string[] { copy, "g.txt" }, Directory.GetFiles(other).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal("server", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, "f.txt")[1]));
+			Assert.Equal("older", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, copy)[1]));
+			Assert.Equal("newer", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, "g.txt")[1]));
+		}
+
+		// Exclusion on the scan path: isInExcludeList (isOfficeTempFile is called nowhere) keeps dot-files (.DS_Store,
+		// AppleDouble "._", Office/LibreOffice lock files ".~lock…#") and the Finder's "Icon\r" local; other files go up.
+		[Fact]
+		public void ScanLeavesDotFilesAndFinderIconLocal()
+		{
+			string user = cloud.AddAccount("exclude");
+			string mine;
+			SyncTests.SavedLogin(cloud, user, out mine);
+			foreach (string name in new string[] { "report.docx", ".DS_Store", "._report.docx", ".~lock.report.docx#", "Icon\r" })
+				File.WriteAllText(Path.Combine(mine, name), "x");
+			new BulkProcess().scanSyncFolders();
+			Assert.Equal(new string[] { "MySyncFolder", "report.docx" }, cloud.Entries(user).Select(e => e[0]).OrderBy(n => n, StringComparer.Ordinal));
+		}
+
+		// Differential backup chunk list: after a shrink the chunks past the new end are no longer taken as sent, so a file
+		// grown back sends them again; the server's copy equals the file after every upload.
+		[Fact]
+		public void DifferentialBackupAfterShrinkAndRegrowKeepsServerCopyEqual()
+		{
+			string user = cloud.AddAccount("chunks");
+			string mine;
+			string docs = Path.Combine(SyncTests.SavedLogin(cloud, user, out mine), "Docs");
+			Directory.CreateDirectory(docs);
+			SyncTests.UserKey(cloud, user, "/BackupRule").SetValue(docs, "");
+			SyncTests.UserKey(cloud, user, "/BackupSetting").SetValue("BackupEnable", "1");
+			BulkProcess engine = new BulkProcess();
+			string pc = engine.getCurrentFolderID("pc", "-3", true);
+			byte[] full = new byte[3 * 16384];
+			for (int i = 0; i < full.Length; i++)
+				full[i] = (byte)('a' + i / 16384);
+			string file = Path.Combine(docs, "log.bin");
+			int minute = 0;
+			foreach (byte[] version in new byte[][] { full, full.Take(20000).ToArray(), full })
+			{
+				File.WriteAllBytes(file, version);
+				File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 1, 12, ++minute, 0, DateTimeKind.Utc));
+				Assert.True(engine.uploadFile(file, pc, true, false, true, false));
+				Assert.Equal(version, File.ReadAllBytes(Path.Combine(cloud.DataFolder, "files", SyncTests.Entry(cloud, user, "log.bin")[1])));
+			}
+		}
+
+		// Download resume: a download that does not get through installs nothing and keeps its partial file; the next one
+		// asks for the rest from the partial file's length (&of=) and appends it.
+		[Fact]
+		public void DownloadResumesFromPartialFileAndNeverInstallsPartOfAFile()
+		{
+			string user = cloud.AddAccount("resume");
+			string mine;
+			string target = Path.Combine(SyncTests.SavedLogin(cloud, user, out mine), "movie.bin");
+			byte[] content = Enumerable.Range(0, 40000).Select(i => (byte)(i % 251)).ToArray();
+			File.WriteAllBytes(Path.Combine(mine, "movie.bin"), content);
+			BulkProcess engine = new BulkProcess();
+			engine.scanSyncFolders();
+			string[] entry = SyncTests.Entry(cloud, user, "movie.bin");
+			Action download = () => engine.downloadFile(target, entry[1], 0, false, entry[2], "", content.Length, "", "1");
+
+			string relay = engine.webRelayURL;
+			engine.webRelayURL = "http://127.0.0.1:1";
+			download();
+			RegistryKey transactions = SyncTests.UserKey(cloud, user, "/DownloadTransaction");
+			string partial = Path.Combine(engine.downloadTempPath, (string)transactions.OpenSubKey(transactions.GetSubKeyNames().Single()).GetValue("TransID"));
+			File.WriteAllBytes(partial, Enumerable.Repeat((byte)'P', 10000).ToArray());
+			download();
+			Assert.False(File.Exists(target));
+
+			engine.webRelayURL = relay;
+			download();
+			Assert.Equal(Enumerable.Repeat((byte)'P', 10000).Concat(content.Skip(10000)), File.ReadAllBytes(target));
+			Assert.False(File.Exists(partial));
+		}
+	}
+}
