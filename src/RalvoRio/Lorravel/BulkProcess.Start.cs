@@ -60,7 +60,7 @@ namespace RalvoRio.Lorravel
                 debugLog("INFO", "Form1_Load: " + this.userID);
 
                 //the token and the account values saved by the last login (AAA), else log in
-                loopLoadAccount();
+                loadAccountValues();
                 if (string.IsNullOrEmpty(this.tokenString))
                 {
                     loopLogin();
@@ -377,7 +377,7 @@ namespace RalvoRio.Lorravel
                 if (auth.status == "0")
                 {
                     //AAA has stored the token, the relays and the package under U
-                    loopLoadAccount();
+                    loadAccountValues();
                 }
                 else if (auth.status != "999" && !string.IsNullOrEmpty(getSystemValue("A3", "RequestTokenXML")))
                 {
@@ -389,23 +389,6 @@ namespace RalvoRio.Lorravel
             {
                 debugLog("ERROR", "login error, message = " + ex.Message + ", stack trace = " + ex.StackTrace);
             }
-        }
-
-        // the U values AAA writes on status 0 (design.md "Registry layout"), read as the Core ctor reads them
-        // (the ctor loads them inline, there is no loader to call)
-        private void loopLoadAccount()
-        {
-            RegistryKey rk = Registry.CurrentUser.CreateSubKey(this.lorravelKeyPath + Path.DirectorySeparatorChar + this.userID);
-            this.tokenString = (string)rk.GetValue("Token", "");
-            this.infoRelayURL = (string)rk.GetValue("InfoRelayURL", "");
-            this.fileRelayURL = (string)rk.GetValue("FileRelayURL", "");
-            this.webRelayURL = (string)rk.GetValue("WebRelayURL", "");
-            this.expireDateString = (string)rk.GetValue("ExpireDate", "");
-            this.isShareEnable = ((string)rk.GetValue("ShareEnable", "")) == "1";
-            double.TryParse(Convert.ToString(rk.GetValue("PackageQuota", "0")), NumberStyles.Float, CultureInfo.InvariantCulture, out this.packageQuota);
-            double.TryParse(Convert.ToString(rk.GetValue("UsedQuota", "0")), NumberStyles.Float, CultureInfo.InvariantCulture, out this.usedQuota);
-            rk.Close();
-            rk = null;
         }
 
         private void loopShowQuota()
