@@ -904,7 +904,7 @@ namespace FenbeTec
                     Window.IsVisible = false;
                     ExitTimer.Enabled = true;
                 };
-                a.Buttons[1].Activated += delegate
+                a.Buttons[2].Activated += delegate
                 {
                     ldnew.setOOBEHadRun(false);
                     setTokenString("");

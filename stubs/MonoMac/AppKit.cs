@@ -424,12 +424,19 @@ namespace MonoMac.AppKit
 			get { return buttons; }
 		}
 
-		// Prints the alert and answers with the first button (NSAlertFirstButtonReturn).
+		// The last alert run; the button (0 first, 1 second, 2 third) the next alert answers with.
+		public static NSAlert Last;
+		public static int Answer;
+
+		// Prints the alert and answers with button Answer, then the first again (NSAlertFirstButtonReturn + index).
 		public int RunModal ()
 		{
+			Last = this;
+			int answer = Answer;
+			Answer = 0;
 			Console.WriteLine ("NSAlert: " + MessageText + ": " + InformativeText);
-			buttons [0].PerformClick (this);
-			return 1000;
+			buttons [answer].PerformClick (this);
+			return 1000 + answer;
 		}
 	}
 }

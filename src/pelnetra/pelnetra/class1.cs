@@ -173,6 +173,7 @@ public class UpdateClass
 
 			StreamReader readStream = new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8);
 			this.restr = readStream.ReadToEnd();
+			readStream.Close();
 		} catch {
 			return false;
 		}
