@@ -210,20 +210,14 @@ namespace WebStorage.Tests
 			string folder = CloudFixture.Outlet<NSPathControl>(c, "pathSel_Sel").StringValue;
 			Assert.EndsWith(Path.Combine(user, "MySyncFolder"), folder);
 
-			// `open` as the program finds it, logging what it is handed
-			string bin = Path.Combine(Path.GetTempPath(), "bin-" + user), path = Environment.GetEnvironmentVariable("PATH");
-			Directory.CreateDirectory(bin);
-			File.WriteAllText(Path.Combine(bin, "open"), "#!/bin/sh\necho \"$*\" >> \"$0.log\"\n");
-			System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "open")).WaitForExit();
-			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-			try { CloudFixture.Send(c, "acbutton_OOBE_MySyncFolder_N:"); }
-			finally { Environment.SetEnvironmentVariable("PATH", path); }
+			string log = TrayTests.StandInLog();
+			CloudFixture.Send(c, "acbutton_OOBE_MySyncFolder_N:");
 
 			Assert.True(Directory.Exists(folder));
 			Assert.Equal(folder, Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + user + "/BackupSetting").GetValue("MySyncFolderPath"));
 			Assert.Equal("1", Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + user).GetValue("OOBEHadRun"));
 			Assert.False(c.Window.IsVisible);
-			Assert.Contains(folder, File.ReadAllText(Path.Combine(bin, "open.log")));
+			Assert.True(TrayTests.Logged(log, l => l == "open " + folder));
 			File.WriteAllText(Path.Combine(folder, "first.txt"), "first");
 			Assert.True(CloudFixture.WaitFor(() => cloud.Entries(user).Any(e => e[0] == "first.txt")));
 		}

@@ -49,7 +49,6 @@ namespace Obsaza.Utility
 			FileStream fs = null;
 			Stream reqStream = null;
 			WebResponse webResponse = null;
-			RegistryKey rk = null;
 			try
 			{
 				if (pass_SSL)
@@ -79,43 +78,21 @@ namespace Obsaza.Utility
 						";sid=" + sid);
 				}
 
-				//read network setting
+				//read network setting (as downloadFileFromWeb reads it)
 				int uploadSpeedInKbps = 0;
-				string useProxy = "";
-				string proxyUID = "";
-				string proxyPassword = "";
-				string proxyUrl = "";
-				string proxyPort = "";
-				string proxyDomain = "";
-				rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
+				RegistryKey rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
 				try {
-				uploadSpeedInKbps = Convert.ToInt32((string)rk.GetValue("UploadSpeedInKbps", "0"));
-				useProxy = (string)rk.GetValue("UseProxy");
-				proxyUID = (string)rk.GetValue("ProxyUID");
-				proxyPassword = (string)rk.GetValue("ProxyPassword");
-				proxyUrl = (string)rk.GetValue("ProxyUrl");
-				proxyPort = (string)rk.GetValue("ProxyPort");
-				} catch (Exception)
-				{
+					uploadSpeedInKbps = Convert.ToInt32((string)rk.GetValue("UploadSpeedInKbps", "0"));
+				} catch (Exception) {
 					uploadSpeedInKbps = 0;
-					useProxy = "N";
-					proxyUID = "";
-					proxyPassword = "";
-					proxyUrl = "";
-					proxyPort = "";
 				}
-
-				if (useProxy == "Y")
+				if ((string)rk.GetValue("UseProxy") == "Y")
 				{
 					ServicePointManager.Expect100Continue = false;
-					string proxyString = "http://" + proxyUrl + ":" + proxyPort + "/";
-					WebProxy proxyObject = new WebProxy(proxyString);
-					if (proxyUID != null && proxyUID.Length > 0) {
-						NetworkCredential networkCredential = new NetworkCredential(proxyUID, proxyPassword);
-						if (proxyDomain.Length > 0) {
-							networkCredential.Domain = proxyDomain;
-						}
-						proxyObject.Credentials = networkCredential;
+					WebProxy proxyObject = new WebProxy("http://" + rk.GetValue("ProxyUrl") + ":" + rk.GetValue("ProxyPort") + "/");
+					string proxyUID = (string)rk.GetValue("ProxyUID");
+					if (!string.IsNullOrEmpty(proxyUID)) {
+						proxyObject.Credentials = new NetworkCredential(proxyUID, (string)rk.GetValue("ProxyPassword"));
 					}
 					uploadwebRequest.Proxy = proxyObject;
 				}
@@ -124,6 +101,7 @@ namespace Obsaza.Utility
 					//must set it to null to overwrite default Windows Proxy Setting
 					uploadwebRequest.Proxy = null;
 				}
+				rk.Close();
 
 				fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				long fileLength = fs.Length;
@@ -180,7 +158,7 @@ namespace Obsaza.Utility
 					if ((DateTime.Now - lastTrayTime).TotalMilliseconds >= 1000)
 					{
 						lastTrayTime = DateTime.Now;
-						rk.SetValue("SystemTrayStatus", DateTime.Now.ToString());
+						setTrayStatus();
 					}
 
 					//upload speed limit
@@ -208,9 +186,7 @@ namespace Obsaza.Utility
 				}
 				webResponse.Close();
 				webResponse = null;
-				rk.SetValue("SystemTrayStatus", DateTime.Now.ToString());
-				rk.Close();
-				rk = null;
+				setTrayStatus();
 
 				DateTime end_time = DateTime.Now;
 				lastActionTime = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
@@ -229,8 +205,15 @@ namespace Obsaza.Utility
 				if (reqStream != null) { try { reqStream.Close(); } catch { } }
 				if (fs != null) { fs.Close(); }
 				if (webResponse != null) { webResponse.Close(); }
-				if (rk != null) { rk.Close(); }
 			}
+		}
+
+		// the tray animates while SystemTrayStatus is recent (MainWindowController.cs:810-814)
+		void setTrayStatus()
+		{
+			RegistryKey rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
+			rk.SetValue("SystemTrayStatus", DateTime.Now.ToString());
+			rk.Close();
 		}
 	}
 }
