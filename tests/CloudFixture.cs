@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using CloudServer;
+using Microsoft.Win32;
 using MonoMac.Foundation;
 using RalvoRio.Lorravel;
 using Xunit;
@@ -110,6 +111,26 @@ namespace WebStorage.Tests
 		public static T Outlet<T>(NSObject controller, string name) where T : class
 		{
 			return (T)(object)controller.GetNativeField(name);
+		}
+
+		// A registry write from the test. Mono's registry drops an open key when another thread closes the same key,
+		// and the program's timers and engine open and close keys all the time: the write is tried again then.
+		public static void Set(string key, string name, object value)
+		{
+			for (int attempt = 0; ; attempt++)
+			{
+				try
+				{
+					RegistryKey rk = Registry.CurrentUser.CreateSubKey(key);
+					rk.SetValue(name, value);
+					rk.Close();
+					return;
+				}
+				catch (IOException)
+				{
+					if (attempt == 5) throw;
+				}
+			}
 		}
 
 		public static object Field(object target, string name)

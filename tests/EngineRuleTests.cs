@@ -107,8 +107,8 @@ namespace WebStorage.Tests
 			string mine;
 			string docs = Path.Combine(SyncTests.SavedLogin(cloud, user, out mine), "Docs");
 			Directory.CreateDirectory(docs);
-			SyncTests.UserKey(cloud, user, "/BackupRule").SetValue(docs, "");
-			SyncTests.UserKey(cloud, user, "/BackupSetting").SetValue("BackupEnable", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
 			BulkProcess engine = new BulkProcess();
 			string pc = engine.getCurrentFolderID("pc", "-3", true);
 			byte[] full = new byte[3 * 16384];

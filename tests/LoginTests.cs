@@ -23,7 +23,7 @@ namespace WebStorage.Tests
 		// A program start with nobody logged in: the login window.
 		MainWindowController LoginWindow()
 		{
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel).SetValue("UserID", "");
+			CloudFixture.Set(cloud.Lorravel, "UserID", "");
 			return StartTests.Launch();
 		}
 
@@ -73,8 +73,8 @@ namespace WebStorage.Tests
 			string folder = Path.Combine(Path.GetTempPath(), "login-" + again, "MySyncFolder");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "hello.txt"), "hello");
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + again).SetValue("OOBEHadRun", "1");
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + again + "/BackupSetting").SetValue("MySyncFolderPath", folder);
+			CloudFixture.Set(cloud.Lorravel + "/" + again, "OOBEHadRun", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + again + "/BackupSetting", "MySyncFolderPath", folder);
 			c = LoginWindow();
 			Login(c, again, "secret", "pa:");
 			Assert.False(c.Window.IsVisible);
@@ -113,7 +113,7 @@ namespace WebStorage.Tests
 			Assert.True(image.Hidden);
 
 			string moved = cloud.AddAccount("moved", moved: "1");
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel).SetValue("serviceGatewayURL", cloud.Url + "/sg");
+			CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", cloud.Url + "/sg");
 			Assert.Contains(c.ld2.MSG101, Alerts(() => Login(c, moved, "secret")));
 			Assert.Equal("", Registry.CurrentUser.CreateSubKey(cloud.Lorravel).GetValue("serviceGatewayURL"));
 		}

@@ -43,7 +43,7 @@ namespace WebStorage.Tests
 					if (saved[i] == null)
 						Key(cloud.Lorravel).DeleteValue(ProxyNames[i], false);
 					else
-						Key(cloud.Lorravel).SetValue(ProxyNames[i], saved[i]);
+						CloudFixture.Set(cloud.Lorravel, ProxyNames[i], saved[i]);
 				}
 			}
 		}
@@ -70,7 +70,7 @@ namespace WebStorage.Tests
 			{
 				string[] values = { "Y", "127.0.0.1", port, "pu", "pp", "300" };
 				for (int i = 0; i < ProxyNames.Length; i++)
-					Key(cloud.Lorravel).SetValue(ProxyNames[i], values[i]);
+					CloudFixture.Set(cloud.Lorravel, ProxyNames[i], values[i]);
 				pc = Settings(c);
 			});
 			Assert.True(pc.Window.IsVisible);
@@ -155,8 +155,8 @@ namespace WebStorage.Tests
 
 			KeepingProxy(() =>
 			{
-				Key(cloud.Lorravel).SetValue("UploadSpeedInKbps", "700");
-				Key(cloud.Lorravel).SetValue("UseProxy", "Y");
+				CloudFixture.Set(cloud.Lorravel, "UploadSpeedInKbps", "700");
+				CloudFixture.Set(cloud.Lorravel, "UseProxy", "Y");
 				speed.SelectCellWithTag(1);
 				box.StringValue = "";
 				CloudFixture.Send(pc, "applyProxy:");
@@ -178,13 +178,13 @@ namespace WebStorage.Tests
 			Assert.Equal(c.ld2.MSG104, NSAlert.Last.InformativeText);
 			try
 			{
-				Key(cloud.Lorravel).SetValue("serviceGatewayURL", "http://127.0.0.1:" + ClosedPort() + "/sg");
+				CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", "http://127.0.0.1:" + ClosedPort() + "/sg");
 				CloudFixture.Send(pc, "actionConnectionTest:");
 				Assert.Equal(c.ld2.MSG105, NSAlert.Last.InformativeText);
 			}
 			finally
 			{
-				Key(cloud.Lorravel).SetValue("serviceGatewayURL", cloud.Url + "/sg");
+				CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", cloud.Url + "/sg");
 			}
 		}
 
@@ -213,7 +213,7 @@ namespace WebStorage.Tests
 			string token = (string)Key(cloud.Lorravel + "/" + user).GetValue("Token");
 			string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".BRIVERIA", cloud.WorkID);
 			string[] temp = { "aws", "TempDownload", "TempUpload", "UNIQUE" };
-			Key(cloud.Lorravel + "/" + user).SetValue("OOBEHadRun", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + user, "OOBEHadRun", "1");
 			foreach (int answer in new[] { 1, 0, 2 })
 			{
 				PreferencesController pc = Settings(c);

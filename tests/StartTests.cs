@@ -34,7 +34,7 @@ namespace WebStorage.Tests
 		[Fact]
 		public void StartShowsLoginThenStartsEngineForSavedLogin()
 		{
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel).SetValue("UserID", "");
+			CloudFixture.Set(cloud.Lorravel, "UserID", "");
 			MainWindowController first = Launch();
 			Hashtable strings = new Hashtable();
 			foreach (DictionaryEntry d in new ResXResourceReader(Path.Combine(CloudFixture.Languages, "en.resx")))
@@ -52,7 +52,7 @@ namespace WebStorage.Tests
 			string folder = Path.Combine(Path.GetTempPath(), "start-" + user, "MySyncFolder");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "hello.txt"), "hello");
-			Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + user + "/BackupSetting").SetValue("MySyncFolderPath", folder);
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "MySyncFolderPath", folder);
 
 			MainWindowController second = Launch();
 			Assert.False(second.Window.IsVisible);

@@ -28,7 +28,7 @@ namespace WebStorage.Tests
 			string root = Path.Combine(Path.GetTempPath(), "t3-" + user);
 			syncFolder = Path.Combine(root, "MySyncFolder");
 			Directory.CreateDirectory(syncFolder);
-			UserKey(cloud, user, "/BackupSetting").SetValue("MySyncFolderPath", syncFolder);
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "MySyncFolderPath", syncFolder);
 			return root;
 		}
 
@@ -158,8 +158,8 @@ namespace WebStorage.Tests
 			for (int i = 0; i < data.Length; i++)
 				data[i] = (byte)('a' + i / 16384);
 			File.WriteAllBytes(Path.Combine(docs, "big.bin"), data);
-			UserKey(cloud, user, "/BackupRule").SetValue(docs, "");
-			UserKey(cloud, user, "/BackupSetting").SetValue("BackupEnable", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
 			BulkProcess engine = new BulkProcess();
 			engine.Form1_Load();
 			try
@@ -202,15 +202,15 @@ namespace WebStorage.Tests
 			Write(Path.Combine(docs, "a.txt"), "12345");
 			Write(Path.Combine(docs, "sub", "b.txt"), "123");
 			Write(Path.Combine(mine, "c.txt"), "1234567");
-			UserKey(cloud, user, "/BackupRule").SetValue(docs, "");
-			UserKey(cloud, user, "/BackupSetting").SetValue("BackupEnable", "1");
-			UserKey(cloud, user, "/Stat" + docs).SetValue("TotalFiles", "99");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/Stat" + docs, "TotalFiles", "99");
 			BulkProcess engine = new BulkProcess();
 			engine.Form1_Load();
 			try
 			{
 				Assert.True(CloudFixture.WaitFor(() => Entry(cloud, user, "b.txt") != null && Entry(cloud, user, "c.txt") != null));
-				UserKey(cloud, user, "/BackupSetting").SetValue("GetStat", "1");
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "GetStat", "1");
 				Assert.True(CloudFixture.WaitFor(() => (string)UserKey(cloud, user, "/BackupSetting").GetValue("GetStat") == "3"));
 				Func<string, string[]> counters = rule => new string[] { "TotalFiles", "TotalSize", "ProcessedFiles", "ProcessedSize", "TotalFolders" }
 					.Select(name => (string)UserKey(cloud, user, "/Stat" + rule).GetValue(name)).ToArray();

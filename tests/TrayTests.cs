@@ -29,7 +29,7 @@ namespace WebStorage.Tests
 		// No login saved for a moment: the tray timers of earlier tests' programs see it and stop.
 		internal static void StopEarlierTrays(CloudFixture cloud)
 		{
-			Key(cloud.Lorravel + "/A2").SetValue(new SimpleEncrypt(cloud.WorkID).StringEncrypt("USERPASSWORD"), "");
+			CloudFixture.Set(cloud.Lorravel + "/A2", new SimpleEncrypt(cloud.WorkID).StringEncrypt("USERPASSWORD"), "");
 			Thread.Sleep(1200);
 		}
 
@@ -44,7 +44,7 @@ namespace WebStorage.Tests
 			Assert.Equal("0", auth.status);
 			folder = Path.Combine(Path.GetTempPath(), name + "-" + user, "MySyncFolder");
 			Directory.CreateDirectory(folder);
-			Key(cloud.Lorravel + "/" + user + "/BackupSetting").SetValue("MySyncFolderPath", folder);
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "MySyncFolderPath", folder);
 			return StartTests.Launch();
 		}
 
@@ -114,7 +114,7 @@ namespace WebStorage.Tests
 
 		string Tick(MainWindowController c, string systemTrayStatus)
 		{
-			Key(cloud.Lorravel).SetValue("SystemTrayStatus", systemTrayStatus);
+			CloudFixture.Set(cloud.Lorravel, "SystemTrayStatus", systemTrayStatus);
 			typeof(MainWindowController).GetMethod("UITimer_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { null, null });
 			return Path.GetFileName(((NSStatusItem)CloudFixture.Field(c, "_statusItem")).Image.Source);
 		}
@@ -131,7 +131,7 @@ namespace WebStorage.Tests
 			string[] frames = { "icon-syncing.icns", "icon-syncing2.icns", "icon-syncing3.icns", "icon-syncing4.icns" };
 			Assert.True(CloudFixture.WaitFor(() =>
 			{
-				Key(cloud.Lorravel).SetValue("Smsg", "Upload report.txt");
+				CloudFixture.Set(cloud.Lorravel, "Smsg", "Upload report.txt");
 				string now = DateTime.Now.ToString("yyyy/M/d H:m:s", CultureInfo.InvariantCulture);
 				int a = Array.IndexOf(frames, Tick(c, now)), b = Array.IndexOf(frames, Tick(c, now));
 				return a >= 0 && b == (a + 1) % 4 && tray.ToolTip == "Upload report.txt";
@@ -140,13 +140,13 @@ namespace WebStorage.Tests
 			string old = "2000/1/1 0:0:0";
 			try
 			{
-				Key(cloud.Lorravel).SetValue("serviceGatewayURL", "http://127.0.0.1:" + ClosedPort() + "/sg");
+				CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", "http://127.0.0.1:" + ClosedPort() + "/sg");
 				Assert.True(CloudFixture.WaitFor(() => Tick(c, old) == "icon-nonetwork.icns", 10));
 				Assert.Equal(c.ld2.MSG114, Key(cloud.Lorravel).GetValue("Smsg"));
 			}
 			finally
 			{
-				Key(cloud.Lorravel).SetValue("serviceGatewayURL", cloud.Url + "/sg");
+				CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", cloud.Url + "/sg");
 			}
 			Assert.True(CloudFixture.WaitFor(() => Tick(c, old) == "icon-idle.icns", 10));
 			Assert.Equal(c.ld2.MSG74, tray.ToolTip);
@@ -248,7 +248,7 @@ namespace WebStorage.Tests
 		public void AboutShowsNameAndVersion()
 		{
 			StopEarlierTrays(cloud);
-			Key(cloud.Lorravel).SetValue("UserID", "");
+			CloudFixture.Set(cloud.Lorravel, "UserID", "");
 			MainWindowController c = StartTests.Launch();
 			string version = File.ReadAllLines(Path.Combine(CloudFixture.Bundle, "Contents", "Resources", "Version.txt"))[0];
 			Click(c, "aboutMenu");
@@ -281,9 +281,9 @@ namespace WebStorage.Tests
 			string user = cloud.AddAccount("update");
 			string folder = Path.Combine(Path.GetTempPath(), "update-" + user, "MySyncFolder");
 			Directory.CreateDirectory(folder);
-			Key(cloud.Lorravel + "/" + user).SetValue("OOBEHadRun", "1");
-			Key(cloud.Lorravel + "/" + user + "/BackupSetting").SetValue("MySyncFolderPath", folder);
-			Key(cloud.Lorravel).SetValue("UserID", "");
+			CloudFixture.Set(cloud.Lorravel + "/" + user, "OOBEHadRun", "1");
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "MySyncFolderPath", folder);
+			CloudFixture.Set(cloud.Lorravel, "UserID", "");
 			MainWindowController c = StartTests.Launch();
 			CloudFixture.Outlet<NSTextField>(c, "userID").StringValue = user;
 			string link = cloud.Url + "/update/WebStorage-99.0.dmg";
