@@ -54,16 +54,14 @@ namespace WebStorage.Tests
 			return UrlEncoding.Encode(SimpleBase64.Encode(user + ":" + Key(cloud.Lorravel + "/" + user).GetValue("Token")));
 		}
 
-		// A menu item clicked: through the tray menu when it is in it, else the item's own action.
+		// A menu item clicked through the tray menu, which must hold it.
 		internal static void Click(MainWindowController c, string field)
 		{
 			NSMenuItem item = (NSMenuItem)CloudFixture.Field(c, field);
 			NSMenu menu = ((NSStatusItem)CloudFixture.Field(c, "_statusItem")).Menu;
 			int i = Array.IndexOf(menu.ItemArray(), item);
-			if (i >= 0)
-				menu.PerformActionForItem(i);
-			else
-				typeof(NSMenuItem).GetMethod("RaiseActivated", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(item, null);
+			Assert.True(i >= 0, field + " is not in the tray menu");
+			menu.PerformActionForItem(i);
 		}
 
 		// The lines the stand-in open/osascript write from now on (STANDIN_LOG, inherited by the program's children).
@@ -189,6 +187,9 @@ namespace WebStorage.Tests
 			MainWindowController c = LoggedIn(cloud, "open", out user, out folder);
 			string log = StandInLog();
 			string auth = WebAuth(cloud, user);
+			// in a private cloud Upgrade and About show, Support and Referral stay hidden
+			Assert.Equal(new[] { false, true, false, true }, new[] { "upgradeMenu", "supportMenu", "aboutMenu", "referalMenu" }
+				.Select(f => ((NSMenuItem)CloudFixture.Field(c, f)).Hidden));
 
 			Click(c, "openFolderMenu");
 			Assert.True(Logged(log, l => l == "open " + folder));

@@ -756,6 +756,10 @@ namespace FenbeTec
 				menu.AddItem(shareMenu);
 				menu.AddItem ( pauseMenu );
 				menu.AddItem(settingMenu);
+				menu.AddItem (upgradeMenu);
+				menu.AddItem (supportMenu);
+				menu.AddItem (aboutMenu);
+				menu.AddItem (referalMenu);
 				if(isPrivate){
 					referalMenu.Hidden = true;
 					supportMenu.Hidden = true ;
