@@ -106,8 +106,14 @@ namespace WebStorage.Tests
 			Assert.True(Text(c, "userID").Hidden && Text(c, "userPassword").Hidden);
 			Assert.False(code.Hidden);
 			Assert.Equal(c.ld2.MSG_Capchar, label.StringValue);
-			code.StringValue = Regex.Match(new WebClient().DownloadString(image.Image.Source), @">(\d+)<").Groups[1].Value;
-			Text(c, "userPassword").StringValue = "secret";
+			// the answer goes with the hidden (wrong) password: 3, the fields come back; the right one gets a new picture
+			Func<string> answer = () => Regex.Match(new WebClient().DownloadString(image.Image.Source), @">(\d+)<").Groups[1].Value;
+			code.StringValue = answer();
+			Assert.Contains(c.ld2.MSG114 + " ( 3 )", Alerts(() => CloudFixture.Send(c, "loginButton:")));
+			Assert.True(image.Hidden);
+			Login(c, captcha, "secret");
+			Assert.False(image.Hidden);
+			code.StringValue = answer();
 			CloudFixture.Send(c, "loginButton:");
 			Assert.Equal(captcha, c.ld2.userID);
 			Assert.True(image.Hidden);

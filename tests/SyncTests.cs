@@ -158,21 +158,27 @@ namespace WebStorage.Tests
 			for (int i = 0; i < data.Length; i++)
 				data[i] = (byte)('a' + i / 16384);
 			File.WriteAllBytes(Path.Combine(docs, "big.bin"), data);
-			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
-			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
+			string holiday = Path.Combine(Path.GetDirectoryName(docs), "Holiday 2024");
+			Directory.CreateDirectory(holiday);
+			Write(Path.Combine(holiday, "p.txt"), "p");
 			BulkProcess engine = new BulkProcess();
 			engine.Form1_Load();
 			try
 			{
-				Func<string> backedUp = () =>
+				Func<string, string, string> backedUp = (root, name) =>
 				{
 					string folder = Entry(cloud, user, Environment.MachineName, "-3")[1];
-					foreach (string segment in docs.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+					foreach (string segment in root.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
 						folder = Entry(cloud, user, segment, folder)[1];
-					return Entry(cloud, user, "big.bin", folder)[1];
+					return Entry(cloud, user, name, folder)[1];
 				};
-				Assert.True(CloudFixture.WaitFor(() => backedUp() != null));
-				string stored = Path.Combine(cloud.DataFolder, "files", backedUp());
+				// switched on while the engine runs; a rule added after the first backup is scanned at once
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
+				Assert.True(CloudFixture.WaitFor(() => backedUp(docs, "big.bin") != null));
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", holiday + "/", "");
+				Assert.True(CloudFixture.WaitFor(() => backedUp(holiday, "p.txt") != null));
+				string stored = Path.Combine(cloud.DataFolder, "files", backedUp(docs, "big.bin"));
 				Assert.Equal(data, File.ReadAllBytes(stored));
 
 				// the server's chunk 1 is made to differ: a chunk the client does not send keeps the server's bytes
@@ -203,13 +209,17 @@ namespace WebStorage.Tests
 			Write(Path.Combine(docs, "sub", "b.txt"), "123");
 			Write(Path.Combine(mine, "c.txt"), "1234567");
 			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
-			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
 			CloudFixture.Set(cloud.Lorravel + "/" + user + "/Stat" + docs, "TotalFiles", "99");
 			BulkProcess engine = new BulkProcess();
 			engine.Form1_Load();
 			try
 			{
-				Assert.True(CloudFixture.WaitFor(() => Entry(cloud, user, "b.txt") != null && Entry(cloud, user, "c.txt") != null));
+				// a restart with backups on rebuilds the mirror under the new PC folder: c.txt stays processed
+				Assert.True(CloudFixture.WaitFor(() => Entry(cloud, user, "c.txt") != null));
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
+				engine = new BulkProcess();
+				engine.Form1_Load();
+				Assert.True(CloudFixture.WaitFor(() => Entry(cloud, user, "b.txt") != null));
 				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "GetStat", "1");
 				Assert.True(CloudFixture.WaitFor(() => (string)UserKey(cloud, user, "/BackupSetting").GetValue("GetStat") == "3"));
 				Func<string, string[]> counters = rule => new string[] { "TotalFiles", "TotalSize", "ProcessedFiles", "ProcessedSize", "TotalFolders" }

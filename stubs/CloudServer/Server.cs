@@ -214,13 +214,11 @@ namespace CloudServer
 				return Reply("requesttoken", 2, "");
 			if (a.Failures >= 3)
 			{
-				// captcha pending: the right password must come with the code in <otp>
-				if (password != a.Password || otp != a.Captcha)
-				{
-					if (password != a.Password)
-						a.Failures++;
+				// locked: <otp> must answer the current picture, then the password is checked as usual
+				if (otp != a.Captcha)
 					return CaptchaReply(a);
-				}
+				if (password != a.Password)
+					return Reply("requesttoken", 3, "");
 				otp = "";
 			}
 			else if (password != a.Password)

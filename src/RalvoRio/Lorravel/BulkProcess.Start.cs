@@ -202,7 +202,7 @@ namespace RalvoRio.Lorravel
 
             //backup rules or the backup switch changed, or PCFolderNotExist asked for a reload (DL:667)
             bool backupOn = loopBackupOn();
-            if (getBackupSettingValue("DBNeedReload") == "1" || backupOn != this.loopWatchingBackup)
+            if (getBackupSettingValue("DBNeedReload") == "1" || backupOn != this.loopWatchingBackup || readBackupRule().Length != this.backupFolderListCount)
             {
                 loopLoadBackupRules();
                 loopStartWatchers();
@@ -457,7 +457,7 @@ namespace RalvoRio.Lorravel
 
         private bool loopBackupOn()
         {
-            return getRealBackEnable() && this.backupFolderListCount > 0;
+            return getRealBackEnable() && readBackupRule().Length > 0;
         }
 
         private bool loopPCFolderReady()
@@ -478,6 +478,7 @@ namespace RalvoRio.Lorravel
                 }
             }
             this.backupFolderListCount = roots.Count;
+            this.loopNextBackupScan = DateTime.MinValue;
             this.backupFolderLocalPathList = roots.ToArray();
             this.backupFolderIDList = new string[roots.Count];
             for (int i = 0; i < roots.Count; i++)

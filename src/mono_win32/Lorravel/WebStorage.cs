@@ -132,7 +132,7 @@ namespace RalvoRio.Lorravel
 								this.setMirrorValue("FILE_DEVICE",files[count],serverDevice);
 								FileInfo fi = new FileInfo(files[count]);
 								TimeSpan span = fi.LastWriteTimeUtc - this.unix_start_time;
-								if(span.TotalSeconds == serverModifyTime && fi.Length == serverClientFileSize)
+								if(Convert.ToUInt64(span.TotalSeconds) == serverModifyTime && fi.Length == serverClientFileSize)
 									this.changePresentation(files[count],"1",false);
 								else
 									this.changePresentation(files[count],"0",false);
