@@ -457,7 +457,7 @@ namespace RalvoRio.Lorravel
 
         private bool loopBackupOn()
         {
-            return getRealBackEnable() && readBackupRule().Length > 0;
+            return getRealBackEnable() && this.backupFolderListCount > 0;
         }
 
         private bool loopPCFolderReady()
