@@ -125,7 +125,7 @@ namespace WebStorage.Tests
 		}
 
 		// Job 3: the OpenID sign-in page comes back with the token reply between AWSSTART and AWSEND, and the user
-		// is logged in without a password (first run: the wizard).
+		// is logged in without a password (first run: the wizard); the login menu then signs in again, once.
 		[Fact]
 		public void OpenIDSignInLogsIn()
 		{
@@ -139,6 +139,11 @@ namespace WebStorage.Tests
 				Assert.Equal(2, Tab(c));
 				Assert.True(c.Window.IsVisible);
 				Assert.NotEqual("", Registry.CurrentUser.CreateSubKey(cloud.Lorravel + "/" + user).GetValue("Token"));
+				string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".BRIVERIA", cloud.WorkID, "log.txt");
+				Func<int> logins = () => File.ReadAllLines(log).Count(l => l.EndsWith("RequestTokenXML login OK!"));
+				int before = logins();
+				TrayTests.Click(c, "loginMenu");
+				Assert.Equal(before + 1, logins());
 			}
 			finally
 			{
@@ -200,7 +205,8 @@ namespace WebStorage.Tests
 		}
 
 		// Job 6: the wizard's pages lead to the MySyncFolder page with the default folder; Next creates and
-		// stores it, starts the engine for the user, marks the wizard as run and opens the folder.
+		// stores it, starts the engine for the user, marks the wizard as run and opens the folder. A folder the user
+		// picks instead, its name with spaces, goes whole to the Finder sidebar script.
 		[Fact]
 		public void WizardSetsUpMySyncFolder()
 		{
@@ -226,6 +232,20 @@ namespace WebStorage.Tests
 			Assert.True(TrayTests.Logged(log, l => l == "open " + folder));
 			File.WriteAllText(Path.Combine(folder, "first.txt"), "first");
 			Assert.True(CloudFixture.WaitFor(() => cloud.Entries(user).Any(e => e[0] == "first.txt")));
+
+			string other = cloud.AddAccount("wizard");
+			c = LoginWindow();
+			Login(c, other, "secret");
+			foreach (string page in new[] { "buttonOOBE00:", "buttonOOBE01:", "buttonOOBE02:" })
+				CloudFixture.Send(c, page);
+			// two spaces: a path split into arguments comes back joined by one
+			folder = Path.Combine(Path.GetTempPath(), "wizard-" + other, "My  Sync Folder");
+			Directory.CreateDirectory(folder);
+			CloudFixture.Outlet<NSPathControl>(c, "pathSel_Sel").StringValue = folder;
+			CloudFixture.Send(c, "acPathSel:");
+			log = TrayTests.StandInLog();
+			CloudFixture.Send(c, "acbutton_OOBE_MySyncFolder_N:");
+			Assert.True(TrayTests.Logged(log, l => l.StartsWith("osascript ") && l.EndsWith("addMySyncFolder.scpt " + folder)));
 		}
 	}
 }

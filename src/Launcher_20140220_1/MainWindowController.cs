@@ -56,6 +56,7 @@ namespace FenbeTec
 		System.Timers.Timer UITimer = null;
 		System.Timers.Timer ExitTimer = null;
 		System.Timers.Timer PathSelTimer = null;
+		EventHandler<WebFrameEventArgs> openIDFinishedLoad = null;
 		string SelPath = "";
 
 		#region Outlets
@@ -658,7 +659,6 @@ namespace FenbeTec
 							if(d.Key.ToString().Trim().ToLower()=="SG_Url_Input".ToLower()){
 								if(d.Value.ToString().Trim()=="YES"){
 									isPrivateUserInputSG = true;
-									pass_SSL = true;
 								}else{
 									isPrivateUserInputSG = false;
 								}
@@ -884,7 +884,8 @@ namespace FenbeTec
 					Window.MakeKeyAndOrderFront(this);
 	        		Window.OrderFrontRegardless();
 					tabs.SelectAt (9);
-					webView_OpenID.FinishedLoad += delegate (object sender2, WebFrameEventArgs e2)
+					webView_OpenID.FinishedLoad -= openIDFinishedLoad;
+					openIDFinishedLoad = delegate (object sender2, WebFrameEventArgs e2)
 					{
 						string PageUrl = webView_OpenID.MainFrameUrl;
 						if (PageUrl.IndexOf("AWSSTART") > 0 && PageUrl.IndexOf("AWSEND") > 0
@@ -901,6 +902,7 @@ namespace FenbeTec
 		                    }
 						}
 					};
+					webView_OpenID.FinishedLoad += openIDFinishedLoad;
             		webView_OpenID.MainFrame.LoadRequest(new NSUrlRequest( new NSUrl( PrivateOpenIDUrl )  ));
             		
             		return;
@@ -1292,7 +1294,8 @@ namespace FenbeTec
             if (PrivateOpenIDUrl.Trim().Length > 0)
             {
                 tabs.SelectAt (9);
-            	webView_OpenID.FinishedLoad += delegate (object sender2, WebFrameEventArgs e2)
+            	webView_OpenID.FinishedLoad -= openIDFinishedLoad;
+            	openIDFinishedLoad = delegate (object sender2, WebFrameEventArgs e2)
 				{
 					string PageUrl = webView_OpenID.MainFrameUrl;
 					if (PageUrl.IndexOf("AWSSTART" )>0 && PageUrl.IndexOf("AWSEND")>0 
@@ -1309,6 +1312,7 @@ namespace FenbeTec
 	                    }
 					}
 				};
+				webView_OpenID.FinishedLoad += openIDFinishedLoad;
 	            webView_OpenID.MainFrame.LoadRequest(new NSUrlRequest( new NSUrl( PrivateOpenIDUrl )  ));
             }else{
             	tabs.SelectAt (0);
@@ -1909,7 +1913,8 @@ namespace FenbeTec
             	
             	if(PrivateOpenIDUrl.Trim().Length > 0){
             		tabs.SelectAt (9);
-            		webView_OpenID.FinishedLoad += delegate (object sender2, WebFrameEventArgs e2)
+            		webView_OpenID.FinishedLoad -= openIDFinishedLoad;
+            		openIDFinishedLoad = delegate (object sender2, WebFrameEventArgs e2)
 					{
 						string PageUrl = webView_OpenID.MainFrameUrl;
 						if (PageUrl.IndexOf("AWSSTART" )>0 && PageUrl.IndexOf("AWSEND")>0 
@@ -1932,6 +1937,7 @@ namespace FenbeTec
 		                    }
 						}
 					};
+					webView_OpenID.FinishedLoad += openIDFinishedLoad;
             		webView_OpenID.MainFrame.LoadRequest(new NSUrlRequest( new NSUrl( PrivateOpenIDUrl )  ));
             	}
             	
@@ -2260,7 +2266,7 @@ namespace FenbeTec
         	ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = "osascript";
             
-            info.Arguments = "\"" + Path.Combine(MonoMac.Foundation.NSBundle.MainBundle.ResourcePath, "addMySyncFolder.scpt" ) + "\" " + MySyncFolderPath;
+            info.Arguments = "\"" + Path.Combine(MonoMac.Foundation.NSBundle.MainBundle.ResourcePath, "addMySyncFolder.scpt" ) + "\" \"" + MySyncFolderPath + "\"";
 			info.UseShellExecute = false;
             Process.Start(info);
             

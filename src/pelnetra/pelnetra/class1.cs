@@ -45,7 +45,7 @@ public class UpdateClass
 			return functionReturnValue;
 		}
 	}
-	public string rss_update_url = "http://update.cloudsync.example/gus/AWS/awssync4mac/?id=%aid%&v=%version%";
+	public string rss_update_url = "https://update.cloudsync.example/gus/AWS/awssync4mac/?id=%aid%&v=%version%";
 	public string Uid = "";
 	public string MacVersion = "";
 
