@@ -56,6 +56,7 @@ namespace FenbeTec
 		System.Timers.Timer UITimer = null;
 		System.Timers.Timer ExitTimer = null;
 		System.Timers.Timer PathSelTimer = null;
+		object PathSelLock = new object();
 		EventHandler<WebFrameEventArgs> openIDFinishedLoad = null;
 		string SelPath = "";
 
@@ -685,6 +686,7 @@ namespace FenbeTec
 								PrivateOpenIDUrl = d.Value.ToString().Trim() + "?proxyreturn=AWSSTART%23sAWSEND&r_mode=s";
 							}
 						}
+						privateCloudResource.Close();
 					}
 				}catch(Exception ex){
                     debugLog("ERROR", "program error, message = " + ex.Message + ", stack trace = " + ex.StackTrace);
@@ -955,7 +957,7 @@ namespace FenbeTec
         {
         	string strResult = "";
         	try{
-		        RegistryKey configKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "Stat" );
+		        RegistryKey configKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID.StringValue + Path.DirectorySeparatorChar + "Stat" );
 		
 		        strResult = (string)configKey.GetValue(name);
                 configKey.Close();
@@ -986,6 +988,7 @@ namespace FenbeTec
             {
                 RegistryKey configKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID.StringValue + Path.DirectorySeparatorChar + "BackupSetting");
                 info.Arguments = "\"" + (string)configKey.GetValue("MySyncFolderPath") + "\"";
+                configKey.Close();
                 configKey = null;
 		    }else{
                 info.Arguments = "\"" + SyncFolderPath + "\"";
@@ -1336,6 +1339,7 @@ namespace FenbeTec
 		{
 			RegistryKey configKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 			configKey.SetValue("UserInputSG", SG);
+			configKey.Close();
 			configKey = null;
 		}
 		
@@ -1992,7 +1996,12 @@ namespace FenbeTec
         }
         private void PathSelTimer_Tick(Object sender, System.Timers.ElapsedEventArgs e)
         {
-        	PathSelTimer.Stop();
+        	lock (PathSelLock)
+        	{
+        		if (PathSelTimer == null)
+        			return;
+        		PathSelTimer.Stop();
+        	}
             using (new NSAutoreleasePool()){
 				if(pathSel_Show.StringValue != pathSel_Sel.StringValue){
 					//先判斷PathSel打的目錄，是否存在
@@ -2032,7 +2041,11 @@ namespace FenbeTec
 					pathSel_Show.StringValue = SelPath;
 				}
             }
-        	PathSelTimer.Start();
+        	lock (PathSelLock)
+        	{
+        		if (PathSelTimer != null)
+        			PathSelTimer.Start();
+        	}
         }
         [Export ("acPathSel:")]
         void acPathSel (NSPathControl sender)
@@ -2080,7 +2093,12 @@ namespace FenbeTec
 			{
 				return;
 			}
-			PathSelTimer = new System.Timers.Timer(200);
+			lock (PathSelLock)
+			{
+				if (PathSelTimer != null)
+					PathSelTimer.Dispose();
+				PathSelTimer = new System.Timers.Timer(200);
+			}
 	        PathSelTimer.Elapsed += new System.Timers.ElapsedEventHandler(PathSelTimer_Tick);
 	        PathSelTimer.Enabled = true;
 	        PathSelTimer.Start();
@@ -2114,8 +2132,11 @@ namespace FenbeTec
 
 			try
 			{
-				PathSelTimer.Stop();
-				PathSelTimer = null;
+				lock (PathSelLock)
+				{
+					PathSelTimer.Stop();
+					PathSelTimer = null;
+				}
 			}
 			catch
 			{ }
@@ -2139,6 +2160,7 @@ namespace FenbeTec
                 RegistryKey configKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar+userID.StringValue+Path.DirectorySeparatorChar+"BackupSetting", RegistryKeyPermissionCheck.ReadWriteSubTree);
 
                 configKey.SetValue("MySyncFolderPath", SelPath);
+                configKey.Close();
                 configKey = null;
                 addMySyncFolderIntoPlaces(SelPath);
             }

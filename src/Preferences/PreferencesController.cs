@@ -82,6 +82,7 @@ namespace FenbeTec
                             PrivateOpenIDUrl = ((string)Item.Value).Trim() + "?proxyreturn=AWSSTART%23sAWSEND&r_mode=s";
                         } 
                     }
+                    reader.Close();
                 } //end of private
                 
                 
