@@ -92,6 +92,7 @@ public class UpdateClass
 					if (((string)d.Key).Trim().ToLower() == "PrivateCloudWebUrl".ToLower())
 						PrivateCloudWebUrl = ((string)d.Value).Trim();
 				}
+				rsxr.Close();
 			}
 
 		} catch (Exception) {
@@ -113,18 +114,22 @@ public class UpdateClass
 		}
 
 
+		string updateUrl = "";
 		try {
-			rss_update_url = rss_update_url.Replace("%value1%", GetLocalMachineFenbeTecVersion());
-			rss_update_url = rss_update_url.Replace("%value2%", OpenCurrentUserReg(RegPath, false).GetValue("VersionZ", "").ToString());
-			rss_update_url = rss_update_url.Replace("%value3%", LanguageSetCheck_ForServer());
-			rss_update_url = rss_update_url.Replace("%aid%", Uid );
-			rss_update_url = rss_update_url.Replace("%version%",MacVersion);
+			RegistryKey configKey = OpenCurrentUserReg(RegPath, false);
+			updateUrl = rss_update_url.Replace("%value1%", GetLocalMachineFenbeTecVersion());
+			updateUrl = updateUrl.Replace("%value2%", configKey.GetValue("VersionZ", "").ToString());
+			configKey.Close();
+			updateUrl = updateUrl.Replace("%value3%", LanguageSetCheck_ForServer());
+			updateUrl = updateUrl.Replace("%aid%", Uid );
+			updateUrl = updateUrl.Replace("%version%",MacVersion);
 		} catch {
 			return false;
 		}
 
 		try {
-			this.useProxy = OpenCurrentUserReg(RegPath, false).GetValue("UseProxy", "N").ToString();
+			RegistryKey configKey = OpenCurrentUserReg(RegPath, false);
+			this.useProxy = configKey.GetValue("UseProxy", "N").ToString();
 			this.useProxy = this.useProxy.ToUpper(CultureInfo.CurrentCulture);
 			if (this.useProxy == "N") {
 				this.proxyEnable = false;
@@ -132,20 +137,21 @@ public class UpdateClass
 				this.proxyEnable = true;
 			} else {
 				this.proxyEnable = true;
-				this.proxyURI = OpenCurrentUserReg(RegPath, false).GetValue("ProxyUrl", "").ToString();
-				this.proxyPORT = OpenCurrentUserReg(RegPath, false).GetValue("ProxyPort", "").ToString();
-				this.proxyUID = OpenCurrentUserReg(RegPath, false).GetValue("ProxyUID", "").ToString();
-				this.proxyPWD = OpenCurrentUserReg(RegPath, false).GetValue("ProxyPassword", "").ToString();
+				this.proxyURI = configKey.GetValue("ProxyUrl", "").ToString();
+				this.proxyPORT = configKey.GetValue("ProxyPort", "").ToString();
+				this.proxyUID = configKey.GetValue("ProxyUID", "").ToString();
+				this.proxyPWD = configKey.GetValue("ProxyPassword", "").ToString();
 				if (string.IsNullOrEmpty(this.proxyURI))
 					this.proxyEnable = false;
 			}
+			configKey.Close();
 		} catch {
 			this.proxyEnable = false;
 		}
 
 		try {
 			WebRequest request = null;
-			request = WebRequest.Create(this.rss_update_url);
+			request = WebRequest.Create(updateUrl);
 			request.Method = "GET";
 			if (this.proxyEnable) {
 				if (this.useProxy == "A") {
@@ -171,9 +177,9 @@ public class UpdateClass
 				request.Proxy = null;
 			}
 
-			StreamReader readStream = new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8);
-			this.restr = readStream.ReadToEnd();
-			readStream.Close();
+			using (WebResponse response = request.GetResponse())
+			using (StreamReader readStream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+				this.restr = readStream.ReadToEnd();
 		} catch {
 			return false;
 		}
@@ -249,7 +255,7 @@ public class UpdateClass
 
 		try {
 			try {
-				this.iLanguageSetForServer = System.Convert.ToString(OpenCurrentUserReg("Software\\Microsoft\\Internet Explorer\\International", false).GetValue("AcceptLanguage", "").ToString()).Split(',').GetValue(0).ToString();
+				this.iLanguageSetForServer = System.Convert.ToString(OpenCurrentUserReg("Software\\Microsoft\\Internet Explorer\\International", false)?.GetValue("AcceptLanguage", "")).Split(',').GetValue(0).ToString();
 				if (string.IsNullOrEmpty(this.iLanguageSetForServer)) {
 					string defLang = "";
 					try {
@@ -640,6 +646,7 @@ public class UpdateClass
 			intflag = 0;
 			proxyServer = "";
 		}
+		RegKey.Close();
 
 		if (intflag == 1) {
 			System.Net.ServicePointManager.Expect100Continue = false;
@@ -678,6 +685,7 @@ public class UpdateClass
 			intflag = 0;
 			proxyServer = "";
 		}
+		RegKey.Close();
 
 		if (intflag == 1) {
 			System.Net.ServicePointManager.Expect100Continue = false;
