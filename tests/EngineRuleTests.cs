@@ -154,5 +154,37 @@ namespace WebStorage.Tests
 			Assert.Equal(Enumerable.Repeat((byte)'P', 10000).Concat(content.Skip(10000)), File.ReadAllBytes(target));
 			Assert.False(File.Exists(partial));
 		}
+
+		// Server names that leave the folder: a file or folder whose server name holds ".." (new, or renamed from one the
+		// client has) is not written, moved or created outside MySyncFolder.
+		[Fact]
+		public void ServerNamesWithParentSegmentsStayInsideSyncFolder()
+		{
+			string user = cloud.AddAccount("escape");
+			string mine;
+			string root = SyncTests.SavedLogin(cloud, user, out mine);
+			BulkProcess second = new BulkProcess();
+			second.mainSyncFolderPath = Path.Combine(root, "Other");
+			Directory.CreateDirectory(Path.Combine(second.mainSyncFolderPath, "had"));
+			File.WriteAllText(Path.Combine(second.mainSyncFolderPath, "had.txt"), "had");
+			second.scanSyncFolders();
+			BulkProcess engine = new BulkProcess();
+			engine.syncFromServer();
+			Assert.True(Directory.Exists(Path.Combine(mine, "had")));
+			Assert.Equal("had", File.ReadAllText(Path.Combine(mine, "had.txt")));
+
+			Directory.CreateDirectory(Path.Combine(second.mainSyncFolderPath, "new"));
+			File.WriteAllText(Path.Combine(second.mainSyncFolderPath, "new.txt"), "new");
+			second.scanSyncFolders();
+			foreach (string name in new string[] { "had", "new" })
+			{
+				Assert.Equal("0", second.renameFolderFile("FILE", "../" + name + ".txt", second.getFileID(Path.Combine(second.mainSyncFolderPath, name + ".txt")), false));
+				Assert.Equal("0", second.renameFolderFile("FOLDER", "../" + name, second.getFolderID(Path.Combine(second.mainSyncFolderPath, name)), false));
+			}
+			engine.syncFromServer();
+			Assert.Equal(new string[] { "MySyncFolder", "Other" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal("had", File.ReadAllText(Path.Combine(mine, "had.txt")));
+		}
+
 	}
 }

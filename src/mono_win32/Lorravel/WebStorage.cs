@@ -149,7 +149,7 @@ namespace RalvoRio.Lorravel
 						if(findNameIsSame ==false)
 						{
 							//change local file name
-						if(exitID == true)
+						if(exitID == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + tmpFileName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 							{
 								try
 								{
@@ -262,7 +262,7 @@ namespace RalvoRio.Lorravel
 						if(findNameIsSame ==false)
 						{
 							
-							if(exitID == true)
+							if(exitID == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + tmpName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 							{
 								try
 								{
@@ -349,6 +349,8 @@ namespace RalvoRio.Lorravel
 								string localInfo = (string) downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFolder.Item(count).SelectNodes("display").Item(0).InnerText);
 								if(localInfo.Length > 247)
 									localInfo = localInfo.Substring(0,247);
+								if(Path.GetDirectoryName(Path.GetFullPath(localInfo)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+									continue;//a display name that leaves this folder
 								string ID = objFolder.Item(count).SelectNodes("id").Item(0).InnerText;
 								string mirrorID= this.getMirrorValue("FOLDER_ID",localInfo);
 								if((!Directory.Exists(localInfo))&&(mirrorID==""))
@@ -409,6 +411,8 @@ namespace RalvoRio.Lorravel
 							string localInfo = downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFile.Item(count).SelectNodes("display").Item(0).InnerText);
 							if(SimpleBase64.Decode(objFile.Item(count).SelectNodes("display").Item(0).InnerText).IndexOf("(virus infected)")!=-1)
 								continue;
+							if(Path.GetDirectoryName(Path.GetFullPath(localInfo)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+								continue;//a display name that leaves this folder
 
 							string ID = objFile.Item(count).SelectNodes("id").Item(0).InnerText;
 							uint serverModifyTime=0;
