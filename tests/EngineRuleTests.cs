@@ -186,5 +186,51 @@ namespace WebStorage.Tests
 			Assert.Equal("had", File.ReadAllText(Path.Combine(mine, "had.txt")));
 		}
 
+		// A sync from the server that stops early (token refused; MySyncFolder's place taken by a file) does not leave the
+		// engine "syncing": a local delete after it still reaches the server.
+		[Fact]
+		public void SyncFromServerThatStopsEarlyLetsLaterDeletesReachServer()
+		{
+			string user = cloud.AddAccount("early");
+			string mine;
+			SyncTests.SavedLogin(cloud, user, out mine);
+			File.WriteAllText(Path.Combine(mine, "a.txt"), "a");
+			File.WriteAllText(Path.Combine(mine, "b.txt"), "b");
+			BulkProcess engine = new BulkProcess();
+			engine.scanSyncFolders();
+			string token = engine.tokenString;
+			engine.tokenString = "expired";
+			engine.syncFromServer();
+			engine.tokenString = token;
+			File.Delete(Path.Combine(mine, "a.txt"));
+			engine.deleteProcess(Path.Combine(mine, "a.txt"), false);
+			Assert.Null(SyncTests.Entry(cloud, user, "a.txt"));
+
+			Directory.Move(mine, mine + ".away");
+			File.WriteAllText(mine, "");
+			engine.syncFromServer();
+			File.Delete(mine);
+			Directory.Move(mine + ".away", mine);
+			File.Delete(Path.Combine(mine, "b.txt"));
+			engine.deleteProcess(Path.Combine(mine, "b.txt"), false);
+			Assert.Null(SyncTests.Entry(cloud, user, "b.txt"));
+		}
+
+		// A folder upload whose token the server no longer takes stops at the subfolder that met it, without retrying it
+		// ten times five seconds apart.
+		[Fact]
+		public void FolderUploadWithRefusedTokenStopsAtOnce()
+		{
+			string user = cloud.AddAccount("refused");
+			string mine;
+			SyncTests.SavedLogin(cloud, user, out mine);
+			BulkProcess engine = new BulkProcess();
+			engine.scanSyncFolders();
+			Directory.CreateDirectory(Path.Combine(mine, "sub"));
+			engine.tokenString = "expired";
+			DateTime start = DateTime.Now;
+			Assert.False(engine.uploadFolder(mine, "-5", false, false, false));
+			Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(20));
+		}
 	}
 }

@@ -484,6 +484,7 @@ namespace RalvoRio.Lorravel {
 								}
 								Thread.Sleep(3000);
 							}
+							break;
 						}
 					}
 				}

@@ -573,6 +573,10 @@ namespace RalvoRio.Lorravel
                             {
                                 break;
                             }
+                            if (tokenString == "" || getBackupEnable() == "0" || (getRealBackEnable() == false && isBackup == true) || (getDisableSync() == "1" && isBackup == false))
+                            {
+                                return false;
+                            }
                             debugLog("INFO", "upload folder error! retry=" + Convert.ToString(retryCount));
                             Thread.Sleep(5000);
                         }

@@ -29,7 +29,12 @@ namespace RalvoRio.Lorravel
                     loadChangeSeq();
 
                     Hashtable getAllChangeSeqTable = getAllChangeSeq();
-                    if (getAllChangeSeqTable == null) return;
+                    if (getAllChangeSeqTable == null)
+                    {
+                        syncFromServerinProcess = false;
+                        setStatus("SyncScanStatus", "0");
+                        return;
+                    }
 
                     bool firstSyncFlag = false;
                     if (mainSyncFolder != "DO_NOT_APPLY")
@@ -133,6 +138,8 @@ namespace RalvoRio.Lorravel
             }
             catch (Exception ex)
             {
+                syncFromServerinProcess = false;
+                setStatus("SyncScanStatus", "0");
                 debugLog("ERROR", "program error, message = " + ex.Message + ", stack trace = " + ex.StackTrace);
                 return;
             }
@@ -277,9 +284,9 @@ namespace RalvoRio.Lorravel
                     setBackupFirstRun("1");
                 }
 
-                try
+                for (int i = 0; i < this.backupFolderListCount; i++)
                 {
-                    for (int i = 0; i < this.backupFolderListCount; i++)
+                    try
                     {
 
                         debugLog("BACKUPINFO", "Scan a backup folder start:" + this.backupFolderLocalPathList[i]);
@@ -321,10 +328,10 @@ namespace RalvoRio.Lorravel
 
                         debugLog("BACKUPINFO", "Scan a backup folder complete:" + this.backupFolderLocalPathList[i]);
                     }
-                }
-                catch (Exception ex)
-                {
-                    debugLog("BACKUPINFO", "Scan a backup folder error:" + ex.Message);
+                    catch (Exception ex)
+                    {
+                        debugLog("BACKUPINFO", "Scan a backup folder error:" + ex.Message);
+                    }
                 }
                 setBackupFirstRun("2");
                 setStatus("BackupScanStatus", "0");
@@ -685,18 +692,58 @@ namespace RalvoRio.Lorravel
             {
                 locker = locker3;
             }
-            if (getMirrorValue("FOLDER_ID", path) != "")
+            lock (locker)
             {
-                debugLog("INFO", "delete a folder");
-                targetId = getMirrorValue("FOLDER_ID", path);
-                if (targetId == "") return;
-                if (deleteMirror(path) == "1")
+                if (getMirrorValue("FOLDER_ID", path) != "")
                 {
-                    setMirrorValue("FOLDER_ID", path, "");
+                    debugLog("INFO", "delete a folder");
+                    targetId = getMirrorValue("FOLDER_ID", path);
+                    if (targetId == "") return;
+                    if (deleteMirror(path) == "1")
+                    {
+                        setMirrorValue("FOLDER_ID", path, "");
+                        setMirrorValue("PRESENTATION", path, "");
+                        debugLog("INFO", "modify presentation ok");
+                        if (syncFromServerinProcess) return;
+                        if (deleteFolderFile("FOLDER", targetId, isBackup) == "1")
+                        {
+                            debugLog("INFO", "delete ok");
+                            addHistory("delete:" + path, "OK", isBackup);
+                        }
+                        else
+                        {
+                            debugLog("INFO", "delete fail");
+                            addHistory("delete:" + path, "Fail", isBackup);
+                        }
+                    }
+                }
+                else
+                {
+                    debugLog("INFO", "delete a file");
+                    if (getMirrorValue("FILE_STAT", path) == "1")
+                    {
+                        addRuleStatValue(path, "TotalFiles", -1L);
+                        addRuleStatValue("", "TotalFiles", -1L);
+                        addRuleStatValue(path, "ProcessedFiles", -1L);
+                        addRuleStatValue("", "ProcessedFiles", -1L);
+                    
+                    }
+                
+                    targetId = getMirrorValue("FILE_ID", path);
+                    string tmp = getPresentation(path);
+                    if (targetId == "") return;
+                    setMirrorValue("FILE_ID", path, "");
                     setMirrorValue("PRESENTATION", path, "");
+                    setMirrorValue("FILE_MODIFIEDTIME", path, "");
+                    setMirrorValue("FILE_STAT", path, "");
+                    setMirrorValue("FILE_STAT2", path, "");
+                    setMirrorValue("FILE_DEVICE", path, "");
+                    setMirrorValue("FILE_LASTPROCESSINGTIME", path, "");
+                    setMirrorValue("FILE_HEADVERSION", path, "");
+
                     debugLog("INFO", "modify presentation ok");
                     if (syncFromServerinProcess) return;
-                    if (deleteFolderFile("FOLDER", targetId, isBackup) == "1")
+                    if (deleteFolderFile("FILE", targetId, isBackup) == "1")
                     {
                         debugLog("INFO", "delete ok");
                         addHistory("delete:" + path, "OK", isBackup);
@@ -706,43 +753,6 @@ namespace RalvoRio.Lorravel
                         debugLog("INFO", "delete fail");
                         addHistory("delete:" + path, "Fail", isBackup);
                     }
-                }
-            }
-            else
-            {
-                debugLog("INFO", "delete a file");
-                if (getMirrorValue("FILE_STAT", path) == "1")
-                {
-                    addRuleStatValue(path, "TotalFiles", -1L);
-                    addRuleStatValue("", "TotalFiles", -1L);
-                    addRuleStatValue(path, "ProcessedFiles", -1L);
-                    addRuleStatValue("", "ProcessedFiles", -1L);
-                    
-                }
-                
-                targetId = getMirrorValue("FILE_ID", path);
-                string tmp = getPresentation(path);
-                if (targetId == "") return;
-                setMirrorValue("FILE_ID", path, "");
-                setMirrorValue("PRESENTATION", path, "");
-                setMirrorValue("FILE_MODIFIEDTIME", path, "");
-                setMirrorValue("FILE_STAT", path, "");
-                setMirrorValue("FILE_STAT2", path, "");
-                setMirrorValue("FILE_DEVICE", path, "");
-                setMirrorValue("FILE_LASTPROCESSINGTIME", path, "");
-                setMirrorValue("FILE_HEADVERSION", path, "");
-
-                debugLog("INFO", "modify presentation ok");
-                if (syncFromServerinProcess) return;
-                if (deleteFolderFile("FILE", targetId, isBackup) == "1")
-                {
-                    debugLog("INFO", "delete ok");
-                    addHistory("delete:" + path, "OK", isBackup);
-                }
-                else
-                {
-                    debugLog("INFO", "delete fail");
-                    addHistory("delete:" + path, "Fail", isBackup);
                 }
             }
         }
