@@ -201,7 +201,7 @@ namespace RalvoRio.Lorravel {
 							int percent = 0;
 							if (fileLength > 0)
 							{
-								percent = System.Convert.ToInt32((numBytesDownloaded * 100) / fileLength);
+								percent = System.Convert.ToInt32((numBytesDownloaded * 100) / (fileLength + offset));
 							}
 							string filename = Path.GetFileName(originalFilename);
 							if (filename.Length > 30)
@@ -320,6 +320,7 @@ namespace RalvoRio.Lorravel {
 					transID = (string)rk.GetValue("TransID");
 					if (transID == null)
 					{
+						rk.Close();
 						return "";
 					}
 				}
@@ -547,7 +548,7 @@ namespace RalvoRio.Lorravel {
 				if (strAttr.IndexOf("readonly") != -1)
 				{
 					// READONLY
-					File.SetAttributes(downloadPath, FileAttributes.ReadOnly);
+					File.SetAttributes(downloadPath, File.GetAttributes(downloadPath) | FileAttributes.ReadOnly);
 				}
 
 				if (strAttr == "NETWORK_ERROR")
@@ -663,6 +664,7 @@ namespace RalvoRio.Lorravel {
 					} catch {
 						debugLog("ERROR", "Delete SubKeyTree Failed.");
 					}
+					rk.Close();
 					rk = null;
 
 					rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + "BackupSetting");

@@ -42,6 +42,7 @@ namespace RalvoRio.Lorravel
             {
                 RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BigPacker" + Path.DirectorySeparatorChar + @"Outbox" + Path.DirectorySeparatorChar);
                 subkey.DeleteSubKeyTree(messageID);
+                subkey.Close();
                 subkey = null;
             }
             catch (Exception)
@@ -62,6 +63,7 @@ namespace RalvoRio.Lorravel
                 {
                     subkey.SetValue("BackupEnable", "1");
                 }
+                subkey.Close();
                 subkey = null;
             }
             catch
@@ -82,6 +84,7 @@ namespace RalvoRio.Lorravel
                 {
                     subkey.SetValue("OldAWSEnable", "1");
                 }
+                subkey.Close();
                 subkey = null;
             }
             catch
@@ -102,6 +105,7 @@ namespace RalvoRio.Lorravel
                 {
                     subkey.SetValue("AWSEnable", "1");
                 }
+                subkey.Close();
                 subkey = null;
             }
             catch
@@ -144,6 +148,7 @@ namespace RalvoRio.Lorravel
             string strAWSSetting;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
             strAWSSetting = (string)subkey.GetValue("OldAWSEnable");
+            subkey.Close();
             subkey = null;
             return strAWSSetting;
         }
@@ -153,6 +158,7 @@ namespace RalvoRio.Lorravel
             string strAWSSetting;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
             strAWSSetting = (string)subkey.GetValue(name);
+            subkey.Close();
             subkey = null;
             return strAWSSetting;
         }
@@ -161,6 +167,7 @@ namespace RalvoRio.Lorravel
             string strFlag;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"Stat");
             strFlag = (string)subkey.GetValue("BackupFirstRun");
+            subkey.Close();
             subkey = null;
             return strFlag;
         }
@@ -679,6 +686,8 @@ namespace RalvoRio.Lorravel
                 {
                     NumberOfFiles = 8;
                 }
+                Array.Resize(ref tmplist, NumberOfFiles);
+                subkey.Close();
 
                 subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"RecentSyncFiles" + Path.DirectorySeparatorChar + "Files");
                 for (int i = 0; i < NumberOfFiles; i++)
@@ -724,6 +733,8 @@ namespace RalvoRio.Lorravel
                 {
                     NumberOfFiles = 8;
                 }
+                Array.Resize(ref tmplist, NumberOfFiles);
+                subkey.Close();
 
                 subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"RecentSyncBookmark" + Path.DirectorySeparatorChar + "Files");
                 string[] valueNames = subkey.GetValueNames();

@@ -50,7 +50,7 @@ namespace RalvoRio.Lorravel
                         }
 
                         string tempResultChangeSeq = (string)getAllChangeSeqTable[mainSyncFolderID];
-                        if (tempResultChangeSeq != "NETWORK_ERROR")
+                        if (tempResultChangeSeq != "NETWORK_ERROR" && mainSyncFolderID != "")
                         {
                             currentChangeSeq =  tempResultChangeSeq;
                             if (this.lastChangeSeq != this.currentChangeSeq || this.currentChangeSeq == "")
@@ -96,7 +96,7 @@ namespace RalvoRio.Lorravel
                             }
                         }
                         string tempResultSpecial = (string)getAllChangeSeqTable[specialFolderIDList[i]];
-                        if (tempResultSpecial != "NETWORK_ERROR")
+                        if (tempResultSpecial != "NETWORK_ERROR" && specialFolderIDList[i] != "")
                         {
                             string resultChangeSeq = "";
                             resultChangeSeq = tempResultSpecial;
