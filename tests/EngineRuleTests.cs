@@ -76,12 +76,18 @@ namespace WebStorage.Tests
 			second.mainSyncFolderPath = other;
 			Write(Path.Combine(other, "f.txt"), "older", server.AddMinutes(-1));
 			Write(Path.Combine(other, "g.txt"), "newer", server.AddMinutes(1));
+			// a file the web put up (no x-timeforsynccheck) is overwritten as well
+			second.postData(second.webRelayURL + "/webrelay/binaryupload/", "<binaryupload><token>" + second.tokenString + "</token><userid>" + user
+				+ "</userid><parent>" + SyncTests.Entry(cloud, user, "MySyncFolder")[1] + "</parent><fileid>system.new</fileid><display>"
+				+ Obsaza.Utility.SimpleBase64.Encode("h.txt") + "</display><size>3</size><attribute><finfo>archive</finfo></attribute><data>d2Vi</data></binaryupload>", false);
+			Write(Path.Combine(other, "h.txt"), "local", server);
 			second.scanSyncFolders();
 			string copy = "f[" + Environment.MachineName + "]_" + (server.AddMinutes(-1) - new DateTime(1970, 1, 1)).TotalSeconds + ".txt";
-			Assert.Equal(new string[] { copy, "g.txt" }, Directory.GetFiles(other).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new string[] { copy, "g.txt", "h.txt" }, Directory.GetFiles(other).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
 			Assert.Equal("server", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, "f.txt")[1]));
 			Assert.Equal("older", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, copy)[1]));
 			Assert.Equal("newer", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, "g.txt")[1]));
+			Assert.Equal("local", SyncTests.Stored(cloud, SyncTests.Entry(cloud, user, "h.txt")[1]));
 		}
 
 		// Exclusion on the scan path: isInExcludeList (isOfficeTempFile is called nowhere) keeps dot-files (.DS_Store,
@@ -99,7 +105,8 @@ namespace WebStorage.Tests
 		}
 
 		// Differential backup chunk list: after a shrink the chunks past the new end are no longer taken as sent, so a file
-		// grown back sends them again; the server's copy equals the file after every upload.
+		// grown back sends them again; the server's copy equals the file after every upload. A new time with no changed
+		// chunk still ends the upload and keeps the file's id; a file of BackupExcluRule is not marked as backed up.
 		[Fact]
 		public void DifferentialBackupAfterShrinkAndRegrowKeepsServerCopyEqual()
 		{
@@ -123,6 +130,15 @@ namespace WebStorage.Tests
 				Assert.True(engine.uploadFile(file, pc, true, false, true, false));
 				Assert.Equal(version, File.ReadAllBytes(Path.Combine(cloud.DataFolder, "files", SyncTests.Entry(cloud, user, "log.bin")[1])));
 			}
+			File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 1, 12, ++minute, 0, DateTimeKind.Utc));
+			Assert.True(engine.uploadFile(file, pc, true, false, true, false));
+			Assert.Equal(SyncTests.Entry(cloud, user, "log.bin")[1], Call(engine, "getMirrorValue", "FILE_ID", file));
+			CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupExcluRule", file, "");
+			full[0] = (byte)'z';
+			File.WriteAllBytes(file, full);
+			File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 1, 12, ++minute, 0, DateTimeKind.Utc));
+			Assert.True(engine.uploadFile(file, pc, true, false, true, false));
+			Assert.Equal("", Call(engine, "getMirrorValue", "PRESENTATION", file));
 		}
 
 		// Download resume: a download that does not get through installs nothing and keeps its partial file; the next one

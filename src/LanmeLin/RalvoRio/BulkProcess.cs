@@ -33,7 +33,7 @@ namespace RalvoRio.Lorravel {
             int countint;
             string httpResult = "";
             string fileName;
-            int fileSize;
+            long fileSize;
             string transid = "";
             int trunkcount;
             FileStream fs = null;
@@ -50,7 +50,7 @@ namespace RalvoRio.Lorravel {
                 return false;
             }
             FileInfo fileInfo = new FileInfo(fileFullPath);
-            fileSize = (int)fileInfo.Length;
+            fileSize = fileInfo.Length;
             string localMirrorModifiedTimeStr = getMirrorValue("FILE_MODIFIEDTIME", fileFullPath);
             String localModifiedTimeStr = "";
             String localCreationTimeStr = "";
@@ -136,7 +136,7 @@ namespace RalvoRio.Lorravel {
                 etagString = "system.new";
 
 
-            trunkcount = fileSize / (realTrunkSize * 1024);
+            trunkcount = (int)(fileSize / (realTrunkSize * 1024));
             if ((fileSize % (realTrunkSize * 1024)) != 0)
                 trunkcount++;
             if (fileSize == 0)
@@ -148,7 +148,7 @@ namespace RalvoRio.Lorravel {
             string backupSeqStr;
             string dummyInteger;
             string fileSizeString = "";
-            string creationtimeString = "";
+            string creationtimeString = "0";
             string fileHeadVersion = "1";
             string testFileID = "system.new";
             // 6.6.9 process backupseq
@@ -197,7 +197,7 @@ namespace RalvoRio.Lorravel {
                                 }
                                 catch (Exception)
                                 {
-                                    creationtimeString = "";
+                                    creationtimeString = "0";
                                     fileSizeString = "";
                                 }
                             }
@@ -272,7 +272,7 @@ namespace RalvoRio.Lorravel {
                             // the server has no such file, the file is removed from the share folder 
                             dummyInteger = getCurrentFileID(parentFolderID, Path.GetFileName(fileFullPath));
                             if (dummyInteger != "")
-                                testFileID = fileID;
+                                testFileID = dummyInteger;
                         }
                         else
                         {
@@ -431,7 +431,7 @@ namespace RalvoRio.Lorravel {
                                         etagString = xmlResultNodes.Item(0).SelectNodes("scrip").Item(0).InnerText;
                                         transid = xmlResultNodes.Item(0).SelectNodes("transid").Item(0).InnerText;
 
-                                        trunkcount = fileSize / 16384;
+                                        trunkcount = (int)(fileSize / 16384);
                                         if ((fileSize % 16384) != 0)
                                             trunkcount++;
                                         if (fileSize == 0)
@@ -457,6 +457,9 @@ namespace RalvoRio.Lorravel {
                                         if (crc32DiffList.Count > 0) {
                                             setMirrorValue("PRESENTATION", fileFullPath, "0");
                                         }
+                                        // no trunk changed (only the time): the first trunk is sent as the final one to end the upload
+                                        if (crc32DiffList.Count == 0)
+                                            crc32DiffList.Add("1|" + getCRC32Value(fileID, "1"));
 
                                         #region file upload
                                         // open the file
@@ -510,7 +513,7 @@ namespace RalvoRio.Lorravel {
 
                                                 int trunkSequence = Convert.ToInt32(crc32DiffList[countint].Split('|')[0]);
                                                 string checksum = crc32DiffList[countint].Split('|')[1];
-                                                fs.Position = (trunkSequence - 1) * 16384;
+                                                fs.Position = (long)(trunkSequence - 1) * 16384;
                                                 arrayOfBytesUploadFile = br.ReadBytes(16384);
                                                 transferredBytes += arrayOfBytesUploadFile.Length;
 
@@ -587,7 +590,7 @@ namespace RalvoRio.Lorravel {
                                                         {
                                                             loop1 = true;
                                                         }
-                                                        RegistryKey rkey = Registry.CurrentUser.CreateSubKey(Path.DirectorySeparatorChar + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "BackupExcluRule");
+                                                        RegistryKey rkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "BackupExcluRule");
                                                         String[] ExcluKeys = rkey.GetValueNames();
                                                         for (int i = 0; i < ExcluKeys.Length; i++)
                                                         {

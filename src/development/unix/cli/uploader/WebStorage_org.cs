@@ -280,10 +280,10 @@ namespace RalvoRio.Lorravel
 
 
                 System.IO.FileInfo fi = new System.IO.FileInfo(filePath);
-                int originalFileSize = (int)fi.Length;
+                long originalFileSize = fi.Length;
                 fi = null;
 
-                int numOfIteration = originalFileSize / (16 * 1024);
+                int numOfIteration = (int)(originalFileSize / (16 * 1024));
                 if ((originalFileSize % (16 * 1024)) != 0)
                 {
                     numOfIteration++;
@@ -294,12 +294,12 @@ namespace RalvoRio.Lorravel
                 }
                 debugLog("INFO", "trunk count:" + Convert.ToString(numOfIteration));
                 
-                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open);
+                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
 
                 for (int count1 = 1; count1 <= numOfIteration; count1++)
                 {
-                    fs.Position = (count1 - 1) * 16 * 1024;
+                    fs.Position = (long)(count1 - 1) * 16 * 1024;
 
                     byte[] buffer = br.ReadBytes(16 * 1024);
                     String base64 = Convert.ToBase64String(buffer);
@@ -363,10 +363,10 @@ namespace RalvoRio.Lorravel
                 debugLog("INFO", "generateBackupCRC32Value :" + filePath);
 
                 System.IO.FileInfo fi = new System.IO.FileInfo(filePath);
-                int originalFileSize = (int)fi.Length;
+                long originalFileSize = fi.Length;
                 fi = null;
                 
-                int numOfIteration = originalFileSize / (16*1024);
+                int numOfIteration = (int)(originalFileSize / (16*1024));
                 if ((originalFileSize % (16*1024)) != 0)
                 {
                     numOfIteration++;
@@ -377,12 +377,12 @@ namespace RalvoRio.Lorravel
                 }
                 debugLog("INFO", "trunk count:" + Convert.ToString(numOfIteration));
 
-                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open);
+                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
                 
                 for (int count1 = 1; count1 <= numOfIteration; count1++)
                 {
-                    fs.Position = (count1-1) * 16*1024;
+                    fs.Position = (long)(count1-1) * 16*1024;
 
                     byte[] buffer = br.ReadBytes(16*1024);
                     String base64 = Convert.ToBase64String(buffer);
