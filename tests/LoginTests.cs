@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using FenbeTec;
 using Microsoft.Win32;
 using MonoMac.AppKit;
+using RalvoRio.Lorravel;
 using Xunit;
 
 namespace WebStorage.Tests
@@ -122,6 +123,24 @@ namespace WebStorage.Tests
 			CloudFixture.Set(cloud.Lorravel, "serviceGatewayURL", cloud.Url + "/sg");
 			Assert.Contains(c.ld2.MSG101, Alerts(() => Login(c, moved, "secret")));
 			Assert.Equal("", Registry.CurrentUser.CreateSubKey(cloud.Lorravel).GetValue("serviceGatewayURL"));
+		}
+
+		// The private cloud's skip-SSL choice goes with the program's own login and upload requests: no certificate
+		// check is left switched off for the whole process.
+		[Fact]
+		public void SkipSSLStaysWithTheProgramsOwnRequests()
+		{
+			string user = cloud.AddAccount("ssl");
+			string mine;
+			SyncTests.SavedLogin(cloud, user, out mine);
+			AAA auth = new AAA { userID = user, userPassword = "secret", isPrivate = true, WorkID = cloud.WorkID,
+				lorravelKeyPath = cloud.Lorravel, PrivateClientResxSGUrl = cloud.Url + "/sg", pass_SSL = true };
+			auth.requestToken();
+			Assert.Equal("0", auth.status);
+			File.WriteAllText(Path.Combine(mine, "a.txt"), "a");
+			new BulkProcess { pass_SSL = true }.scanSyncFolders();
+			Assert.NotNull(SyncTests.Entry(cloud, user, "a.txt"));
+			Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
 		}
 
 		// Job 3: the OpenID sign-in page comes back with the token reply between AWSSTART and AWSEND, and the user

@@ -51,12 +51,11 @@ namespace Obsaza.Utility
 			WebResponse webResponse = null;
 			try
 			{
+				HttpWebRequest uploadwebRequest = (HttpWebRequest)WebRequest.Create(url);
 				if (pass_SSL)
 				{
-					ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+					uploadwebRequest.ServerCertificateValidationCallback = delegate { return true; };
 				}
-
-				HttpWebRequest uploadwebRequest = (HttpWebRequest)WebRequest.Create(url);
 				string osVer = Convert.ToString(Environment.OSVersion.Version.Major) + " " + Convert.ToString(Environment.OSVersion.Version.Minor);
 				if (lastActionCommand != null && lastActionCommand.Contains("/webrelay/"))
 				{

@@ -166,11 +166,11 @@ namespace RalvoRio.Lorravel {
 		{
 			try
 			{
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 				if (this.pass_SSL)
 				{
-					ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+					request.ServerCertificateValidationCallback = delegate { return true; };
 				}
-				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 				request.Method = "POST";
 				request.ContentType = "text/xml";
 				byte[] data = Encoding.UTF8.GetBytes(strPostData);
