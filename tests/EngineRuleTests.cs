@@ -141,6 +141,26 @@ namespace WebStorage.Tests
 			Assert.Equal("", Call(engine, "getMirrorValue", "PRESENTATION", file));
 		}
 
+		// Backup schedule (DisableBackupAutomation) across midnight: the evening after the start holds on a chosen day
+		// although the day before is not chosen; the hours between the stop and the start are dropped.
+		[Fact]
+		public void BackupScheduleWindowAcrossMidnight()
+		{
+			BulkProcess engine = new BulkProcess();
+			engine.userID = "schedule-" + Guid.NewGuid().ToString("N") + "@example.com";
+			string setting = cloud.Lorravel + "/" + engine.userID + "/BackupSetting";
+			Func<int, string> at = minutes => DateTime.Now.AddMinutes(minutes).ToString("HH:mm");
+			CloudFixture.Set(setting, "DisableBackupAutomation", "1");
+			CloudFixture.Set(setting, "BackupDay", DateTime.Now.DayOfWeek == DayOfWeek.Sunday ? "7" : ((int)DateTime.Now.DayOfWeek).ToString());
+			CloudFixture.Set(setting, "BackupStartTime", at(-1));
+			CloudFixture.Set(setting, "BackupStopTime", at(-2));
+			Assert.False((bool)Call(engine, "checkIfNeedDropBackupBecauseofScheduleStopTime"));
+			CloudFixture.Set(setting, "BackupDay", "1,2,3,4,5,6,7");
+			CloudFixture.Set(setting, "BackupStartTime", at(1));
+			CloudFixture.Set(setting, "BackupStopTime", at(-1));
+			Assert.True((bool)Call(engine, "checkIfNeedDropBackupBecauseofScheduleStopTime"));
+		}
+
 		// Download resume: a download that does not get through installs nothing and keeps its partial file; the next one
 		// asks for the rest from the partial file's length (&of=) and appends it.
 		[Fact]

@@ -172,7 +172,8 @@ namespace WebStorage.Tests
 						folder = Entry(cloud, user, segment, folder)[1];
 					return Entry(cloud, user, name, folder)[1];
 				};
-				// switched on while the engine runs; a rule added after the first backup is scanned at once
+				// switched on while the engine runs; a rule added after the first backup is scanned at once; a blank rule is none
+				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", "", "");
 				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupRule", docs, "");
 				CloudFixture.Set(cloud.Lorravel + "/" + user + "/BackupSetting", "BackupEnable", "1");
 				Assert.True(CloudFixture.WaitFor(() => backedUp(docs, "big.bin") != null));
@@ -190,6 +191,10 @@ namespace WebStorage.Tests
 				data[16384 + 5] = expected[16384 + 5] = (byte)'B';
 				File.WriteAllBytes(Path.Combine(docs, "big.bin"), data);
 				Assert.True(CloudFixture.WaitFor(() => File.ReadAllBytes(stored).SequenceEqual(expected)));
+				// the next backup scan waits for its period
+				string scanned = (string)UserKey(cloud, user, "/Stat").GetValue("LastBackupScanTime");
+				Thread.Sleep(2500);
+				Assert.Equal(scanned, (string)UserKey(cloud, user, "/Stat").GetValue("LastBackupScanTime"));
 			}
 			finally
 			{

@@ -202,7 +202,8 @@ namespace RalvoRio.Lorravel
 
             //backup rules or the backup switch changed, or PCFolderNotExist asked for a reload (DL:667)
             bool backupOn = loopBackupOn();
-            if (getBackupSettingValue("DBNeedReload") == "1" || backupOn != this.loopWatchingBackup || readBackupRule().Length != this.backupFolderListCount)
+            if (getBackupSettingValue("DBNeedReload") == "1" || backupOn != this.loopWatchingBackup
+                || Array.FindAll(readBackupRule(), rule => rule != null && rule.Trim() != "").Length != this.backupFolderListCount)
             {
                 loopLoadBackupRules();
                 loopStartWatchers();
@@ -683,6 +684,13 @@ namespace RalvoRio.Lorravel
                             continue;
                         }
                         //a later change of a pending path: wait for it to settle, a rename stays a rename
+                        //unless the new name is gone: then the old name is deleted
+                        if (pending.kind == "RENAME" && !File.Exists(path) && !Directory.Exists(path))
+                        {
+                            pending.kind = "CHANGE";
+                            pending.path = pending.oldPath;
+                            pending.oldPath = null;
+                        }
                         pending.time = DateTime.Now;
                         return;
                     }

@@ -46,8 +46,9 @@ namespace RalvoRio.Lorravel
 
 				String currentTime = string.Format ("{0:00}", DateTime.Now.Hour) + ":" + String.Format ("{0:00}", DateTime.Now.Minute);
 
-				//跨週 EX:08-07
-				if (string.Compare (BackupStopTime, BackupStartTime) <= 0 && string.Compare (currentTime, BackupStopTime) > 0) {
+				//跨週 EX:08-07 (till the stop time the window is the one that began yesterday)
+				bool crossesMidnight = string.Compare (BackupStopTime, BackupStartTime) <= 0;
+				if (crossesMidnight && string.Compare (currentTime, BackupStopTime) <= 0) {
 					int day = (int)DateTime.Now.DayOfWeek - 1;
 					if (day == -1)
 						day = 6;
@@ -56,11 +57,12 @@ namespace RalvoRio.Lorravel
 					if (BackupDay.Contains (Convert.ToString (day))) {
 						return false;
 					}
+					return true;
 				}
 
 				if (!BackupDay.Contains (dayOfWeek))
 					dropThis = true;
-				if (string.Compare (currentTime, BackupStopTime) > 0)
+				if (string.Compare (currentTime, BackupStopTime) > 0 && !(crossesMidnight && string.Compare (currentTime, BackupStartTime) >= 0))
 					dropThis = true; //排除禁止用時段
 			}
 			return dropThis;
