@@ -592,6 +592,7 @@ namespace RalvoRio.Lorravel {
                                                         }
                                                         RegistryKey rkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "BackupExcluRule");
                                                         String[] ExcluKeys = rkey.GetValueNames();
+                                                        rkey.Close();
                                                         for (int i = 0; i < ExcluKeys.Length; i++)
                                                         {
                                                             if (fileFullPath.ToLower().StartsWith(ExcluKeys[i].ToLower()))
@@ -607,6 +608,7 @@ namespace RalvoRio.Lorravel {
                                                             bool cleanRule = false;
                                                             rkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "BackupRule");
                                                             ExcluKeys = rkey.GetValueNames();
+                                                            rkey.Close();
                                                             for (int i = 0; i < ExcluKeys.Length; i++)
                                                             {
                                                                 if (fileFullPath.ToLower().StartsWith(ExcluKeys[i].ToLower()))
@@ -897,11 +899,13 @@ namespace RalvoRio.Lorravel {
                             innerLoopCount++;
                             if ((getBackupEnable() == "0") || ((getRealBackEnable() == false) && (isBackup == true)) || ((getDisableSync() == "1") && (isBackup == false)) || checkIfNeedDropBackupBecauseofScheduleStopTime())
                             {
+                                File.Delete(uploadTempFile);
                                 return false;
                             }
                             if (File.Exists(fileFullPath) == false)
                             {
                                 debugLog("INFO", "file does not exist, abort this upload");
+                                File.Delete(uploadTempFile);
                                 return false;
                             }
                             if (innerLoopCount <= 20)
@@ -937,6 +941,7 @@ namespace RalvoRio.Lorravel {
                         setLockedFile("", isBackup);
                         setDisableSync("1");
                         setRealBackEnable(false);
+                        File.Delete(uploadTempFile);
 
                         try
                         {
@@ -958,6 +963,7 @@ namespace RalvoRio.Lorravel {
                         debugLog("Error", "Server return 226. Processing error handling...");
                         xmlResult = null;
                         setDisableSync("1");
+                        File.Delete(uploadTempFile);
                         try
                         {
                             RegistryKey key = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
@@ -984,6 +990,7 @@ namespace RalvoRio.Lorravel {
                         setMirrorValue("PRESENTATION", Path.GetDirectoryName(fileFullPath), "");
                         setMirrorValue("PRESENTATION", fileFullPath, "");
                         setLockedFile("", isBackup);
+                        File.Delete(uploadTempFile);
                         return false;
                     }
 

@@ -49,6 +49,7 @@ namespace Obsaza.Utility
 			FileStream fs = null;
 			Stream reqStream = null;
 			WebResponse webResponse = null;
+			RegistryKey rk = null;
 			try
 			{
 				HttpWebRequest uploadwebRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -79,7 +80,7 @@ namespace Obsaza.Utility
 
 				//read network setting (as downloadFileFromWeb reads it)
 				int uploadSpeedInKbps = 0;
-				RegistryKey rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
+				rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
 				try {
 					uploadSpeedInKbps = Convert.ToInt32((string)rk.GetValue("UploadSpeedInKbps", "0"));
 				} catch (Exception) {
@@ -101,6 +102,7 @@ namespace Obsaza.Utility
 					uploadwebRequest.Proxy = null;
 				}
 				rk.Close();
+				rk = null;
 
 				fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				long fileLength = fs.Length;
@@ -202,6 +204,7 @@ namespace Obsaza.Utility
 			finally
 			{
 				if (reqStream != null) { try { reqStream.Close(); } catch { } }
+				if (rk != null) { rk.Close(); }
 				if (fs != null) { fs.Close(); }
 				if (webResponse != null) { webResponse.Close(); }
 			}

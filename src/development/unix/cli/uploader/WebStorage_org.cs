@@ -177,6 +177,7 @@ namespace RalvoRio.Lorravel
                                     upload_result = uploadFile(triggerfullPath, triggerParentFolderID, triggerBackupStatus, false, true, true);
                                     if (getBackupEnable() == "0" || (getRealBackEnable() == false && triggerBackupStatus == true) || (getDisableSync() == "1" && triggerBackupStatus == false) || checkIfNeedDropBackupBecauseofScheduleStopTime() == true)
                                     {
+                                        setStatus(triggerBackupStatus ? "BackupEventStatus" : "SyncEventStatus", "0");
                                         return; //強制停止
                                     }
                                     if (upload_result == true)
@@ -436,7 +437,7 @@ namespace RalvoRio.Lorravel
                         {
                             Thread.Sleep(5);
                             System.IO.FileInfo fi = new System.IO.FileInfo(uploadPath);
-                            int thisFileSize = (int)fi.Length;
+                            long thisFileSize = fi.Length;
                             fi = null;
 
                             addRuleStatValue(uploadPath, "TotalFiles", 1);
@@ -533,7 +534,7 @@ namespace RalvoRio.Lorravel
 
                                 Thread.Sleep(5);
                                 System.IO.FileInfo fi = new System.IO.FileInfo(list_file[idx]);
-                                int thisFileSize = (int)fi.Length;
+                                long thisFileSize = fi.Length;
                                 fi = null;
 
                                 addRuleStatValue(list_file[idx], "TotalFiles", 1);
