@@ -177,6 +177,7 @@ namespace RalvoRio.Lorravel
                                     upload_result = uploadFile(triggerfullPath, triggerParentFolderID, triggerBackupStatus, false, true, true);
                                     if (getBackupEnable() == "0" || (getRealBackEnable() == false && triggerBackupStatus == true) || (getDisableSync() == "1" && triggerBackupStatus == false) || checkIfNeedDropBackupBecauseofScheduleStopTime() == true)
                                     {
+                                        setStatus(triggerBackupStatus ? "BackupEventStatus" : "SyncEventStatus", "0");
                                         return; //強制停止
                                     }
                                     if (upload_result == true)
@@ -280,10 +281,10 @@ namespace RalvoRio.Lorravel
 
 
                 System.IO.FileInfo fi = new System.IO.FileInfo(filePath);
-                int originalFileSize = (int)fi.Length;
+                long originalFileSize = fi.Length;
                 fi = null;
 
-                int numOfIteration = originalFileSize / (16 * 1024);
+                int numOfIteration = (int)(originalFileSize / (16 * 1024));
                 if ((originalFileSize % (16 * 1024)) != 0)
                 {
                     numOfIteration++;
@@ -294,12 +295,12 @@ namespace RalvoRio.Lorravel
                 }
                 debugLog("INFO", "trunk count:" + Convert.ToString(numOfIteration));
                 
-                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open);
+                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
 
                 for (int count1 = 1; count1 <= numOfIteration; count1++)
                 {
-                    fs.Position = (count1 - 1) * 16 * 1024;
+                    fs.Position = (long)(count1 - 1) * 16 * 1024;
 
                     byte[] buffer = br.ReadBytes(16 * 1024);
                     String base64 = Convert.ToBase64String(buffer);
@@ -363,10 +364,10 @@ namespace RalvoRio.Lorravel
                 debugLog("INFO", "generateBackupCRC32Value :" + filePath);
 
                 System.IO.FileInfo fi = new System.IO.FileInfo(filePath);
-                int originalFileSize = (int)fi.Length;
+                long originalFileSize = fi.Length;
                 fi = null;
                 
-                int numOfIteration = originalFileSize / (16*1024);
+                int numOfIteration = (int)(originalFileSize / (16*1024));
                 if ((originalFileSize % (16*1024)) != 0)
                 {
                     numOfIteration++;
@@ -377,12 +378,12 @@ namespace RalvoRio.Lorravel
                 }
                 debugLog("INFO", "trunk count:" + Convert.ToString(numOfIteration));
 
-                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open);
+                fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
                 
                 for (int count1 = 1; count1 <= numOfIteration; count1++)
                 {
-                    fs.Position = (count1-1) * 16*1024;
+                    fs.Position = (long)(count1-1) * 16*1024;
 
                     byte[] buffer = br.ReadBytes(16*1024);
                     String base64 = Convert.ToBase64String(buffer);
@@ -436,7 +437,7 @@ namespace RalvoRio.Lorravel
                         {
                             Thread.Sleep(5);
                             System.IO.FileInfo fi = new System.IO.FileInfo(uploadPath);
-                            int thisFileSize = (int)fi.Length;
+                            long thisFileSize = fi.Length;
                             fi = null;
 
                             addRuleStatValue(uploadPath, "TotalFiles", 1);
@@ -533,7 +534,7 @@ namespace RalvoRio.Lorravel
 
                                 Thread.Sleep(5);
                                 System.IO.FileInfo fi = new System.IO.FileInfo(list_file[idx]);
-                                int thisFileSize = (int)fi.Length;
+                                long thisFileSize = fi.Length;
                                 fi = null;
 
                                 addRuleStatValue(list_file[idx], "TotalFiles", 1);
