@@ -156,7 +156,7 @@ namespace WebStorage.Tests
 			CloudFixture.Set(setting, "BackupStopTime", at(-2));
 			Assert.False((bool)Call(engine, "checkIfNeedDropBackupBecauseofScheduleStopTime"));
 			CloudFixture.Set(setting, "BackupDay", "1,2,3,4,5,6,7");
-			CloudFixture.Set(setting, "BackupStartTime", at(1));
+			CloudFixture.Set(setting, "BackupStartTime", at(2));
 			CloudFixture.Set(setting, "BackupStopTime", at(-1));
 			Assert.True((bool)Call(engine, "checkIfNeedDropBackupBecauseofScheduleStopTime"));
 		}
