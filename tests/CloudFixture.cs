@@ -113,8 +113,9 @@ namespace WebStorage.Tests
 			return (T)(object)controller.GetNativeField(name);
 		}
 
-		// A registry write from the test. Mono's registry drops an open key when another thread closes the same key,
-		// and the program's timers and engine open and close keys all the time: the write is tried again then.
+		// A registry write from the test. Mono's registry drops an open key, or a value just written, when another thread
+		// closes the same key, and the program's timers and engine open and close keys all the time: the write is tried
+		// again until the key reads it back.
 		public static void Set(string key, string name, object value)
 		{
 			for (int attempt = 0; ; attempt++)
@@ -124,7 +125,10 @@ namespace WebStorage.Tests
 					RegistryKey rk = Registry.CurrentUser.CreateSubKey(key);
 					rk.SetValue(name, value);
 					rk.Close();
-					return;
+					rk = Registry.CurrentUser.CreateSubKey(key);
+					bool kept = Equals(rk.GetValue(name), value);
+					rk.Close();
+					if (kept || attempt == 5) return;
 				}
 				catch (IOException)
 				{

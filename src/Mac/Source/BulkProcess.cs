@@ -148,7 +148,6 @@ namespace RalvoRio.Lorravel
             string strAWSSetting;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
             strAWSSetting = (string)subkey.GetValue("OldAWSEnable");
-            subkey.Close();
             subkey = null;
             return strAWSSetting;
         }
@@ -158,7 +157,6 @@ namespace RalvoRio.Lorravel
             string strAWSSetting;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
             strAWSSetting = (string)subkey.GetValue(name);
-            subkey.Close();
             subkey = null;
             return strAWSSetting;
         }
@@ -167,7 +165,6 @@ namespace RalvoRio.Lorravel
             string strFlag;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"Stat");
             strFlag = (string)subkey.GetValue("BackupFirstRun");
-            subkey.Close();
             subkey = null;
             return strFlag;
         }
