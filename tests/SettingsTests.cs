@@ -38,12 +38,17 @@ namespace WebStorage.Tests
 			}
 			finally
 			{
-				for (int i = 0; i < ProxyNames.Length; i++)
+				// until they read back: Mono's registry can drop a change while the program's threads use the key, and a
+				// proxy left behind would send the later tests' downloads to it
+				for (int attempt = 0; attempt < 5 && !ProxyNames.Select(n => Key(cloud.Lorravel).GetValue(n)).SequenceEqual(saved); attempt++)
 				{
-					if (saved[i] == null)
-						Key(cloud.Lorravel).DeleteValue(ProxyNames[i], false);
-					else
-						CloudFixture.Set(cloud.Lorravel, ProxyNames[i], saved[i]);
+					for (int i = 0; i < ProxyNames.Length; i++)
+					{
+						if (saved[i] == null)
+							Key(cloud.Lorravel).DeleteValue(ProxyNames[i], false);
+						else
+							CloudFixture.Set(cloud.Lorravel, ProxyNames[i], saved[i]);
+					}
 				}
 			}
 		}
