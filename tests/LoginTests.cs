@@ -57,7 +57,7 @@ namespace WebStorage.Tests
 			return output.ToString();
 		}
 
-		// Job 2: a wrong password alerts MSG114 with the status; the right one opens the wizard the first time;
+		// A wrong password alerts MSG114 with the status; the right one opens the wizard the first time;
 		// when the wizard ran before, Enter in the password field closes the window and the engine syncs MySyncFolder.
 		[Fact]
 		public void LoginOpensWizardOrStartsSync()
@@ -143,7 +143,7 @@ namespace WebStorage.Tests
 			Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
 		}
 
-		// Job 3: the OpenID sign-in page comes back with the token reply between AWSSTART and AWSEND, and the user
+		// The OpenID sign-in page comes back with the token reply between AWSSTART and AWSEND, and the user
 		// is logged in without a password (first run: the wizard); the login menu then signs in again, once.
 		[Fact]
 		public void OpenIDSignInLogsIn()
@@ -170,7 +170,7 @@ namespace WebStorage.Tests
 			}
 		}
 
-		// Job 4: the sign-up form checks its fields (MSG116, labelR01_2, labelR01_4, MSG111), the server creates
+		// The sign-up form checks its fields (MSG116, labelR01_2, labelR01_4, MSG111), the server creates
 		// the account (bubble MSG112, activation mail, back to login), and the same id again alerts MSG115.
 		[Fact]
 		public void CreateAccount()
@@ -204,7 +204,7 @@ namespace WebStorage.Tests
 			Assert.Contains(c.ld2.MSG115, Alerts(() => CloudFixture.Send(c, "register:")));
 		}
 
-		// Job 5: a not activated account's login goes to tab 7 (status 252); resending the mail with a wrong
+		// A not activated account's login goes to tab 7 (status 252); resending the mail with a wrong
 		// password alerts "Please retry!", with the right one the server mails again and the login page returns.
 		[Fact]
 		public void ResendRegistrationMail()
@@ -223,7 +223,7 @@ namespace WebStorage.Tests
 			Assert.Contains("To: " + user, File.ReadAllText(Path.Combine(cloud.DataFolder, "mail.txt")));
 		}
 
-		// Job 6: the wizard's pages lead to the MySyncFolder page with the default folder; Next creates and
+		// The wizard's pages lead to the MySyncFolder page with the default folder; Next creates and
 		// stores it, starts the engine for the user, marks the wizard as run and opens the folder. A folder the user
 		// picks instead, its name with spaces, goes whole to the Finder sidebar script.
 		[Fact]

@@ -63,7 +63,7 @@ namespace WebStorage.Tests
 			return CloudFixture.Outlet<NSTextField>(pc, outlet).StringValue;
 		}
 
-		// Job 15: the settings window shows the user id, total and used quota, expiry date, and the saved proxy and speed.
+		// The settings window shows the user id, total and used quota, expiry date, and the saved proxy and speed.
 		[Fact]
 		public void SettingsShowAccountProxyAndSpeed()
 		{
@@ -92,7 +92,7 @@ namespace WebStorage.Tests
 			Assert.Equal("300", Text(pc, "textboxSpeed"));
 		}
 
-		// Job 16: applyProxy: stores the speed and proxy, read back by the engine (getProxy, which its requests use;
+		// applyProxy: stores the speed and proxy, read back by the engine (getProxy, which its requests use;
 		// they bypass a proxy for the loopback stand-in); a speed that is not a number clears the field and stores nothing.
 		[Fact]
 		public void ApplyProxyStoresWhatTheEngineUses()
@@ -124,7 +124,7 @@ namespace WebStorage.Tests
 			});
 		}
 
-		// Rules under job 16: choosing a speed limit fills 2000 and enables the field, no limit disables it; the proxy
+		// Choosing a speed limit fills 2000 and enables the field, no limit disables it; the proxy
 		// choice enables or disables its four fields, the password check box the credentials; an empty speed clears
 		// and stores nothing; no limit stores 0 and no proxy stores N.
 		[Fact]
@@ -172,7 +172,7 @@ namespace WebStorage.Tests
 			});
 		}
 
-		// Job 17: the connection test says MSG104 when the gateway answers and MSG105 when it does not.
+		// The connection test says MSG104 when the gateway answers and MSG105 when it does not.
 		[Fact]
 		public void ConnectionTestTellsWhetherTheGatewayAnswers()
 		{
@@ -193,7 +193,7 @@ namespace WebStorage.Tests
 			}
 		}
 
-		// Job 18: Get log hands the engine's log.txt to `open`.
+		// Get log hands the engine's log.txt to `open`.
 		[Fact]
 		public void GetLogOpensTheLogFile()
 		{
@@ -206,7 +206,7 @@ namespace WebStorage.Tests
 			Assert.True(File.Exists(path));
 		}
 
-		// Job 19: Log out asks (MSG103); Cancel changes nothing; OK clears the token and password, kills the watcher
+		// Log out asks (MSG103); Cancel changes nothing; OK clears the token and password, kills the watcher
 		// and exits; "Clear settings and log out" also resets the wizard and removes the temp folders.
 		[Fact]
 		public void LogoutClearsLoginAndExits()

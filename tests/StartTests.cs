@@ -29,7 +29,7 @@ namespace WebStorage.Tests
 			return (MainWindowController)CloudFixture.Field(app, "mainWindowController");
 		}
 
-		// Job 1: the tray menu is titled from the English strings file; the login window shows while nobody is
+		// The tray menu is titled from the English strings file; the login window shows while nobody is
 		// logged in; with a saved login the window stays hidden and the engine syncs MySyncFolder.
 		[Fact]
 		public void StartShowsLoginThenStartsEngineForSavedLogin()

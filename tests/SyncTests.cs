@@ -55,7 +55,7 @@ namespace WebStorage.Tests
 				File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(secondsAhead));
 		}
 
-		// Job 7: the engine (Form1_Load) keeps MySyncFolder and the server in step both ways; a second client of the
+		// The engine (Form1_Load) keeps MySyncFolder and the server in step both ways; a second client of the
 		// same account (own registry and folder, driven through its own scan/rename/delete) makes the server's changes.
 		[Fact]
 		public void MySyncFolderChangesReachServerAndServerChangesReachFolder()
@@ -145,7 +145,7 @@ namespace WebStorage.Tests
 			}
 		}
 
-		// Job 8: a backup rule with backups enabled -> the folder is copied under this PC's folder on the server, one server
+		// A backup rule with backups enabled -> the folder is copied under this PC's folder on the server, one server
 		// folder per path segment; a changed file is then sent as its changed 16 KiB chunks only (allocate/trunk).
 		[Fact]
 		public void BackupCopiesRuleUnderPCFolderAndSendsChangedChunks()
@@ -202,7 +202,7 @@ namespace WebStorage.Tests
 			}
 		}
 
-		// Job 9: GetStat "1" makes the engine rebuild the Stat counters of every rule (backup root, MySyncFolder), stale ones dropped.
+		// GetStat "1" makes the engine rebuild the Stat counters of every rule (backup root, MySyncFolder), stale ones dropped.
 		[Fact]
 		public void GetStatRebuildsCountersOfEveryRule()
 		{

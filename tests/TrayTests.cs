@@ -117,7 +117,7 @@ namespace WebStorage.Tests
 			return Path.GetFileName(((NSStatusItem)CloudFixture.Field(c, "_statusItem")).Image.Source);
 		}
 
-		// Job 10: engine activity in the last 2.5 s animates the icon and shows the message; later, the icon goes to
+		// Engine activity in the last 2.5 s animates the icon and shows the message; later, the icon goes to
 		// no-network when the gateway does not answer, and back to idle ("up to date") when it answers.
 		[Fact]
 		public void TrayAnimatesWhileSyncingAndShowsNoNetwork()
@@ -150,7 +150,7 @@ namespace WebStorage.Tests
 			Assert.Equal(c.ld2.MSG74, tray.ToolTip);
 		}
 
-		// Job 11: Pause stores DisableSync 1, switches the menu title and tooltip, and a new file stays local;
+		// Pause stores DisableSync 1, switches the menu title and tooltip, and a new file stays local;
 		// Resume stores 0, switches back, and the engine sends the file.
 		[Fact]
 		public void PauseStopsSyncAndResumeRestartsIt()
@@ -178,7 +178,7 @@ namespace WebStorage.Tests
 			Assert.True(CloudFixture.WaitFor(() => cloud.Entries(user).Any(e => e[0] == "paused.txt")));
 		}
 
-		// Job 12: MySyncFolder, the web site, support, upgrade and referral pages (with the web auth string),
+		// MySyncFolder, the web site, support, upgrade and referral pages (with the web auth string),
 		// the EULA and the forgotten-password page are handed to `open`.
 		[Fact]
 		public void MenusAndButtonsOpenTheirFolderOrPage()
@@ -207,7 +207,7 @@ namespace WebStorage.Tests
 			Assert.True(Logged(log, l => l.StartsWith("open https://") && l.EndsWith("/m/fgtpswd/")));
 		}
 
-		// Job 13: the Finder selection (a file, a folder) read through osascript opens the share page of its server id;
+		// The Finder selection (a file, a folder) read through osascript opens the share page of its server id;
 		// with nothing selected the alert MSG117 shows.
 		[Fact]
 		public void ShareOpensTheSharePageOfTheFinderSelection()
@@ -244,7 +244,7 @@ namespace WebStorage.Tests
 			}
 		}
 
-		// Job 14: About shows the bubble "<cloud name> for MAC v.<version>".
+		// About shows the bubble "<cloud name> for MAC v.<version>".
 		[Fact]
 		public void AboutShowsNameAndVersion()
 		{
@@ -256,7 +256,7 @@ namespace WebStorage.Tests
 			Assert.Equal("WebStorage Stand-in for MAC v." + version, Key(cloud.Lorravel).GetValue("Smsg"));
 		}
 
-		// Job 20: Exit asks for confirmation (MSG107), kills the file watcher and starts the program's exit.
+		// Exit asks for confirmation (MSG107), kills the file watcher and starts the program's exit.
 		[Fact]
 		public void ExitConfirmsKillsWatcherAndExits()
 		{
@@ -274,7 +274,7 @@ namespace WebStorage.Tests
 			exit.Enabled = false;
 		}
 
-		// Job 21 (and the update page of job 12): after a login a newer version in the update feed shows the
+		// After a login a newer version in the update feed shows the
 		// Update menu with its link and a Growl notice, and the menu opens the link; without one the menu is hidden.
 		[Fact]
 		public void LoginChecksForUpdate()

@@ -1,5 +1,5 @@
 // Stand-in for the WebStorage cloud service (service gateway, relays, update feed, OpenID sign-in),
-// written from the client's calls (shared notes protocol.md). HTTP on 127.0.0.1 only; its state lives in
+// written from the client's calls. HTTP on 127.0.0.1 only; its state lives in
 // plain files in its data folder: accounts.txt, mail.txt, openid.txt, update.txt and files/ (see Tree.cs).
 using System;
 using System.Collections.Generic;

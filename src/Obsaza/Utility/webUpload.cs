@@ -210,7 +210,7 @@ namespace Obsaza.Utility
 			}
 		}
 
-		// the tray animates while SystemTrayStatus is recent (MainWindowController.cs:810-814)
+		// the tray animates while SystemTrayStatus is recent
 		void setTrayStatus()
 		{
 			RegistryKey rk = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);

@@ -7,7 +7,7 @@ using System.Xml; //xml parsing
 using Microsoft.Win32;
 
 namespace RalvoRio.Lorravel {
-	// Login / token service used by MainWindowController.loginProcess (MWC:1334-1558).
+	// Login / token service used by MainWindowController.loginProcess.
 	public class AAA {
 		public bool pass_SSL = false;
 		public string WorkID = "";
@@ -96,7 +96,7 @@ namespace RalvoRio.Lorravel {
 				return;
 			}
 
-			//what a fresh BulkProcess needs after the wizard (MWC:2138-2159)
+			//what a fresh BulkProcess needs after the wizard
 			RegistryKey rk = Registry.CurrentUser.CreateSubKey(this.lorravelKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 			rk.SetValue("UserID", this.userID);
 			rk.Close();
@@ -113,8 +113,8 @@ namespace RalvoRio.Lorravel {
 			rk.SetValue("ShareEnable", nodeText(myXmlDocument, "share"));
 			rk.Close();
 
-			//the saved password tells a restart that someone is logged in (MWC:868,1871);
-			//an OpenID user's password is the user id (MWC:2150-2153)
+			//the saved password tells a restart that someone is logged in;
+			//an OpenID user's password is the user id
 			string savedPassword = this.userPassword;
 			if (!string.IsNullOrEmpty(this.RequestTokenXML) && this.RequestTokenXML.Trim().Length > 0)
 			{

@@ -8,7 +8,7 @@ using MonoMac.Foundation;
 
 namespace RalvoRio.Lorravel
 {
-    // Start of the engine: Form1_Load (MWC:792,2159) and the mainLoop it runs (OmniStore/BulkProcess.cs:579).
+    // Start of the engine: Form1_Load and the mainLoop it runs.
     public partial class BulkProcess
     {
         // one local change waiting for its path to settle
@@ -52,7 +52,7 @@ namespace RalvoRio.Lorravel
         {
             try
             {
-                //the UI calls this before anyone has logged in and then drops this instance (MWC:792, 2138-2159)
+                //the UI calls this before anyone has logged in and then drops this instance
                 if (string.IsNullOrEmpty(this.userID) || string.IsNullOrEmpty(this.userPassword))
                 {
                     return;
@@ -67,7 +67,7 @@ namespace RalvoRio.Lorravel
                 }
                 loopShowQuota();
 
-                //MySyncFolder (chosen in the wizard, MWC:2131)
+                //MySyncFolder (chosen in the wizard)
                 string syncPath = getBackupSettingValue("MySyncFolderPath");
                 if (string.IsNullOrEmpty(syncPath))
                 {
@@ -105,7 +105,7 @@ namespace RalvoRio.Lorravel
 
                 loopStartWatchers();
 
-                //one engine per program: a login after the wizard makes a new instance (MWC:2138)
+                //one engine per program: a login after the wizard makes a new instance
                 if (loopRunningEngine != null && loopRunningEngine != this)
                 {
                     loopRunningEngine.loopShutdown();
@@ -157,7 +157,7 @@ namespace RalvoRio.Lorravel
 
         private void loopRound()
         {
-            //pause (MWC:1197-1213): drop the events, the rescan after resume finds the changes
+            //pause: drop the events, the rescan after resume finds the changes
             if (getDisableSync() == "1")
             {
                 if (!this.loopPaused)
@@ -200,7 +200,7 @@ namespace RalvoRio.Lorravel
                 this.loopNextScan = DateTime.MinValue;
             }
 
-            //backup rules or the backup switch changed, or PCFolderNotExist asked for a reload (DL:667)
+            //backup rules or the backup switch changed, or PCFolderNotExist asked for a reload
             bool backupOn = loopBackupOn();
             if (getBackupSettingValue("DBNeedReload") == "1" || backupOn != this.loopWatchingBackup
                 || Array.FindAll(readBackupRule(), rule => rule != null && rule.Trim() != "").Length != this.backupFolderListCount)
@@ -227,7 +227,7 @@ namespace RalvoRio.Lorravel
                 this.loopSyncRounds++;
                 if (this.loopFullSync || this.loopSyncRounds % loopFullSyncRounds == 0)
                 {
-                    //walks the whole folder: also sends deletions made while nothing watched (BRW:373-381, 523-539)
+                    //walks the whole folder: also sends deletions made while nothing watched
                     resetMySyncFolderChangeSeq();
                     this.loopFullSync = false;
                 }
@@ -242,7 +242,7 @@ namespace RalvoRio.Lorravel
             {
                 if (!loopBackupOn())
                 {
-                    //"218" (and "NOT_EXIST") skip every upload until cleared (TRG:152-166); with backups CheckPCFolder clears it
+                    //"218" (and "NOT_EXIST") skip every upload until cleared; with backups CheckPCFolder clears it
                     this.lasterror = "";
                 }
                 this.scanMainSyncUploadFileCount = 0;
@@ -271,7 +271,7 @@ namespace RalvoRio.Lorravel
                 }
             }
 
-            //statistics on request (getStat answers "3", SYN:262)
+            //statistics on request (getStat answers "3")
             if (getBackupSettingValue("GetStat") == "1")
             {
                 loopStep(getStat, true);
@@ -280,7 +280,7 @@ namespace RalvoRio.Lorravel
             loopShowRecentFiles();
         }
 
-        // runs one step; the tray icon animates while it works (MWC:810-814)
+        // runs one step; the tray icon animates while it works
         private void loopStep(Action step, bool showActivity)
         {
             try
@@ -382,7 +382,7 @@ namespace RalvoRio.Lorravel
                 }
                 else if (auth.status != "999" && !string.IsNullOrEmpty(getSystemValue("A3", "RequestTokenXML")))
                 {
-                    //an OpenID user can't log in again with a password: the UI asks for the sign-in (MWC:870-880)
+                    //an OpenID user can't log in again with a password: the UI asks for the sign-in
                     setBackupSettingValue("OpenIDNeedLogin", "1");
                 }
             }
@@ -417,7 +417,7 @@ namespace RalvoRio.Lorravel
             }
         }
 
-        // recent files of RecentSyncFiles (UTL:663-706: "name|time|b64(machine)|b64(path)")
+        // recent files of RecentSyncFiles ("name|time|b64(machine)|b64(path)")
         private void loopShowRecentFiles()
         {
             if (this.recentMenu == null) return;
@@ -437,7 +437,7 @@ namespace RalvoRio.Lorravel
                 if (all == this.loopRecentFiles) return;
                 this.loopRecentFiles = all;
 
-                //the handle is one menu item (MWC:733,788): its tool tip lists the files, newest first
+                //the handle is one menu item: its tool tip lists the files, newest first
                 List<string> names = new List<string>();
                 foreach (string entry in entries)
                 {
@@ -466,7 +466,7 @@ namespace RalvoRio.Lorravel
             return this.PCFolderID != "" && this.PCFolderID != "-10000" && this.PCFolderID != "NOT_EXIST";
         }
 
-        // the backup roots are the value names of U/BackupRule (UTL:598, CheckBackupRules UTL:605)
+        // the backup roots are the value names of U/BackupRule (as CheckBackupRules reads them)
         private void loopLoadBackupRules()
         {
             string[] rules = readBackupRule();
@@ -759,7 +759,7 @@ namespace RalvoRio.Lorravel
                 }
                 else
                 {
-                    //renameProcess only renames in place on the server: a move is a delete and an upload (engine.md §7)
+                    //renameProcess only renames in place on the server: a move is a delete and an upload
                     deleteProcess(ev.oldPath, ev.isBackup);
                 }
                 if (exists)
