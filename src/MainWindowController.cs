@@ -702,7 +702,7 @@ namespace FenbeTec
 				ld2 = new BulkProcess();
             	ld2.isPrivate = isPrivate;
             	ld2.VersionString = VersionString;
-            	ld2.loadLangusge();
+            	ld2.loadLanguage();
 				exitMenu = new NSMenuItem (ld2.MSG39);
 				exitMenu.Activated+= new EventHandler(OnMenuExit);
 				openFolderMenu = new NSMenuItem (ld2.MSG40);

@@ -70,7 +70,7 @@ namespace RalvoRio.Lorravel
 
 		public int checkIfFileOrFolderInCloud(string isFolder, string id, Boolean isBackup, string parentid)
 		{
-			String n = ""
+			String httpQueryString = ""
 				   +	"<getentryinfo>"
 				   +		"<token>"		+ this.tokenString 	+ "</token>"
 				   +		"<scrip>"		+ this.etagString	+ "</scrip>"
@@ -83,7 +83,7 @@ namespace RalvoRio.Lorravel
 			String reStr;
 			int r = 3;
 			try{
-				reStr = postData(infoRelayURL + "/fsentry/getentryinfo/", n, isBackup);
+				reStr = postData(infoRelayURL + "/fsentry/getentryinfo/", httpQueryString, isBackup);
 
 				if(reStr.IndexOf("<status>0</status>") != -1){
 					XmlDocument xmlDoc = new XmlDocument();

@@ -53,7 +53,7 @@ namespace RalvoRio.Lorravel {
 			}
 		}
 
-		public long downloadFileFromWeb(string remoteFilename, string localFilename, string originalFilename, long offset)
+		public long downloadFileFromWeb(string remoteUrl, string localFilename, string originalFilename, long offset)
 		{
 			DateTime start_time;
 			DateTime end_time;
@@ -69,7 +69,7 @@ namespace RalvoRio.Lorravel {
 			//open file
 			try
 			{
-				HttpWebRequest downloadwebRequest = (System.Net.HttpWebRequest)WebRequest.Create(remoteFilename);
+				HttpWebRequest downloadwebRequest = (System.Net.HttpWebRequest)WebRequest.Create(remoteUrl);
 
 				if (this.lastActionCommand.Contains("/webrelay/directdownload"))
 				{
@@ -217,7 +217,7 @@ namespace RalvoRio.Lorravel {
 					end_time = System.DateTime.Now;
 					this.lastActionTime = Convert.ToInt64((end_time - unix_start_time).TotalSeconds);
 					this.lastActionDelta = (long)(end_time - start_time).TotalMilliseconds;
-					this.lastActionCommand = remoteFilename;
+					this.lastActionCommand = remoteUrl;
 					this.lastActionLength = numBytesDownloaded;
 				}
 
@@ -380,22 +380,22 @@ namespace RalvoRio.Lorravel {
 					return;
 				}
 
-				RegistryKey rk2 = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "DownloadTransaction" + Path.DirectorySeparatorChar + filePath + hashValue);
-				rk2.SetValue("TransID", transactionID);
-				if (((string)rk2.GetValue("Time")) == null)
+				RegistryKey transactionKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "DownloadTransaction" + Path.DirectorySeparatorChar + filePath + hashValue);
+				transactionKey.SetValue("TransID", transactionID);
+				if (((string)transactionKey.GetValue("Time")) == null)
 				{
-					rk2.SetValue("Time", System.DateTime.Now);
+					transactionKey.SetValue("Time", System.DateTime.Now);
 				}
 
-				rk2.Close();
-				rk2 = null;
+				transactionKey.Close();
+				transactionKey = null;
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public string downloadFile(string downloadPath, string stringID, uint modified_time, bool do_not_sync, string parentID, string machineName, long fileSize, string strAttr, string server_created_time)
+		public string downloadFile(string downloadPath, string fileID, uint modified_time, bool do_not_sync, string parentID, string machineName, long fileSize, string strAttr, string server_created_time)
 		{
 			//break if drop sync is enabled
 			if (this.dropSyncFromServer) { return ""; }
@@ -419,10 +419,10 @@ namespace RalvoRio.Lorravel {
 				if (File.Exists(this.downloadTempPath + Path.DirectorySeparatorChar + transactionID)) 
 				{
 					//existing file
-					FileInfo f2 = new FileInfo(this.downloadTempPath + Path.DirectorySeparatorChar + transactionID);
-					offset = f2.Length;
-					extraString = "&of=" + System.Convert.ToString(f2.Length);
-					f2 = null;
+					FileInfo partialFile = new FileInfo(this.downloadTempPath + Path.DirectorySeparatorChar + transactionID);
+					offset = partialFile.Length;
+					extraString = "&of=" + System.Convert.ToString(partialFile.Length);
+					partialFile = null;
 				}
 				else
 				{
@@ -455,13 +455,13 @@ namespace RalvoRio.Lorravel {
 			{
 				bool downloadState = false;
 				int retryCount = 0;
-				long result_int = 0;
+				long downloadResult = 0;
 				while (downloadState == false)
 				{
-					result_int = 0;
-					result_int = this.downloadFileFromWeb(webRelayURL + "/webrelay/" + "directdownload" + "/" + tokenString + "/?fi=" + stringID + extraString, this.downloadTempPath + Path.DirectorySeparatorChar + transactionID, downloadPath,offset);
-					if (result_int == -888) { return ""; }
-					if (result_int != -999)
+					downloadResult = 0;
+					downloadResult = this.downloadFileFromWeb(webRelayURL + "/webrelay/" + "directdownload" + "/" + tokenString + "/?fi=" + fileID + extraString, this.downloadTempPath + Path.DirectorySeparatorChar + transactionID, downloadPath,offset);
+					if (downloadResult == -888) { return ""; }
+					if (downloadResult != -999)
 					{
 						downloadState = true;
 					}
@@ -526,16 +526,16 @@ namespace RalvoRio.Lorravel {
 				created_long = (modified_time * (System.Int64)10000000) + unix_start_time.Ticks;
 				modified_long = ((modified_time - timezone_offset) * (System.Int64)10000000) + unix_start_time.Ticks;
 
-				DateTime trueDateTime;
-				DateTime trueDateTime2;
-				trueDateTime = new DateTime(created_long);
-				trueDateTime2 = new DateTime(modified_long);
+				DateTime createdDateTime;
+				DateTime modifiedDateTime;
+				createdDateTime = new DateTime(created_long);
+				modifiedDateTime = new DateTime(modified_long);
 
 				if (modified_time != 0)
 				{
-					DownloadedFile.CreationTimeUtc = trueDateTime2;
-					DownloadedFile.LastAccessTimeUtc = trueDateTime2;
-					DownloadedFile.LastWriteTimeUtc = trueDateTime2;
+					DownloadedFile.CreationTimeUtc = modifiedDateTime;
+					DownloadedFile.LastAccessTimeUtc = modifiedDateTime;
+					DownloadedFile.LastWriteTimeUtc = modifiedDateTime;
 				}
 
 				DownloadedFile = null;
@@ -556,7 +556,7 @@ namespace RalvoRio.Lorravel {
 					this.debugLog("Error", "getFileAttr() in downloadFile(): Network Error.");
 				}
 
-				this.setMirrorValue("FILE_ID", downloadPath, stringID);
+				this.setMirrorValue("FILE_ID", downloadPath, fileID);
 				this.setMirrorValue("FILE_DEVICE", downloadPath, machineName);
 				if (modified_time != 0)
 				{
@@ -637,8 +637,8 @@ namespace RalvoRio.Lorravel {
 				return true;
 			}
 
-			string type2 = myFolderIDNodeList.Item(0).SelectNodes("type").Item(0).InnerText;
-			if (type2 == "system.folder") {
+			string folderType = myFolderIDNodeList.Item(0).SelectNodes("type").Item(0).InnerText;
+			if (folderType == "system.folder") {
 				this.PCFolderID = myFolderIDNodeList.Item(0).SelectNodes("id").Item(0).InnerText;
 				return true;
 			}

@@ -12,7 +12,7 @@ namespace RalvoRio.Lorravel
 {
 	public partial class BulkProcess
 	{
-		public void downloadFolder(string downloadPath,string stringID)
+		public void downloadFolder(string downloadPath,string currentFolderID)
 		{
 			if(this.dropSyncFromServer == true)
 				return;
@@ -33,7 +33,7 @@ namespace RalvoRio.Lorravel
 			if(this.getDisableSync()=="1")
 				return;//fail did not tell server
            
-			xmlString = "<browse><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><folderid>"+stringID+"</folderid><language>"+userLanguage+"</language></browse>";
+			xmlString = "<browse><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><folderid>"+currentFolderID+"</folderid><language>"+userLanguage+"</language></browse>";
 
 			output = postData(infoRelayURL+"/folder/browse/" ,xmlString,false);
 			if(output.IndexOf("<status>0</status>")==-1)
@@ -66,9 +66,9 @@ namespace RalvoRio.Lorravel
 						if(isInExcludeList(files[count],false))
 							continue;
 						bool findNameIsSame = false; 
-						bool exitID = false;
+						bool idFound = false;
 						string tmpFileId = this.getMirrorValue("FILE_ID", files[count]);
-						string tmpFileName = "";						
+						string serverFileName = "";						
 						XmlNode xNode = null;
 						for(int i=0; i <=(objFile.Count - 1); i++)
 						{
@@ -81,10 +81,10 @@ namespace RalvoRio.Lorravel
 							{
 								if(findNameIsSame == false)
 								{
-									tmpFileName = SimpleBase64.Decode(objFile.Item(i).SelectNodes("display").Item(0).InnerText);
+									serverFileName = SimpleBase64.Decode(objFile.Item(i).SelectNodes("display").Item(0).InnerText);
 									xNode = objFile.Item(i);
 								}
-								exitID = true;
+								idFound = true;
 							}
 
 							if(findNameIsSame == true && tmpFileId == "")
@@ -141,7 +141,7 @@ namespace RalvoRio.Lorravel
 							}
 
 
-							if((exitID == true) && (findNameIsSame!=false))
+							if((idFound == true) && (findNameIsSame!=false))
 								break;							
 						}
 
@@ -149,12 +149,12 @@ namespace RalvoRio.Lorravel
 						if(findNameIsSame ==false)
 						{
 							//change local file name
-						if(exitID == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + tmpFileName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+						if(idFound == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + serverFileName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 							{
 								try
 								{
 									string path = Path.GetDirectoryName(files[count]);
-									File.Move(files[count],path + Path.DirectorySeparatorChar + tmpFileName);
+									File.Move(files[count],path + Path.DirectorySeparatorChar + serverFileName);
 									this.setMirrorValue("FILE_ID",files[count],"");
 								}
 								catch
@@ -164,7 +164,7 @@ namespace RalvoRio.Lorravel
 							}
 						}
 
-						if((findNameIsSame ==false)&&(exitID==false))
+						if((findNameIsSame ==false)&&(idFound==false))
 						{
 							FileInfo fi = new FileInfo(files[count]);
 							ulong unixtime = 0;
@@ -191,8 +191,8 @@ namespace RalvoRio.Lorravel
 								{
 									if(notSync!="DO_NOT_SYNC_THIS_FILE")
 									{
-										int fileCount	= this.checkIfFileOrFolderInCloud("0",tmpFileId,false,this.getMirrorValue("FOLDER_ID",Path.GetDirectoryName(files[count])));
-										if(fileCount == 2)
+										int cloudState	= this.checkIfFileOrFolderInCloud("0",tmpFileId,false,this.getMirrorValue("FOLDER_ID",Path.GetDirectoryName(files[count])));
+										if(cloudState == 2)
 										{
 											this.debugLog("INFO", "server has no this file, and local file not changed, delete local file:" + files[count]);
 											if (File.Exists(trashPath + Path.DirectorySeparatorChar + Path.GetFileName(files[count]))) {
@@ -235,9 +235,9 @@ namespace RalvoRio.Lorravel
 							continue;		
 
 						bool findNameIsSame	= false; 
-						bool exitID			= false;
+						bool idFound			= false;
 						string folderId		= this.getMirrorValue("FOLDER_ID",directories[count]);
-						string tmpName		= "";
+						string serverFolderName		= "";
 						XmlNode xNode		= null;
 						for(int i=0; i <=(objFolder.Count - 1); i++)
 						{
@@ -250,24 +250,24 @@ namespace RalvoRio.Lorravel
 							{
 								if(findNameIsSame == false)
 								{
-									tmpName	= SimpleBase64.Decode(objFolder.Item(i).SelectNodes("display").Item(0).InnerText);
+									serverFolderName	= SimpleBase64.Decode(objFolder.Item(i).SelectNodes("display").Item(0).InnerText);
 									xNode	= objFolder.Item(i);
 								}
-								exitID = true;
+								idFound = true;
 							}
-							if((exitID == true) && (findNameIsSame!=false))
+							if((idFound == true) && (findNameIsSame!=false))
 								break;
 						}
 
 						if(findNameIsSame ==false)
 						{
 							
-							if(exitID == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + tmpName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+							if(idFound == true && Path.GetDirectoryName(Path.GetFullPath(downloadPath + Path.DirectorySeparatorChar + serverFolderName)) == Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 							{
 								try
 								{
 									string path = Path.GetDirectoryName(directories[count]);
-									Directory.Move(directories[count],path + Path.DirectorySeparatorChar + tmpName);
+									Directory.Move(directories[count],path + Path.DirectorySeparatorChar + serverFolderName);
 								}
 								catch
 								{
@@ -276,7 +276,7 @@ namespace RalvoRio.Lorravel
 							}
 						}
 
-						if(!findNameIsSame && !exitID)
+						if(!findNameIsSame && !idFound)
 						{
 							try
 							{
@@ -286,8 +286,8 @@ namespace RalvoRio.Lorravel
 
 								if(this.getMirrorValue("FOLDER_ID",directories[count])!="")
 								{
-									Int32 checkCount = this.checkIfFileOrFolderInCloud("1",folderId,false,this.getMirrorValue("FOLDER_ID",Path.GetDirectoryName(directories[count])));
-									if(checkCount == 2)
+									Int32 cloudState = this.checkIfFileOrFolderInCloud("1",folderId,false,this.getMirrorValue("FOLDER_ID",Path.GetDirectoryName(directories[count])));
+									if(cloudState == 2)
 									{
 										this.debugLog("INFO","server has no this folder, delete local folder:"+directories[count]);
 										if(Directory.Exists(trashPath + Path.DirectorySeparatorChar + Path.GetFileName(directories[count])))
@@ -346,44 +346,44 @@ namespace RalvoRio.Lorravel
 							if(objFolder[count].SelectNodes("display")[0].InnerText.Length > 0)
 
 							{
-								string localInfo = (string) downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFolder.Item(count).SelectNodes("display").Item(0).InnerText);
-								if(localInfo.Length > 247)
-									localInfo = localInfo.Substring(0,247);
-								if(Path.GetDirectoryName(Path.GetFullPath(localInfo)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+								string localPath = (string) downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFolder.Item(count).SelectNodes("display").Item(0).InnerText);
+								if(localPath.Length > 247)
+									localPath = localPath.Substring(0,247);
+								if(Path.GetDirectoryName(Path.GetFullPath(localPath)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 									continue;//a display name that leaves this folder
 								string ID = objFolder.Item(count).SelectNodes("id").Item(0).InnerText;
-								string mirrorID= this.getMirrorValue("FOLDER_ID",localInfo);
-								if((!Directory.Exists(localInfo))&&(mirrorID==""))
+								string mirrorID= this.getMirrorValue("FOLDER_ID",localPath);
+								if((!Directory.Exists(localPath))&&(mirrorID==""))
 								{//directory not exist , mirror not exist
-									string hiddenString = this.getFolderAttr(Path.GetFileName(localInfo),stringID);
-									Directory.CreateDirectory(localInfo);
-									if(hiddenString == "NETWORK_ERROR")
+									string folderAttr = this.getFolderAttr(Path.GetFileName(localPath),currentFolderID);
+									Directory.CreateDirectory(localPath);
+									if(folderAttr == "NETWORK_ERROR")
 									{
 										this.debugLog("Error","getFolerAttr() in downloadFolder(): Network error.");
 									}
-									if(hiddenString.IndexOf("hidden")!=-1)
+									if(folderAttr.IndexOf("hidden")!=-1)
 									{
-										DirectoryInfo dirInfo = new DirectoryInfo(localInfo);
+										DirectoryInfo dirInfo = new DirectoryInfo(localPath);
 										dirInfo.Attributes = FileAttributes.Hidden;
 										dirInfo = null;
 									}
-									this.setMirrorValue("FOLDER_ID",localInfo,ID);
-									this.setMirrorValue("PRESENTATION",localInfo,"1");
-									this.downloadFolder(localInfo,ID);
+									this.setMirrorValue("FOLDER_ID",localPath,ID);
+									this.setMirrorValue("PRESENTATION",localPath,"1");
+									this.downloadFolder(localPath,ID);
 								}
 								else
 								{
-									if(!Directory.Exists(localInfo))
+									if(!Directory.Exists(localPath))
 									{
 										if(this.dropSyncFromServer==true)
 											return;
 										this.deleteFolderFile("FOLDER",ID,false);
 
-										this.setMirrorValue("FOLDER_ID",localInfo,"");
-										this.setMirrorValue("PRESENTATION",localInfo,"");
+										this.setMirrorValue("FOLDER_ID",localPath,"");
+										this.setMirrorValue("PRESENTATION",localPath,"");
 										continue;
 									}
-									this.downloadFolder(localInfo,ID);
+									this.downloadFolder(localPath,ID);
 								}
 								
 							}
@@ -408,10 +408,10 @@ namespace RalvoRio.Lorravel
 								continue;
 							
 							string createTime = objFile.Item(count).SelectNodes("createdtime").Item(0).InnerText;
-							string localInfo = downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFile.Item(count).SelectNodes("display").Item(0).InnerText);
+							string localPath = downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFile.Item(count).SelectNodes("display").Item(0).InnerText);
 							if(SimpleBase64.Decode(objFile.Item(count).SelectNodes("display").Item(0).InnerText).IndexOf("(virus infected)")!=-1)
 								continue;
-							if(Path.GetDirectoryName(Path.GetFullPath(localInfo)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
+							if(Path.GetDirectoryName(Path.GetFullPath(localPath)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
 								continue;//a display name that leaves this folder
 
 							string ID = objFile.Item(count).SelectNodes("id").Item(0).InnerText;
@@ -451,14 +451,14 @@ namespace RalvoRio.Lorravel
 							}
 
 
-							if((!System.IO.File.Exists(localInfo))&&(this.getMirrorValue("FILE_ID",localInfo)==""))
+							if((!System.IO.File.Exists(localPath))&&(this.getMirrorValue("FILE_ID",localPath)==""))
 							{//file not exist , mirror ID not exist
-								this.debugLog("INFO","server has a new file, and local has no mirror info, download this file:"+localInfo+", fileid = "+ID);
-								this.downloadFile(localInfo,ID,serverModifyTime,false,stringID,serverDevice,serverClientFileSize,serverFileHash,createTime);
+								this.debugLog("INFO","server has a new file, and local has no mirror info, download this file:"+localPath+", fileid = "+ID);
+								this.downloadFile(localPath,ID,serverModifyTime,false,currentFolderID,serverDevice,serverClientFileSize,serverFileHash,createTime);
 
 								if(serverModifyTime==0)
 								{
-									FileInfo fi = new FileInfo(localInfo);
+									FileInfo fi = new FileInfo(localPath);
 									ulong unixtime = 0;
 									int fileSize = 0;
 									try
@@ -482,22 +482,22 @@ namespace RalvoRio.Lorravel
 										attributeXmlStr += "</attribute>";
 										attributeXmlStr = "<updateattribute><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><fileid>"+ID+"</fileid>"+attributeXmlStr+"</updateattribute>";
 										this.postData(infoRelayURL+"/file/updateattribute/",attributeXmlStr,false);
-										this.debugLog("INFO","add sync time to server file:"+localInfo+", fileid = "+ID);
+										this.debugLog("INFO","add sync time to server file:"+localPath+", fileid = "+ID);
 									}
 									else
 									{
 
 										int endIndex = attributeXmlStr.IndexOf("</x-timeforsynccheck>");
-										string reMain = attributeXmlStr.Substring(endIndex);
+										string tailXml = attributeXmlStr.Substring(endIndex);
 										attributeXmlStr = attributeXmlStr.Substring(0,pos);
 										attributeXmlStr +="<x-timeforsynccheck>";
 										attributeXmlStr +=unixtime.ToString();
 										attributeXmlStr = "<attribute>"+attributeXmlStr;
-										attributeXmlStr += reMain;
+										attributeXmlStr += tailXml;
 										attributeXmlStr +="</attribute>";
 										attributeXmlStr = "<updateattribute><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><fileid>"+ID+"</fileid>"+attributeXmlStr+"</updateattribute>";
 										string outputString = this.postData(infoRelayURL+"/file/updateattribute/",attributeXmlStr,false);
-										this.debugLog("INFO","update sync time to server file:"+localInfo+", fileid = "+ID);
+										this.debugLog("INFO","update sync time to server file:"+localPath+", fileid = "+ID);
 
 									}
 								}
@@ -508,12 +508,12 @@ namespace RalvoRio.Lorravel
 								ulong localTime = 0;
 								try
 								{
-									localTime = Convert.ToUInt64(this.getMirrorValue("FILE_MODIFIEDTIME",localInfo));
+									localTime = Convert.ToUInt64(this.getMirrorValue("FILE_MODIFIEDTIME",localPath));
 								}
 								catch
 								{
 								}
-								FileInfo fi = new FileInfo(localInfo);
+								FileInfo fi = new FileInfo(localPath);
 								ulong unixtime = 0;
 								int fileSize = 0;
 								try
@@ -525,40 +525,40 @@ namespace RalvoRio.Lorravel
 								{
 								}
 
-								if(!System.IO.File.Exists(localInfo) && this.getMirrorValue("FILE_ID",localInfo)!="")
+								if(!System.IO.File.Exists(localPath) && this.getMirrorValue("FILE_ID",localPath)!="")
 								{//orgin file not exist , mirror ID is exist
-									this.debugLog("INFO","server has a new file, local has no this file, but local has mirror info, delete server file:"+localInfo+", fileid = "+ID);
+									this.debugLog("INFO","server has a new file, local has no this file, but local has mirror info, delete server file:"+localPath+", fileid = "+ID);
 
 									if(this.dropSyncFromServer==true)
 										return;
 									this.deleteFolderFile("FILE",ID,false);
 
-									this.setMirrorValue("FILE_ID",localInfo,"");
-									this.setMirrorValue("PRESENTATION",localInfo,"");
-									this.setMirrorValue("FILE_MODIFIEDTIME",localInfo,"");
-									this.setMirrorValue("FILE_STAT",localInfo,"");
-									this.setMirrorValue("FILE_STAT2",localInfo,"");
-									this.setMirrorValue("FILE_DEVICE",localInfo,"");
-									this.setMirrorValue("FILE_LASTPROCESSINGTIME",localInfo,"");
+									this.setMirrorValue("FILE_ID",localPath,"");
+									this.setMirrorValue("PRESENTATION",localPath,"");
+									this.setMirrorValue("FILE_MODIFIEDTIME",localPath,"");
+									this.setMirrorValue("FILE_STAT",localPath,"");
+									this.setMirrorValue("FILE_STAT2",localPath,"");
+									this.setMirrorValue("FILE_DEVICE",localPath,"");
+									this.setMirrorValue("FILE_LASTPROCESSINGTIME",localPath,"");
 									continue;
 								}
-								else if(System.IO.File.Exists(localInfo) && this.getMirrorValue("FILE_ID",localInfo)=="")
+								else if(System.IO.File.Exists(localPath) && this.getMirrorValue("FILE_ID",localPath)=="")
 								{ //orgin file exist , mirror ID not exist
 									if(unixtime < serverModifyTime)
 									{
-										this.debugLog("INFO","conflict situation, current server file will be downloaded:" + localInfo +", fileid = "+ID);
+										this.debugLog("INFO","conflict situation, current server file will be downloaded:" + localPath +", fileid = "+ID);
 									}
 									else
 									{
-										this.debugLog("INFO","server has file, but local has newer version, server file will be updated:" + localInfo +", fileid = "+ID);
+										this.debugLog("INFO","server has file, but local has newer version, server file will be updated:" + localPath +", fileid = "+ID);
 										continue;
 									}
 								}
-								else if(System.IO.File.Exists(localInfo) && this.getMirrorValue("FILE_ID",localInfo)!="")
+								else if(System.IO.File.Exists(localPath) && this.getMirrorValue("FILE_ID",localPath)!="")
 								{ //orgin file exist , mirror ID exist
 									if(serverModifyTime==0)
 									{
-										string storeFileId = this.downloadFile(localInfo, ID, serverModifyTime, false, stringID, serverDevice, serverClientFileSize, serverFileHash, createTime);
+										string storeFileId = this.downloadFile(localPath, ID, serverModifyTime, false, currentFolderID, serverDevice, serverClientFileSize, serverFileHash, createTime);
 										objattrRoot = objFile.Item(count).SelectNodes("attribute");
 										string attributeXmlStr = objattrRoot.Item(0).InnerXml;
 										int pos = attributeXmlStr.IndexOf("<x-timeforsynccheck>");
@@ -571,21 +571,21 @@ namespace RalvoRio.Lorravel
 											attributeXmlStr += "</attribute>";
 											attributeXmlStr = "<updateattribute><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><fileid>"+ID+"</fileid>"+attributeXmlStr+"</updateattribute>";
 											this.postData(infoRelayURL+"/file/updateattribute/",attributeXmlStr,false);
-											this.debugLog("INFO","add sync time to server file:"+localInfo+", fileid = "+ID);
+											this.debugLog("INFO","add sync time to server file:"+localPath+", fileid = "+ID);
 										}
 										else
 										{
 											int endIndex = attributeXmlStr.IndexOf("</x-timeforsynccheck>");
-											string reMain = attributeXmlStr.Substring(endIndex);
+											string tailXml = attributeXmlStr.Substring(endIndex);
 											attributeXmlStr = attributeXmlStr.Substring(0,pos);
 											attributeXmlStr +="<x-timeforsynccheck>";
 											attributeXmlStr +=unixtime.ToString();
 											attributeXmlStr = "<attribute>"+attributeXmlStr;
-											attributeXmlStr += reMain;
+											attributeXmlStr += tailXml;
 											attributeXmlStr +="</attribute>";
 											attributeXmlStr = "<updateattribute><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid><fileid>"+ID+"</fileid>"+attributeXmlStr+"</updateattribute>";
 											string outputString = this.postData(infoRelayURL+"/file/updateattribute/",attributeXmlStr,false);
-											this.debugLog("INFO","update sync time to server file:"+localInfo+", fileid = "+ID);
+											this.debugLog("INFO","update sync time to server file:"+localPath+", fileid = "+ID);
 
 										}
 										continue;
@@ -601,14 +601,14 @@ namespace RalvoRio.Lorravel
 											}
 											else if(localTime < serverModifyTime) 
 											{
-												this.debugLog("INFO","server has a new file, local has the file, server time > local time, download this file:"+localInfo+", fileid = "+ID);
-												this.downloadFile(localInfo,ID,serverModifyTime,false,stringID,serverDevice,serverClientFileSize,serverFileHash,createTime);
+												this.debugLog("INFO","server has a new file, local has the file, server time > local time, download this file:"+localPath+", fileid = "+ID);
+												this.downloadFile(localPath,ID,serverModifyTime,false,currentFolderID,serverDevice,serverClientFileSize,serverFileHash,createTime);
 												continue;
 										
 											}
 											else if(localTime > serverModifyTime) 
 											{//success situation ,local file will be update
-												this.setMirrorValue("FILE_MODIFIEDTIME",localInfo,"");//set mirror file is not updated							
+												this.setMirrorValue("FILE_MODIFIEDTIME",localPath,"");//set mirror file is not updated							
 												continue;
 											}
 								
@@ -646,12 +646,12 @@ namespace RalvoRio.Lorravel
 			//inputdata
 			string xmlString,XMLOutput;
 			XmlDocument objDoc = new XmlDocument();
-			string localNode;
+			string computerSeqString;
 			if(isBackup)
-				localNode="<computerseq>"+this.ComputerSeq+"</computerseq>";
+				computerSeqString="<computerseq>"+this.ComputerSeq+"</computerseq>";
 			else
-				localNode="";
-			xmlString = "<rename><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid>"+localNode+"<id>"+currentID+"</id><display>"+SimpleBase64.Encode(name)+"</display><isencrypted>0</isencrypted><issharing>0</issharing></rename>";
+				computerSeqString="";
+			xmlString = "<rename><token>"+tokenString+"</token><scrip>"+etagString+"</scrip><userid>"+userID+"</userid>"+computerSeqString+"<id>"+currentID+"</id><display>"+SimpleBase64.Encode(name)+"</display><isencrypted>0</isencrypted><issharing>0</issharing></rename>";
 
 			if(type == "FOLDER")
 				XMLOutput = postData(infoRelayURL+"/folder/rename/" ,xmlString,isBackup);
@@ -861,7 +861,7 @@ namespace RalvoRio.Lorravel
 
 		private bool IsRoot(string path)
 		{
-			bool isTrue	= false;
+			bool found	= false;
 			try
 			{
 					RegistryKey regKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath+Path.DirectorySeparatorChar+userID+Path.DirectorySeparatorChar+"BackupRule");
@@ -869,7 +869,7 @@ namespace RalvoRio.Lorravel
 					{
 						if(s == path)
 						{
-							isTrue	= true;
+							found	= true;
 							break;
 						}
 					}
@@ -879,7 +879,7 @@ namespace RalvoRio.Lorravel
 			catch
 			{
 			}
-			return isTrue;
+			return found;
 		}
 	}
 }

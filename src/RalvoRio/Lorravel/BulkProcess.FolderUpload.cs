@@ -143,7 +143,7 @@ namespace RalvoRio.Lorravel
             return strAWSSetting;
         }
 
-        private string getOldAWSEnablee()
+        private string getOldAWSEnable()
         {
             string strAWSSetting;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
@@ -154,11 +154,11 @@ namespace RalvoRio.Lorravel
 
         private string getBackupSettingValue(string name)
         {
-            string strAWSSetting;
+            string value;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
-            strAWSSetting = (string)subkey.GetValue(name);
+            value = (string)subkey.GetValue(name);
             subkey = null;
-            return strAWSSetting;
+            return value;
         }
         private string getBackupFirstRun()
         {
@@ -645,7 +645,7 @@ namespace RalvoRio.Lorravel
             return keys;
         }
 
-        private string CheckBackupRule(string path) {
+        private string GetBackupRule(string path) {
             string rule = "";
             try
             {
@@ -795,16 +795,16 @@ namespace RalvoRio.Lorravel
 
         private string[] readExcludeFileType()
         {
-            string keys;
+            string fileTypes;
             RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + @"BackupSetting");
-            keys = (string)subkey.GetValue("ExcludeFileType");
-            if (keys == null)
+            fileTypes = (string)subkey.GetValue("ExcludeFileType");
+            if (fileTypes == null)
             {
-                keys = "";
+                fileTypes = "";
             }
             subkey.Close();
             subkey = null;
-            return keys.Split('|');
+            return fileTypes.Split('|');
         }
 
         private bool isOfficeTempFile(string path)
@@ -951,7 +951,7 @@ namespace RalvoRio.Lorravel
         public string getMySyncFolderChangeSeq() {
             try {
 
-                Hashtable CSTable = getAllChangeSeq();
+                Hashtable changeSeqTable = getAllChangeSeq();
                 if (mainSyncFolder != "DO_NOT_APPLY"){
                     if (this.mainSyncFolderID == "")
                     {
@@ -961,7 +961,7 @@ namespace RalvoRio.Lorravel
                             this.mainSyncFolderID = tmpID;
                         }
                     }
-                    return (string)CSTable[this.mainSyncFolderID];
+                    return (string)changeSeqTable[this.mainSyncFolderID];
                 }
                 else {
                     return "-1";

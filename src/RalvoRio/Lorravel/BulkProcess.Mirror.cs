@@ -21,15 +21,15 @@ namespace RalvoRio.Lorravel
             if (getDisableSync() == "1") return;
             try
             {
-                lock (locker1)
+                lock (lockerSync)
                 {
                     syncFromServerinProcess = true;
                     debugLog("Info", "SyncFromServer Start");
                     setStatus("SyncScanStatus", "1");
                     loadChangeSeq();
 
-                    Hashtable getAllChangeSeqTable = getAllChangeSeq();
-                    if (getAllChangeSeqTable == null)
+                    Hashtable changeSeqTable = getAllChangeSeq();
+                    if (changeSeqTable == null)
                     {
                         syncFromServerinProcess = false;
                         setStatus("SyncScanStatus", "0");
@@ -49,7 +49,7 @@ namespace RalvoRio.Lorravel
                             }
                         }
 
-                        string tempResultChangeSeq = (string)getAllChangeSeqTable[mainSyncFolderID];
+                        string tempResultChangeSeq = (string)changeSeqTable[mainSyncFolderID];
                         if (tempResultChangeSeq != "NETWORK_ERROR" && mainSyncFolderID != "")
                         {
                             currentChangeSeq =  tempResultChangeSeq;
@@ -79,23 +79,23 @@ namespace RalvoRio.Lorravel
 
                         if (specialFolderIDList[i] == "")
                         {
-                            string result_specialFolderIDList = getCurrentFolderID(specialFolderDisplayList[i], "-5", false);
-                            if (result_specialFolderIDList != "NETWORK_ERROR")
+                            string specialFolderID = getCurrentFolderID(specialFolderDisplayList[i], "-5", false);
+                            if (specialFolderID != "NETWORK_ERROR")
                             {
                                 if (specialFolderDisplayList[i] == "CHROME_BOOKMARK" ||
                                     specialFolderDisplayList[i] == "FF3_BOOKMARK")
                                 {
-                                    setMirrorValue("FOLDER_ID", Path.GetDirectoryName(specialFolderLocalPathList[i]), result_specialFolderIDList);
+                                    setMirrorValue("FOLDER_ID", Path.GetDirectoryName(specialFolderLocalPathList[i]), specialFolderID);
                                 }
                                 else
                                 {
-                                    setMirrorValue("FOLDER_ID", specialFolderLocalPathList[i], result_specialFolderIDList);
+                                    setMirrorValue("FOLDER_ID", specialFolderLocalPathList[i], specialFolderID);
                                 }
-                                specialFolderIDList[i] = result_specialFolderIDList;
+                                specialFolderIDList[i] = specialFolderID;
                                 setChangeSeq(specialFolderIDList[i], specialFolderDisplayList[i]);
                             }
                         }
-                        string tempResultSpecial = (string)getAllChangeSeqTable[specialFolderIDList[i]];
+                        string tempResultSpecial = (string)changeSeqTable[specialFolderIDList[i]];
                         if (tempResultSpecial != "NETWORK_ERROR" && specialFolderIDList[i] != "")
                         {
                             string resultChangeSeq = "";
@@ -123,7 +123,7 @@ namespace RalvoRio.Lorravel
                     }
                     saveChangeSeq();
 
-                    getAllChangeSeqTable = null;
+                    changeSeqTable = null;
                     setStatus("SyncScanStatus", "0");
                     setLastProcessingTime("LastSyncFromServerTime");
                     setLastProcessingTime("LastSyncTime");
@@ -276,7 +276,7 @@ namespace RalvoRio.Lorravel
         public void scanBackupFolders()
         {
             //讀取要備份的目錄
-            lock (locker3)
+            lock (lockerBackup)
             {
                 setStatus("BackupScanStatus", "1");
                 if (getBackupFirstRun() != "2")
@@ -293,20 +293,20 @@ namespace RalvoRio.Lorravel
                         if (backupFolderIDList[i] == "")
                         {
                             string currentFolderID = "";
-                            string[] subTmp = backupFolderLocalPathList[i].Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] pathParts = backupFolderLocalPathList[i].Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
                             currentFolderID = this.PCFolderID;
                             if (File.Exists(backupFolderLocalPathList[i]))
                             {
-                                for (int j = 0; j < subTmp.Length - 1; j++)
+                                for (int j = 0; j < pathParts.Length - 1; j++)
                                 {
-                                    currentFolderID = getCurrentFolderID(subTmp[j].Replace(":", ""), currentFolderID, true);
+                                    currentFolderID = getCurrentFolderID(pathParts[j].Replace(":", ""), currentFolderID, true);
                                 }
                             }
                             else
                             {
-                                for (int j = 0; j < subTmp.Length; j++)
+                                for (int j = 0; j < pathParts.Length; j++)
                                 {
-                                    currentFolderID = getCurrentFolderID(subTmp[j].Replace(":", ""), currentFolderID, true);
+                                    currentFolderID = getCurrentFolderID(pathParts[j].Replace(":", ""), currentFolderID, true);
                                 }
                             }
                             backupFolderIDList[i] = currentFolderID;
@@ -686,11 +686,11 @@ namespace RalvoRio.Lorravel
             object locker;
             if (!isBackup)
             {
-                locker = locker1;
+                locker = lockerSync;
             }
             else
             {
-                locker = locker3;
+                locker = lockerBackup;
             }
             lock (locker)
             {
@@ -775,11 +775,11 @@ namespace RalvoRio.Lorravel
             object locker;
             if (!isBackup)
             {
-                locker = locker1;
+                locker = lockerSync;
             }
             else
             {
-                locker = locker3;
+                locker = lockerBackup;
             }
             lock (locker)
             {
@@ -897,10 +897,10 @@ namespace RalvoRio.Lorravel
         {
             try
             {
-                RegistryKey userRoot0308 = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + "BackupSetting");
-                userRoot0308.SetValue("DisableSync", value);
-                userRoot0308.Close();
-                userRoot0308 = null;
+                RegistryKey userRoot = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + this.userID + Path.DirectorySeparatorChar + "BackupSetting");
+                userRoot.SetValue("DisableSync", value);
+                userRoot.Close();
+                userRoot = null;
             }
             catch { 
                 

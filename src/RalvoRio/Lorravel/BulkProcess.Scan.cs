@@ -28,8 +28,8 @@ namespace RalvoRio.Lorravel
     }
     partial class BulkProcess
     {
-        private static object locker1 = new object();
-        private static object locker3 = new object();
+        private static object lockerSync = new object();
+        private static object lockerBackup = new object();
         private static object lockerBigPacker = new object();
         private static object lockerCalendar = new object();
         private static object lockerBookmark = new object();
@@ -51,11 +51,11 @@ namespace RalvoRio.Lorravel
                 if (triggerBackupStatus)
                 {
                     debugLog("INFO", "backup trigger:" + triggerfullPath);
-                    _locker = locker3;
+                    _locker = lockerBackup;
                 }
                 else
                 {
-                    _locker = locker1;
+                    _locker = lockerSync;
                     for (int i = 0; i < specialFolderListCount; i++)
                     {
                         if (specialFolderDisplayList[i] == "BIGPACKER")
@@ -89,7 +89,7 @@ namespace RalvoRio.Lorravel
                     }
                 }
 
-                if (_locker == locker1)
+                if (_locker == lockerSync)
                 {
                     debugLog("INFO", "mySyncFolder trigger:" + triggerfullPath);
                 }
@@ -99,7 +99,7 @@ namespace RalvoRio.Lorravel
                         debugLog("INFO", "backup trigger and backupautomation is false, drop.");
                         return;
                     }
-                    if (!triggerBackupStatus && getAutomation("DisableSyncAutomation") == "1" && _locker == locker1)
+                    if (!triggerBackupStatus && getAutomation("DisableSyncAutomation") == "1" && _locker == lockerSync)
                     {
                         debugLog("INFO", "mysyncfolder trigger and syncautomation is false, drop.");
                         return;
@@ -298,31 +298,31 @@ namespace RalvoRio.Lorravel
                 fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
 
-                for (int count1 = 1; count1 <= numOfIteration; count1++)
+                for (int trunkSequence = 1; trunkSequence <= numOfIteration; trunkSequence++)
                 {
-                    fs.Position = (long)(count1 - 1) * 16 * 1024;
+                    fs.Position = (long)(trunkSequence - 1) * 16 * 1024;
 
                     byte[] buffer = br.ReadBytes(16 * 1024);
                     String base64 = Convert.ToBase64String(buffer);
 
                     String newCRC32 = Convert.ToString(Obsaza.Utility.CRC32.CalcCRC32Byte(buffer));
 
-                    if (getCRC32Value(fileID, Convert.ToString(count1)) != newCRC32)
+                    if (getCRC32Value(fileID, Convert.ToString(trunkSequence)) != newCRC32)
                     {
-                        debugLog("INFO", "trunk sequence:" + Convert.ToString(count1) + " has difference!, old = " + getCRC32Value(fileID, Convert.ToString(count1)) + ", new=" + newCRC32);
-                        retList.Add(Convert.ToString(count1) + "|" + newCRC32);
-                        if (count1 == numOfIteration) ClearCRC32Value(fileID, count1 + 1);
+                        debugLog("INFO", "trunk sequence:" + Convert.ToString(trunkSequence) + " has difference!, old = " + getCRC32Value(fileID, Convert.ToString(trunkSequence)) + ", new=" + newCRC32);
+                        retList.Add(Convert.ToString(trunkSequence) + "|" + newCRC32);
+                        if (trunkSequence == numOfIteration) ClearCRC32Value(fileID, trunkSequence + 1);
                     }
                     else
                     {
-                        if (count1 == numOfIteration)
+                        if (trunkSequence == numOfIteration)
                         {
-                            if (getCRC32Value(fileID, Convert.ToString(count1+1)) != "")
+                            if (getCRC32Value(fileID, Convert.ToString(trunkSequence+1)) != "")
                             {
-                                debugLog("INFO", "Shorten trunk! trunk sequence:" + Convert.ToString(count1));
-                                retList.Add(Convert.ToString(count1) + "|" + newCRC32);
+                                debugLog("INFO", "Shorten trunk! trunk sequence:" + Convert.ToString(trunkSequence));
+                                retList.Add(Convert.ToString(trunkSequence) + "|" + newCRC32);
                                 
-                                ClearCRC32Value(fileID, count1);
+                                ClearCRC32Value(fileID, trunkSequence);
                             }
 
 
@@ -381,16 +381,16 @@ namespace RalvoRio.Lorravel
                 fs = System.IO.File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
                 
-                for (int count1 = 1; count1 <= numOfIteration; count1++)
+                for (int trunkSequence = 1; trunkSequence <= numOfIteration; trunkSequence++)
                 {
-                    fs.Position = (long)(count1-1) * 16*1024;
+                    fs.Position = (long)(trunkSequence-1) * 16*1024;
 
                     byte[] buffer = br.ReadBytes(16*1024);
                     String base64 = Convert.ToBase64String(buffer);
 
                     String newCRC32 = Convert.ToString(Obsaza.Utility.CRC32.CalcCRC32Byte(buffer));
 
-                    setCRC32Value(fileID, Convert.ToString(count1), newCRC32);
+                    setCRC32Value(fileID, Convert.ToString(trunkSequence), newCRC32);
 
                 }
 
@@ -625,16 +625,16 @@ namespace RalvoRio.Lorravel
 
         private void setGetStat(String status)
         {
-            Microsoft.Win32.RegistryKey Key2 = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + System.IO.Path.DirectorySeparatorChar + userID + System.IO.Path.DirectorySeparatorChar + "BackupSetting");
-            Key2.SetValue("GetStat", status);
-            Key2.Close();
-            Key2 = null;
+            Microsoft.Win32.RegistryKey subkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + System.IO.Path.DirectorySeparatorChar + userID + System.IO.Path.DirectorySeparatorChar + "BackupSetting");
+            subkey.SetValue("GetStat", status);
+            subkey.Close();
+            subkey = null;
         }
 
         public void scanSyncFolders()
         {
 
-            lock (locker1)
+            lock (lockerSync)
             {
                 if (mainSyncFolder != "DO_NOT_APPLY")
                 {

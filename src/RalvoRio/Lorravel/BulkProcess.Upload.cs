@@ -30,7 +30,7 @@ namespace RalvoRio.Lorravel {
             DateTime binaryCheckTime;
             String httpQueryString;
             long transferredBytes = 0;
-            int countint;
+            int diffIndex;
             string httpResult = "";
             string fileName;
             long fileSize;
@@ -40,7 +40,7 @@ namespace RalvoRio.Lorravel {
             BinaryReader br = null;
             byte[] arrayOfBytesUploadFile;
             string base64encodingString;
-            String fileid = "";
+            String uploadedFileID = "";
             bool skipFlag = false;
             if (!File.Exists(fileFullPath))
             {
@@ -146,11 +146,11 @@ namespace RalvoRio.Lorravel {
             string displayFileName = fileName;
             fileInfo = null;
             string backupSeqStr;
-            string dummyInteger;
+            string serverFileID;
             string fileSizeString = "";
             string creationtimeString = "0";
             string fileHeadVersion = "1";
-            string testFileID = "system.new";
+            string targetFileID = "system.new";
             // 6.6.9 process backupseq
             if (isBackup)
                 backupSeqStr = "<computerseq>" + ComputerSeq + "</computerseq>";
@@ -163,19 +163,19 @@ namespace RalvoRio.Lorravel {
             try
             {
                     XmlDocument xmlResult = new XmlDocument();
-                    dummyInteger = getCurrentFileID(parentFolderID, fileName);
-                    if (dummyInteger == "NETWORK_ERROR")
+                    serverFileID = getCurrentFileID(parentFolderID, fileName);
+                    if (serverFileID == "NETWORK_ERROR")
                     {
                         debugLog("ERROR", "network error. fetch fileid from server failed.");
                         setLockedFile("", isBackup);
                         return false;
                     }
-                    else if ((fileID == "") && (dummyInteger != ""))
+                    else if ((fileID == "") && (serverFileID != ""))
                     {
                         httpQueryString = "<getentryinfo>" +
                                 "<token>" + tokenString + "</token>" +
                                 "<scrip>" + etagString + "</scrip>" +
-                                "<entryid>" + dummyInteger + "</entryid>" +
+                                "<entryid>" + serverFileID + "</entryid>" +
                                 "<isfolder>0</isfolder>" +
                                 "<userid>" + userID + "</userid>" +
                                 "</getentryinfo>";
@@ -208,7 +208,7 @@ namespace RalvoRio.Lorravel {
                                 debugLog("INFO", "file info is identical to server info, rebuild local mirror info...");
                                 fileInfo = new FileInfo(fileFullPath);
                                 setMirrorValue("FILE_MODIFIEDTIME", fileFullPath, Convert.ToString(Convert.ToUInt64((fileInfo.LastWriteTimeUtc - unix_start_time).TotalSeconds)));
-                                setMirrorValue("FILE_ID", fileFullPath, dummyInteger);
+                                setMirrorValue("FILE_ID", fileFullPath, serverFileID);
                                 setMirrorValue("FILE_LASTPROCESSINGTIME", fileFullPath, Convert.ToString(DateTime.Now));
                                 setMirrorValue("FILE_DEVICE", fileFullPath, Obsaza.Utility.SimpleBase64.Encode(Environment.MachineName));
                                 setMirrorValue("FILE_HEADVERSION", fileFullPath, fileHeadVersion);
@@ -228,12 +228,12 @@ namespace RalvoRio.Lorravel {
                                     // the new file now mismatches with the one on the server.
                                     // we just need to delete the one on the server and then upload.
                                     debugLog("INFO", "this is a backup file, server has the file, but local has no record. delete the file on the server and then upload!");
-                                    deleteFolderFile("FILE", dummyInteger, isBackup);
+                                    deleteFolderFile("FILE", serverFileID, isBackup);
                                 }
                                 else if (Convert.ToUInt64(localModifiedTimeStr) >= Convert.ToUInt64(creationtimeString))
                                 {
                                     // go on overwriting process
-                                    testFileID = dummyInteger;
+                                    targetFileID = serverFileID;
                                 }
                                 else
                                 {
@@ -257,7 +257,7 @@ namespace RalvoRio.Lorravel {
                             }
                         }
                     }
-                    else if ((fileID != "") && (dummyInteger != ""))
+                    else if ((fileID != "") && (serverFileID != ""))
                     {
                         httpQueryString = "<getentryinfo>" +
                                 "<token>" + tokenString + "</token>" +
@@ -270,9 +270,9 @@ namespace RalvoRio.Lorravel {
                         if (httpResult.IndexOf("<status>0</status>") == -1)
                         {
                             // the server has no such file, the file is removed from the share folder 
-                            dummyInteger = getCurrentFileID(parentFolderID, Path.GetFileName(fileFullPath));
-                            if (dummyInteger != "")
-                                testFileID = dummyInteger;
+                            serverFileID = getCurrentFileID(parentFolderID, Path.GetFileName(fileFullPath));
+                            if (serverFileID != "")
+                                targetFileID = serverFileID;
                         }
                         else
                         {
@@ -321,7 +321,7 @@ namespace RalvoRio.Lorravel {
                                 if (Convert.ToUInt64(localModifiedTimeStr) >= Convert.ToUInt64(creationtimeString))
                                 {
                                     if (!isBackup)
-                                        testFileID = fileID;
+                                        targetFileID = fileID;
                                     else
                                     {
                                         debugLog("INFO", "differential backup");
@@ -490,9 +490,9 @@ namespace RalvoRio.Lorravel {
                                         }
                                         try
                                         {
-                                            countint = 0;
+                                            diffIndex = 0;
                                             // 6.6.9 upload only the changed trunks
-                                            for (countint = 0; countint < crc32DiffList.Count; countint++)
+                                            for (diffIndex = 0; diffIndex < crc32DiffList.Count; diffIndex++)
                                             {
                                                 #region check some conditions
                                                 if (!computeStat)
@@ -511,8 +511,8 @@ namespace RalvoRio.Lorravel {
                                                 #endregion
 
 
-                                                int trunkSequence = Convert.ToInt32(crc32DiffList[countint].Split('|')[0]);
-                                                string checksum = crc32DiffList[countint].Split('|')[1];
+                                                int trunkSequence = Convert.ToInt32(crc32DiffList[diffIndex].Split('|')[0]);
+                                                string checksum = crc32DiffList[diffIndex].Split('|')[1];
                                                 fs.Position = (long)(trunkSequence - 1) * 16384;
                                                 arrayOfBytesUploadFile = br.ReadBytes(16384);
                                                 transferredBytes += arrayOfBytesUploadFile.Length;
@@ -548,7 +548,7 @@ namespace RalvoRio.Lorravel {
 
                                                 base64encodingString = Convert.ToBase64String(arrayOfBytesUploadFile);
 
-                                                if (countint == crc32DiffList.Count - 1)
+                                                if (diffIndex == crc32DiffList.Count - 1)
                                                 {
                                                     httpQueryString = "<trunk>" +
                                                     "<token>" + tokenString + "</token>" +
@@ -652,7 +652,7 @@ namespace RalvoRio.Lorravel {
                                                 }
                                                 xmlResultNodes = xmlResult.SelectNodes("trunk");
                                                 etagString = xmlResultNodes.Item(0).SelectNodes("scrip").Item(0).InnerText;
-                                                fileid = xmlResultNodes.Item(0).SelectNodes("fileid").Item(0).InnerText;
+                                                uploadedFileID = xmlResultNodes.Item(0).SelectNodes("fileid").Item(0).InnerText;
                                             }
                                         }
                                         catch (Exception ex)
@@ -678,12 +678,12 @@ namespace RalvoRio.Lorravel {
                                         }
                                         catch { }
                                         // 6.6.9 upload to cloud
-                                        for (countint = 0; countint < crc32DiffList.Count; countint++)
+                                        for (diffIndex = 0; diffIndex < crc32DiffList.Count; diffIndex++)
                                         {
 
 
-                                            string trunkSequence = crc32DiffList[countint].Split('|')[0];
-                                            string checksum = crc32DiffList[countint].Split('|')[1];
+                                            string trunkSequence = crc32DiffList[diffIndex].Split('|')[0];
+                                            string checksum = crc32DiffList[diffIndex].Split('|')[1];
                                             setCRC32Value(fileID, trunkSequence, checksum);
                                         }
                                         // end of upload to cloud
@@ -704,7 +704,7 @@ namespace RalvoRio.Lorravel {
                                         }
                                         fileInfo = new FileInfo(fileFullPath);
                                         setMirrorValue("FILE_MODIFIEDTIME", fileFullPath, Convert.ToString(Convert.ToUInt64((fileInfo.LastWriteTimeUtc - unix_start_time).TotalSeconds)));
-                                        setMirrorValue("FILE_ID", fileFullPath, fileid);
+                                        setMirrorValue("FILE_ID", fileFullPath, uploadedFileID);
                                         setMirrorValue("FILE_LASTPROCESSINGTIME", fileFullPath, Convert.ToString(DateTime.Now));
                                         setMirrorValue("FILE_DEVICE", fileFullPath, Obsaza.Utility.SimpleBase64.Encode(Environment.MachineName));
                                         setMirrorValue("FOLDER_ID", Path.GetDirectoryName(fileFullPath), parentFolderID);
@@ -864,7 +864,7 @@ namespace RalvoRio.Lorravel {
                         webupload.base64FileName = Obsaza.Utility.SimpleBase64.Encode(fileName);
                         webupload.parentFolderID = parentFolderID;
                         webupload.progressValue = 0;
-                        webupload.fileID = testFileID;
+                        webupload.fileID = targetFileID;
                         webupload.sid = GetSID(isBackup);
 
                         webupload.isBackup = isBackup;
@@ -1035,14 +1035,14 @@ namespace RalvoRio.Lorravel {
                             }
                         }
                     }
-                    fileid = xmlNode.Item(0).SelectNodes("fileid").Item(0).InnerText;
+                    uploadedFileID = xmlNode.Item(0).SelectNodes("fileid").Item(0).InnerText;
 
                     debugLog("INFO", "upload file ok!:" + fileFullPath);
                     // 6.6.9 need to update backup crc32 checksum, after upload backup file!
                     if (isBackup == true)
                     {
                         // call class to generate back crc32 and store it into BackupCRC32Value.BIN
-                        generateBackupCRC32Value(uploadTempFile, fileid);
+                        generateBackupCRC32Value(uploadTempFile, uploadedFileID);
                     }
 
 
@@ -1061,7 +1061,7 @@ namespace RalvoRio.Lorravel {
                     // get timeForSyncCheck and write it to the .localmirror!
                     fileInfo = new FileInfo(fileFullPath);
                     setMirrorValue("FILE_MODIFIEDTIME", fileFullPath, Convert.ToString(Convert.ToUInt64((fileInfo.LastWriteTimeUtc - unix_start_time).TotalSeconds)));
-                    setMirrorValue("FILE_ID", fileFullPath, fileid);
+                    setMirrorValue("FILE_ID", fileFullPath, uploadedFileID);
                     setMirrorValue("FOLDER_ID", Path.GetDirectoryName(fileFullPath), parentFolderID);
                     setMirrorValue("FILE_LASTPROCESSINGTIME", fileFullPath, Convert.ToString(DateTime.Now));
                     setMirrorValue("FILE_DEVICE", fileFullPath, Obsaza.Utility.SimpleBase64.Encode(Environment.MachineName));
