@@ -34,8 +34,8 @@ namespace FenbeTec
         public string PrivateClientMySyncFolderPath = "";       
         public bool isPrivateUserInputSG = false;
         public string PrivateUidSuffix = "";
-        public string PrivateUpadteRssUrl = "";
-        public string PrivateUpadteDownloadUrl = "";
+        public string PrivateUpdateRssUrl = "";
+        public string PrivateUpdateDownloadUrl = "";
         
         public string PrivateOpenIDUrl = "";
         public string PrivateOpenIDUserID = "";
@@ -592,9 +592,9 @@ namespace FenbeTec
 		{	
 			try
 			{
-				StreamReader sw = new StreamReader(Path.Combine(MonoMac.Foundation.NSBundle.MainBundle.ResourcePath, "Version.txt"));
-				VersionString = sw.ReadLine();
-				sw.Close();
+				StreamReader sr = new StreamReader(Path.Combine(MonoMac.Foundation.NSBundle.MainBundle.ResourcePath, "Version.txt"));
+				VersionString = sr.ReadLine();
+				sr.Close();
 			}catch{}
 			if (_statusItem == null)
 			{
@@ -677,10 +677,10 @@ namespace FenbeTec
 								PrivateClientMySyncFolderPath = PrivateClientMySyncFolderPath.Replace("\\",Path.DirectorySeparatorChar.ToString());
 							}
 							if(d.Key.ToString().Trim().ToLower()=="UpdateServerUrl".ToLower()){
-								PrivateUpadteRssUrl = d.Value.ToString().Trim();
+								PrivateUpdateRssUrl = d.Value.ToString().Trim();
 							}
 							if(d.Key.ToString().Trim().ToLower()=="UpdateFileUrl".ToLower()){
-								PrivateUpadteDownloadUrl = d.Value.ToString().Trim();
+								PrivateUpdateDownloadUrl = d.Value.ToString().Trim();
 							}
 							if(d.Key.ToString().Trim().ToLower()=="OpenIDUrl".ToLower()){
 								PrivateOpenIDUrl = d.Value.ToString().Trim() + "?proxyreturn=AWSSTART%23sAWSEND&r_mode=s";
@@ -815,9 +815,9 @@ namespace FenbeTec
 				string Smsg = (string)lorravelKey.GetValue("Smsg");
 				string SystemTrayStatus = (string)lorravelKey.GetValue("SystemTrayStatus");
 				if(!string.IsNullOrEmpty(SystemTrayStatus) && ld2.getDisableSync()!="1"){
-					DateTime say = System.Convert.ToDateTime(SystemTrayStatus);
+					DateTime statusTime = System.Convert.ToDateTime(SystemTrayStatus);
 					System.DateTime dt = System.DateTime.Now;
-					if((dt.Ticks - say.Ticks) < 25000000L){
+					if((dt.Ticks - statusTime.Ticks) < 25000000L){
 						if(_statusItem.Image == syncingImage){
 							_statusItem.Image = syncing2Image;
 						}else  if(_statusItem.Image == syncing2Image){
@@ -836,22 +836,22 @@ namespace FenbeTec
 						if(_statusItem.Image != idleImage)
 						{
 							
-							string get_serviceGatewayURL = " ";
+							string serviceGatewayURL = " ";
 							try{
 								if(isPrivate==true){
-									RegistryKey lorravelKey2 = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
-									get_serviceGatewayURL = (string)lorravelKey2.GetValue("serviceGatewayURL","");
-									lorravelKey2.Close();
-									lorravelKey2 = null;
+									RegistryKey gatewayKey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath);
+									serviceGatewayURL = (string)gatewayKey.GetValue("serviceGatewayURL","");
+									gatewayKey.Close();
+									gatewayKey = null;
 								}
 							}catch{
 							}
 							
 							string SyncResult = "";
-							if((string.Concat("",get_serviceGatewayURL).Trim())==""){
+							if((string.Concat("",serviceGatewayURL).Trim())==""){
 								SyncResult = ld2.postData("https://sp.syncportal.example","OSX test");
 						    }else{
-								SyncResult = ld2.postData(get_serviceGatewayURL ,"OSX test");
+								SyncResult = ld2.postData(serviceGatewayURL ,"OSX test");
 							}
 						    if(SyncResult== "999")
 						    {
@@ -871,14 +871,14 @@ namespace FenbeTec
 				
 				lorravelKey.Close();
 				lorravelKey = null;
-            	string check_user = ld2.getSystemValue("A2", passwordKey);
+            	string savedPassword = ld2.getSystemValue("A2", passwordKey);
             	
            		bool isOpenIDNeedLogin = getOpenIDNeedLogin();
 
            		if(PrivateOpenIDUrl.Trim().Length > 0 && isOpenIDNeedLogin){
            			if(isOpenIDNeedLogin){
-						NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG_OpenIdTokenStatus2);
-						alert2.RunModal();
+						NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG_OpenIdTokenStatus2);
+						alert.RunModal();
            			}
 					Window.IsVisible = true;
 					NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
@@ -909,7 +909,7 @@ namespace FenbeTec
             		
             		return;
            		}
-           		if(PrivateOpenIDUrl.Trim().Length==0 && check_user==""){
+           		if(PrivateOpenIDUrl.Trim().Length==0 && savedPassword==""){
 					Window.IsVisible = true;
 	        		NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
 	        		
@@ -923,8 +923,8 @@ namespace FenbeTec
 					recentMenu.Hidden = true ;
 					toolTipMenu.Hidden = true ;
 					shareMenu.Hidden = true;
-					NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, "UserID/Password invalid!");
-					alert2.RunModal();
+					NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, "UserID/Password invalid!");
+					alert.RunModal();
 					_statusItem.Image = initImage ;
             		return ;
             	}
@@ -1043,17 +1043,17 @@ namespace FenbeTec
         }
         void debugLog(string type, string log)
         {
-			StreamWriter debugLog = null;
+			StreamWriter logWriter = null;
 			try{
 					
-				debugLog = new StreamWriter( webStorageApplicationDataPath + "log.txt" , true);
-					debugLog.WriteLine( DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") 
+				logWriter = new StreamWriter( webStorageApplicationDataPath + "log.txt" , true);
+					logWriter.WriteLine( DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") 
 						+ "," + type + "," + log);
-			   	debugLog.Close();
+			   	logWriter.Close();
 					
 			}catch{
 				try{
-			   		debugLog.Close();
+			   		logWriter.Close();
 			   	}catch{
 			   	}
 					
@@ -1101,8 +1101,8 @@ namespace FenbeTec
 				}
 				if(!File.Exists(localpath)){
 					debugLog("INFO", "OnMenuShare file not exist");
-					NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117);
-					alert2.RunModal();
+					NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117);
+					alert.RunModal();
 					return ;
 				}
 			}catch{}
@@ -1110,44 +1110,44 @@ namespace FenbeTec
 			StreamReader sr= null;
 			try{
 				sr= new StreamReader( localpath );
-			   	string temp2 = sr.ReadLine();
-			   	if(temp2!=""){
-			   		temp2 = temp2.Substring(temp2.IndexOf(":"));
-			   		temp2 = temp2.Replace(":","/");
+			   	string currentPath = sr.ReadLine();
+			   	if(currentPath!=""){
+			   		currentPath = currentPath.Substring(currentPath.IndexOf(":"));
+			   		currentPath = currentPath.Replace(":","/");
 			   		
 			   		string parent_folderid = "";
-					if (temp2.EndsWith("/"))
+					if (currentPath.EndsWith("/"))
 					{
-						parent_folderid =  ld2.getFolderID(System.IO.Path.GetDirectoryName(temp2.Substring(0,temp2.Length-1)));
+						parent_folderid =  ld2.getFolderID(System.IO.Path.GetDirectoryName(currentPath.Substring(0,currentPath.Length-1)));
 					}else{
-						parent_folderid =  ld2.getFolderID(System.IO.Path.GetDirectoryName(temp2));
+						parent_folderid =  ld2.getFolderID(System.IO.Path.GetDirectoryName(currentPath));
 					}
 					
-			   		if(Directory.Exists(temp2)){
-			   			temp2  = temp2.Substring(0,temp2.Length-1);
+			   		if(Directory.Exists(currentPath)){
+			   			currentPath  = currentPath.Substring(0,currentPath.Length-1);
 			   			
-			   			string folder_id = ld2.getFolderID(temp2);
+			   			string folder_id = ld2.getFolderID(currentPath);
 			   			if(folder_id!=""){
 			   				//此為開分享
 			   				openSharePage(folder_id, true , parent_folderid);
 			   			}else{
-						NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117 );
-						alert2.RunModal();
+						NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117 );
+						alert.RunModal();
 			   			}
 			   		}else{
-			   			string file_id = ld2.getFileID(temp2);
+			   			string file_id = ld2.getFileID(currentPath);
 			   			if(file_id!=""){
 			   				//開啟網頁
 			   				openSharePage(file_id, false , parent_folderid);
 			   			}else{
-						NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117 );
-						alert2.RunModal();
+						NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117 );
+						alert.RunModal();
 			   			}
 			   			
 			   		}
 			   	}else{
-						NSAlert alert2 = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117);
-						alert2.RunModal();
+						NSAlert alert = NSAlert.WithMessage( PrivateCloudName ,"OK" ,null , null, ld2.MSG117);
+						alert.RunModal();
 			   	}
 			}catch{
 			}
@@ -1606,20 +1606,20 @@ namespace FenbeTec
 				alert.RunModal();
                 return;
             }
-            int atAt = signUPID.StringValue.IndexOf("@");
-            int periodPeriod = signUPID.StringValue.LastIndexOf(".");
-            int atAt2 = signUPID.StringValue.LastIndexOf("@");
-            if (atAt == -1 || periodPeriod == -1)
+            int atIndex = signUPID.StringValue.IndexOf("@");
+            int lastDotIndex = signUPID.StringValue.LastIndexOf(".");
+            int lastAtIndex = signUPID.StringValue.LastIndexOf("@");
+            if (atIndex == -1 || lastDotIndex == -1)
             {
                 labelR01_2.Hidden = false;
                 return;
             }
-            if (atAt != atAt2)
+            if (atIndex != lastAtIndex)
             {
                 labelR01_2.Hidden = false;
                 return;
             }
-            if (periodPeriod < atAt2)
+            if (lastDotIndex < lastAtIndex)
             {
                 labelR01_2.Hidden = false;
                 return;
@@ -1698,20 +1698,20 @@ namespace FenbeTec
         [Export ("actionWebStorageID:")]
         void actionWebStorageID (NSTextField sender)
         {
-            int atAt = sender.StringValue.IndexOf("@");
-            int periodPeriod = sender.StringValue.LastIndexOf(".");
-            int atAt2 = sender.StringValue.LastIndexOf("@");
-            if (atAt == -1 || periodPeriod == -1 )
+            int atIndex = sender.StringValue.IndexOf("@");
+            int lastDotIndex = sender.StringValue.LastIndexOf(".");
+            int lastAtIndex = sender.StringValue.LastIndexOf("@");
+            if (atIndex == -1 || lastDotIndex == -1 )
             {
                 labelR01_2.Hidden = false;
                 return;
             }
-            if (atAt != atAt2)
+            if (atIndex != lastAtIndex)
             {
                 labelR01_2.Hidden = false;
                 return;
             }
-            if (periodPeriod < atAt2)
+            if (lastDotIndex < lastAtIndex)
             {
                 labelR01_2.Hidden = false;
                 return;
@@ -2222,7 +2222,7 @@ namespace FenbeTec
             UpdateClass Updater = new UpdateClass();
 	        Updater.Uid = ld2.userID;
 	        Updater.MacVersion = VersionString;
-	        Updater.rss_update_url = PrivateUpadteRssUrl;
+	        Updater.rss_update_url = PrivateUpdateRssUrl;
 	        try
 	        {
 		        if (Updater.CheckUpdate())
@@ -2232,7 +2232,7 @@ namespace FenbeTec
 		            GrowlApplicationBridge.Notify(ld2.MSG_Update_Title, popUpMSG, "Info", null, 0, false, null);
 		            if (string.IsNullOrEmpty(Updater.UpdateDownloadUrl))
 		            {
-		            	UpdateMenu.ToolTip = PrivateUpadteDownloadUrl;
+		            	UpdateMenu.ToolTip = PrivateUpdateDownloadUrl;
 		            }else{
 		            	UpdateMenu.ToolTip = Updater.UpdateDownloadUrl;
 		            }

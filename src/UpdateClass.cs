@@ -13,7 +13,7 @@ using System.Globalization;
 
 public class UpdateClass
 {
-	static Dictionary<string, int> n;
+	static Dictionary<string, int> languageIndex;
 
 	[DllImport("kernel32", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, EntryPoint = "GetSystemDefaultLangID", ExactSpelling = true, SetLastError = true)]
 	public static extern short GetSystemDefaultLangID();
@@ -49,7 +49,7 @@ public class UpdateClass
 	public string Uid = "";
 	public string MacVersion = "";
 
-	private string restr = "";
+	private string responseString = "";
 	private string proxyURI = "";
 	private string proxyPORT = "";
 	private string proxyUID = "";
@@ -76,13 +76,13 @@ public class UpdateClass
 		return functionReturnValue;
 	}
 
-	private void LoadPrivaeInfo()
+	private void LoadPrivateInfo()
 	{
 		try {
-			string work_dir = Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)) + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar;
-			if (File.Exists(work_dir + "PrivateCloud.resx")) {
+			string languagesPath = Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)) + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar;
+			if (File.Exists(languagesPath + "PrivateCloud.resx")) {
 				isPrivate = true;
-				ResXResourceReader rsxr = new ResXResourceReader(work_dir + "PrivateCloud.resx");
+				ResXResourceReader rsxr = new ResXResourceReader(languagesPath + "PrivateCloud.resx");
 
 				foreach (DictionaryEntry d in rsxr) {
 					if (((string)d.Key).Trim().ToLower() == "PrivateCloud".ToLower())
@@ -103,7 +103,7 @@ public class UpdateClass
 
 	public bool CheckUpdate()
 	{
-		LoadPrivaeInfo();
+		LoadPrivateInfo();
 
 		string RegPath = "SOFTWARE\\OBSAZA\\OmniStore\\LorraVel";
 		try {
@@ -179,7 +179,7 @@ public class UpdateClass
 
 			using (WebResponse response = request.GetResponse())
 			using (StreamReader readStream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-				this.restr = readStream.ReadToEnd();
+				this.responseString = readStream.ReadToEnd();
 		} catch {
 			return false;
 		}
@@ -187,7 +187,7 @@ public class UpdateClass
 		XmlDocument configXml = new XmlDocument();
 
 		try {
-			configXml.LoadXml(this.restr);
+			configXml.LoadXml(this.responseString);
 		} catch {
 			return false;
 		}
@@ -284,13 +284,13 @@ public class UpdateClass
 
 
 
-			string sLeft2 = this.iLanguageSetForServer.Substring(0, 2).ToLower(CultureInfo.InvariantCulture);
+			string languagePrefix = this.iLanguageSetForServer.Substring(0, 2).ToLower(CultureInfo.InvariantCulture);
 			bool isMatched = false;
 
-			if (sLeft2 != null) {
+			if (languagePrefix != null) {
 				Dictionary<string, int> hash =
-				        n ??
-				        (n = new Dictionary<string, int>(25) {
+				        languageIndex ??
+				        (languageIndex = new Dictionary<string, int>(25) {
 				            {
 				                "zh",
 				                0
@@ -395,7 +395,7 @@ public class UpdateClass
 
 
 				int value;
-				if (hash.TryGetValue(sLeft2, out value)) {
+				if (hash.TryGetValue(languagePrefix, out value)) {
 					isMatched = value != 25;
 					switch (value) {
 						case 25:

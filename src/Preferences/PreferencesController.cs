@@ -17,7 +17,7 @@ namespace FenbeTec
     public class PreferencesController : NSWindowController
     {
         private BulkProcess ld;
-        private BulkProcess ldnew;
+        private BulkProcess engine;
         public string VersionString = "";
         public bool isPrivate = false ;
         public String PrivateCloudName = "WebStorage Sync";
@@ -26,10 +26,10 @@ namespace FenbeTec
         public String Version_String = "";
         public String PrivateClientSGUrl="";
         public string webauth = "";
-        private string MSG1 = "";
-        private string MSG2 = "";
-        private string MSG3 = "";
-        private string MSG4 = "";
+        private string MSG102 = "";
+        private string MSG103 = "";
+        private string MSG71 = "";
+        private string MSG72 = "";
         private string MSG5 = "";
         public string MSG_ClearSettingAndLogout = "";
         string webStorageApplicationDataPath=Environment.GetFolderPath(Environment.SpecialFolder.Personal) + Path.DirectorySeparatorChar + ".BRIVERIA"+Path.DirectorySeparatorChar+"BRIVERIA WebStorage" + Path.DirectorySeparatorChar;
@@ -57,11 +57,11 @@ namespace FenbeTec
             try
             {
                 //Private setting
-                string PrivateFile = Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)) + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar;
-                if (File.Exists(PrivateFile + "PrivateCloud.resx"))
+                string languagesPath = Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)) + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar;
+                if (File.Exists(languagesPath + "PrivateCloud.resx"))
                 {
                     isPrivate = true;
-                    ResXResourceReader reader = new ResXResourceReader(PrivateFile + "PrivateCloud.resx");
+                    ResXResourceReader reader = new ResXResourceReader(languagesPath + "PrivateCloud.resx");
                     foreach (DictionaryEntry Item in reader)
                     {
                         if (((string)Item.Key).Trim().ToLower() == "PrivateCloud".ToLower())
@@ -195,7 +195,7 @@ namespace FenbeTec
                 ld.setProxy("UseProxy", "Y");
             }
             
-            ld.sendBubbleMessage(MSG1);
+            ld.sendBubbleMessage(MSG102);
             ld = null;
             Window.IsVisible = false;
         }
@@ -211,14 +211,14 @@ namespace FenbeTec
 
                 try
                 {
-                    RegistryKey Registry2;
-                    string CloudPath2 =  "Software" + Path.DirectorySeparatorChar + "OBSAZA" + Path.DirectorySeparatorChar + "OmniStore" + Path.DirectorySeparatorChar + "LorraVel" + Path.DirectorySeparatorChar + WorkID;
-                    Registry2 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CloudPath2);
+                    RegistryKey cloudKey;
+                    string CloudPath =  "Software" + Path.DirectorySeparatorChar + "OBSAZA" + Path.DirectorySeparatorChar + "OmniStore" + Path.DirectorySeparatorChar + "LorraVel" + Path.DirectorySeparatorChar + WorkID;
+                    cloudKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CloudPath);
 
-                    PrivateClientSGUrl = (String)Registry2.GetValue("serviceGatewayURL", ""); 
+                    PrivateClientSGUrl = (String)cloudKey.GetValue("serviceGatewayURL", ""); 
 
-                    Registry2.Close();
-                    Registry2 = null;
+                    cloudKey.Close();
+                    cloudKey = null;
                 }
                 catch
                 { }
@@ -227,21 +227,21 @@ namespace FenbeTec
             if ((String.Concat("", PrivateClientSGUrl)).Trim() == "")
             {
             
-                 strres = ldnew.postData("https://sp.gateway.example", "OSX test");
+                 strres = engine.postData("https://sp.gateway.example", "OSX test");
             }
             else
             {
-                 strres = ldnew.postData(PrivateClientSGUrl, "OSX test");
+                 strres = engine.postData(PrivateClientSGUrl, "OSX test");
             }
             if (strres == "999")
             {
              
-                NSAlert a = NSAlert.WithMessage(ldnew.MSG77, "OK", null, null, ldnew.MSG105);
+                NSAlert a = NSAlert.WithMessage(engine.MSG77, "OK", null, null, engine.MSG105);
                 a.RunModal();
             }
             else
             {
-                NSAlert a = NSAlert.WithMessage(ldnew.MSG77, "OK", null, null, ldnew.MSG104);
+                NSAlert a = NSAlert.WithMessage(engine.MSG77, "OK", null, null, engine.MSG104);
                 a.RunModal();
             }
         }
@@ -687,7 +687,7 @@ namespace FenbeTec
             ExitTimer.Interval = 10;
             ExitTimer.Enabled = false;
             
-            ldnew = ld2;
+            engine = ld2;
             Window.Title          = ld2.MSG34;
             label_UserID.StringValue = ld2.MSG_WebStorageID;
             labelButtonLogout.Title   = ld2.MSG24;
@@ -710,10 +710,10 @@ namespace FenbeTec
             labelProxyPassword.StringValue     = ld2.MSG14;
             labelButtonConnectionTest.Title = ld2.MSG77;
             labelP01_getlog.Title           = ld2.MSG83;
-            MSG1        = ld2.MSG102;
-            MSG2        = ld2.MSG103;
-            MSG3        = ld2.MSG71;
-            MSG4        = ld2.MSG72;
+            MSG102        = ld2.MSG102;
+            MSG103        = ld2.MSG103;
+            MSG71        = ld2.MSG71;
+            MSG72        = ld2.MSG72;
             MSG_ClearSettingAndLogout = ld2.MSG_ClearSettingAndLogout;
 
             if (isPrivate)
@@ -888,11 +888,11 @@ namespace FenbeTec
             
             try
             {
-                NSAlert a = NSAlert.WithMessage(ldnew.MSG109, MSG4, MSG3, MSG_ClearSettingAndLogout, MSG2);
+                NSAlert a = NSAlert.WithMessage(engine.MSG109, MSG72, MSG71, MSG_ClearSettingAndLogout, MSG103);
                 a.Buttons[0].Activated += delegate
                 { 
                     setTokenString("");
-                    ldnew.setSystemValue("A2", "USERPASSWORD", "");
+                    engine.setSystemValue("A2", "USERPASSWORD", "");
                     if (!string.IsNullOrEmpty(WorkID))
                     {
                         KillProcess("AWSWatcher" + WorkID.Replace(" ", "_"));
@@ -901,15 +901,15 @@ namespace FenbeTec
                     {
                         KillProcess("AWSWatcher");
                     }
-                    ldnew = null;
+                    engine = null;
                     Window.IsVisible = false;
                     ExitTimer.Enabled = true;
                 };
                 a.Buttons[2].Activated += delegate
                 {
-                    ldnew.setOOBEHadRun(false);
+                    engine.setOOBEHadRun(false);
                     setTokenString("");
-                    ldnew.setSystemValue("A2", "USERPASSWORD", "");
+                    engine.setSystemValue("A2", "USERPASSWORD", "");
                     if (!string.IsNullOrEmpty(WorkID))
                     {
                         KillProcess("AWSWatcher" + WorkID.Replace(" ", "_"));
@@ -918,7 +918,7 @@ namespace FenbeTec
                     {
                         KillProcess("AWSWatcher");
                     }
-                    ldnew = null;
+                    engine = null;
                     Window.IsVisible = false;
 
                     //remove download temp folder
@@ -949,12 +949,12 @@ namespace FenbeTec
            
                         try
                         {
-                            RegistryKey Registry;
+                            RegistryKey tokenKey;
                             string CloudPath = "Software" + Path.DirectorySeparatorChar + "OBSAZA" + Path.DirectorySeparatorChar + "OmniStore" + Path.DirectorySeparatorChar + "LorraVel" + Path.DirectorySeparatorChar + WorkID;
-                            Registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CloudPath + Path.DirectorySeparatorChar + UserID.StringValue);
-                            Registry.SetValue("Token", inTokenString);
-                            Registry.Close();
-                            Registry = null;
+                            tokenKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CloudPath + Path.DirectorySeparatorChar + UserID.StringValue);
+                            tokenKey.SetValue("Token", inTokenString);
+                            tokenKey.Close();
+                            tokenKey = null;
                         }
 
                         catch
