@@ -816,8 +816,7 @@ namespace FenbeTec
 				string SystemTrayStatus = (string)lorravelKey.GetValue("SystemTrayStatus");
 				if(!string.IsNullOrEmpty(SystemTrayStatus) && ld2.getDisableSync()!="1"){
 					DateTime statusTime = System.Convert.ToDateTime(SystemTrayStatus);
-					System.DateTime dt = System.DateTime.Now;
-					if((dt.Ticks - statusTime.Ticks) < 25000000L){
+					if((System.DateTime.Now.Ticks - statusTime.Ticks) < 25000000L){
 						if(_statusItem.Image == syncingImage){
 							_statusItem.Image = syncing2Image;
 						}else  if(_statusItem.Image == syncing2Image){
@@ -1775,8 +1774,7 @@ namespace FenbeTec
 		NSDictionary RegistrationDictionaryForGrowl()
 		{
 			string path = NSBundle.MainBundle.PathForResource("GrowlRegistrationTicket", "plist");
-			NSDictionary data = NSDictionary.FromFile(path);
-			return data;
+			return NSDictionary.FromFile(path);
 		}		
 		
 		public void launching ()

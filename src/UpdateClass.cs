@@ -67,13 +67,9 @@ public class UpdateClass
 
 	private static bool IsNumeric(object Expression)
 	{
-		bool functionReturnValue = false;
 		double retNum = 0;
 
-		functionReturnValue = double.TryParse(System.Convert.ToString(Expression), NumberStyles.Any, NumberFormatInfo.InvariantInfo, out retNum);
-
-
-		return functionReturnValue;
+		return double.TryParse(System.Convert.ToString(Expression), NumberStyles.Any, NumberFormatInfo.InvariantInfo, out retNum);
 	}
 
 	private void LoadPrivateInfo()
@@ -196,12 +192,10 @@ public class UpdateClass
 		string onInstall = "";
 		XmlNodeList xml_root = null;
 		XmlNodeList xml_nodes = null;
-		XmlNode lastUpdateNode = null;
 		try {
 			xml_root = configXml.SelectNodes("rss");
 			xml_nodes = xml_root[0].SelectSingleNode("channel").SelectNodes("item");
-			foreach (XmlNode nodes in xml_nodes) {
-				lastUpdateNode = nodes;
+			foreach (XmlNode lastUpdateNode in xml_nodes) {
 				if ((lastUpdateNode.SelectSingleNode("title").InnerText.ToLower(CultureInfo.InvariantCulture) == "aws-updater")) {
 					UpdateDownloadUrl = lastUpdateNode.SelectSingleNode("link").InnerText;
 					UpdateDownloadVersion = lastUpdateNode.SelectSingleNode("guid").InnerText;
@@ -214,7 +208,7 @@ public class UpdateClass
 				XmlDocument xml = new XmlDocument();
 				xml.LoadXml("<root>" + desc + "</root>");
 				title = "Click [OK] to install BRIVERIA WebStorage now !";
-				onInstall = ((XmlAttribute)xml.SelectSingleNode("root").SelectSingleNode("oninstall").Attributes[0]).Value;
+				onInstall = xml.SelectSingleNode("root").SelectSingleNode("oninstall").Attributes[0].Value;
 				xml = null;
 			} catch {
 			}
@@ -250,9 +244,6 @@ public class UpdateClass
 
 	private string LanguageSetCheck_ForServer()
 	{
-		string functionReturnValue = null;
-		functionReturnValue = "";
-
 		try {
 			try {
 				this.iLanguageSetForServer = System.Convert.ToString(OpenCurrentUserReg("Software\\Microsoft\\Internet Explorer\\International", false)?.GetValue("AcceptLanguage", "")).Split(',').GetValue(0).ToString();
@@ -502,10 +493,7 @@ public class UpdateClass
 
 		}
 
-		functionReturnValue = this.iLanguageSetForServer;
-
-
-		return functionReturnValue;
+		return this.iLanguageSetForServer;
 	}
 
 	private string GetLocalMachineFenbeTecVersion()
@@ -652,9 +640,7 @@ public class UpdateClass
 			System.Net.ServicePointManager.Expect100Continue = false;
 			System.Net.WebProxy proxy = null;
 			string[] arraystr = proxyServer.Split(';');
-			string str1 = null;
-			foreach ( string str1Loopvariable in arraystr) {
-				str1 = str1Loopvariable;
+			foreach ( string str1 in arraystr) {
 				if (str1.IndexOf("http=") >= 0) {
 					proxyServer = str1.Substring(str1.IndexOf("http=") + 5);
 					break;
@@ -691,9 +677,7 @@ public class UpdateClass
 			System.Net.ServicePointManager.Expect100Continue = false;
 			System.Net.WebProxy proxy = null;
 			string[] arraystr = proxyServer.Split(';');
-			string str1 = null;
-			foreach ( string str1Loopvariable in arraystr) {
-				str1 = str1Loopvariable;
+			foreach ( string str1 in arraystr) {
 				if (str1.IndexOf("http=") >= 0) {
 					proxyServer = str1.Substring(str1.IndexOf("http=") + 5);
 					break;

@@ -167,8 +167,7 @@ namespace FenbeTec
                     }
                     else
                     {
-                        String inspeed = textboxSpeed.StringValue;
-                         speedLimit = Int32.Parse(inspeed);
+                        speedLimit = Int32.Parse(textboxSpeed.StringValue);
                     }
                    
                 }
@@ -718,7 +717,7 @@ namespace FenbeTec
 
             if (isPrivate)
             { 
-                ((NSView)labelButtonUpgrade).Hidden = true;
+                labelButtonUpgrade.Hidden = true;
             }
             Window.IsVisible = true;
             NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
@@ -812,8 +811,7 @@ namespace FenbeTec
                 else
                 {
                     labelP01_uploadspeed.SelectCellWithTag(1);
-                    Int32 speedLimit = 0;
-                    speedLimit = Convert.ToInt32(ld2.getProxy("UploadSpeedInKbps"));
+                    Int32 speedLimit = Convert.ToInt32(ld2.getProxy("UploadSpeedInKbps"));
                         textboxSpeed.StringValue = Convert.ToString (speedLimit);
                     textboxSpeed.Enabled = true;
                     

@@ -39,8 +39,7 @@ namespace RalvoRio.Lorravel
 
 				//取得日期
 				string dayOfWeek;
-				DateTime dt = DateTime.Now;
-				dayOfWeek = Convert.ToString ((int)dt.DayOfWeek);
+				dayOfWeek = Convert.ToString ((int)DateTime.Now.DayOfWeek);
 				if (dayOfWeek == "0")
 					dayOfWeek = "7";//將 dayOfWeek 1,2,3,4,5,6,7 分別轉為一~日
 

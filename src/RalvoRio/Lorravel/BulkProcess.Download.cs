@@ -37,9 +37,9 @@ namespace RalvoRio.Lorravel {
 					+ "</remove>";
 
 			if (type=="FOLDER") {
-				strResponse = this.postData((string)this.infoRelayURL + "/folder/remove/", strPostData, isBackup);
+				strResponse = this.postData(this.infoRelayURL + "/folder/remove/", strPostData, isBackup);
 			} else {
-				strResponse = this.postData((string)this.infoRelayURL + "/file/remove/", strPostData, isBackup);
+				strResponse = this.postData(this.infoRelayURL + "/file/remove/", strPostData, isBackup);
 			}
 
 			//find <status>0</status>
@@ -410,8 +410,7 @@ namespace RalvoRio.Lorravel {
 			long offset = 0;
 			if (transactionID == "")
 			{
-				System.Guid a = System.Guid.NewGuid();
-				transactionID = a.ToString();
+				transactionID = System.Guid.NewGuid().ToString();
 				this.setDownloadTransID(downloadPath, hash, transactionID);
 			}
 			else
@@ -427,8 +426,7 @@ namespace RalvoRio.Lorravel {
 				else
 				{
 					this.setDownloadTransID(downloadPath, hash, "");
-					System.Guid a = System.Guid.NewGuid();
-					transactionID = a.ToString();
+					transactionID = System.Guid.NewGuid().ToString();
 					this.setDownloadTransID(downloadPath, hash, transactionID);
 				}
 			}
@@ -596,7 +594,7 @@ namespace RalvoRio.Lorravel {
 				+ "</scrip><userid>" + this.userID 
 				+ "</userid><parent>-3</parent><find>" + Obsaza.Utility.SimpleBase64.Encode(this.BackupFolderName) + "</find>"
 				+ "<type>system.folder</type></propfind>";
-			strResponse = this.postData((string)this.infoRelayURL + "/find/propfind/", strPostData, true);
+			strResponse = this.postData(this.infoRelayURL + "/find/propfind/", strPostData, true);
 
 			//status=2 -> invalid u/p
 			if (strResponse.IndexOf("<status>2</status>") != -1)

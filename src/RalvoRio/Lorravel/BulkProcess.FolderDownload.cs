@@ -346,7 +346,7 @@ namespace RalvoRio.Lorravel
 							if(objFolder[count].SelectNodes("display")[0].InnerText.Length > 0)
 
 							{
-								string localPath = (string) downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFolder.Item(count).SelectNodes("display").Item(0).InnerText);
+								string localPath = downloadPath+Path.DirectorySeparatorChar+SimpleBase64.Decode(objFolder.Item(count).SelectNodes("display").Item(0).InnerText);
 								if(localPath.Length > 247)
 									localPath = localPath.Substring(0,247);
 								if(Path.GetDirectoryName(Path.GetFullPath(localPath)) != Path.GetFullPath(downloadPath).TrimEnd(Path.DirectorySeparatorChar))
@@ -721,7 +721,7 @@ namespace RalvoRio.Lorravel
 				return "";
 			if(etagString=="")
 				etagString = "system.new";
-			string xmlString,XMLOutput,currentFileID;
+			string xmlString,XMLOutput;
 
 			//inputdata
 			XmlDocument	objDoc = new XmlDocument();
@@ -751,8 +751,7 @@ namespace RalvoRio.Lorravel
 				XmlNodeList objRoot = objDoc.SelectNodes("propfind");
 				etagString=objRoot.Item(0).SelectNodes("scrip").Item(0).InnerText;
 				string tt=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
-				currentFileID=objRoot.Item(0).SelectNodes("attribute").Item(0).SelectNodes("finfo").Item(0).InnerText;
-				return currentFileID;
+				return objRoot.Item(0).SelectNodes("attribute").Item(0).SelectNodes("finfo").Item(0).InnerText;
 			}
 			catch
 			{
@@ -767,7 +766,7 @@ namespace RalvoRio.Lorravel
 				return "";
 			if(etagString=="")
 				etagString = "system.new";
-			string xmlString,XMLOutput,currentFileID;
+			string xmlString,XMLOutput;
 
 			//inputdata
 			XmlDocument	objDoc = new XmlDocument();
@@ -796,8 +795,7 @@ namespace RalvoRio.Lorravel
 				XmlNodeList objRoot = objDoc.SelectNodes("propfind");
 				etagString=objRoot.Item(0).SelectNodes("scrip").Item(0).InnerText;
 				string tt=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
-				currentFileID=objRoot.Item(0).SelectNodes("id").Item(0).InnerText;
-				return currentFileID;
+				return objRoot.Item(0).SelectNodes("id").Item(0).InnerText;
 			}
 			catch
 			{

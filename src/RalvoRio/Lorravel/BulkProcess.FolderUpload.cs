@@ -16,8 +16,6 @@ namespace RalvoRio.Lorravel
         public string SizeStrFromLength(long length)
         {
             float tmpLength = (float)length;
-            String tmp = null, tmpLengthStr = null;
-            tmp = "";
             if (length > 1000000)
             {
                 return String.Format("{0:#,0}", tmpLength / 1000000) + " MB";
@@ -30,8 +28,7 @@ namespace RalvoRio.Lorravel
                 }
                 else
                 {
-                    tmpLengthStr = Convert.ToString(length);
-                    return tmpLengthStr + " Byte";
+                    return Convert.ToString(length) + " Byte";
                 }
             }
         }
@@ -810,8 +807,6 @@ namespace RalvoRio.Lorravel
         private bool isOfficeTempFile(string path)
         {
             path = path.ToLower();
-
-            bool status = false;
             try
             {
                 if ((File.GetAttributes(path) & FileAttributes.Hidden) ==
@@ -1067,16 +1062,12 @@ namespace RalvoRio.Lorravel
         }
         
         private string getPresentation(string fileFullPath) {
-            string presentation = "";
-            presentation = getMirrorValue("PRESENTATION", fileFullPath);
-            return presentation;
+            return getMirrorValue("PRESENTATION", fileFullPath);
         }
 
         public string getFolderID(string folderFullPath)
         {
-            string folderID = "";
-            folderID = getMirrorValue("FOLDER_ID", folderFullPath);
-            return folderID;
+            return getMirrorValue("FOLDER_ID", folderFullPath);
         }
 
         private void setPresentation(string fileFullPath, string presentation)

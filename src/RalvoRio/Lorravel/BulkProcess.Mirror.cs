@@ -98,8 +98,7 @@ namespace RalvoRio.Lorravel
                         string tempResultSpecial = (string)changeSeqTable[specialFolderIDList[i]];
                         if (tempResultSpecial != "NETWORK_ERROR" && specialFolderIDList[i] != "")
                         {
-                            string resultChangeSeq = "";
-                            resultChangeSeq = tempResultSpecial;
+                            string resultChangeSeq = tempResultSpecial;
 
                             if (specialFolderLastChangeSeq[i] != resultChangeSeq || resultChangeSeq == "")
                             {
@@ -404,8 +403,7 @@ namespace RalvoRio.Lorravel
                         tmpKey = tmpKey.Replace("=", "*?");
                         tmpKey = tmpKey.Replace("[", "*<");
                         tmpKey = tmpKey.Replace("]", "*>");
-                        string fullPath = key;
-                        fullPath = Path.GetDirectoryName(key) + Path.DirectorySeparatorChar + tmpKey; 
+                        string fullPath = Path.GetDirectoryName(key) + Path.DirectorySeparatorChar + tmpKey; 
                         result = ini.IniReadValue(section, tmpKey);
                         if (!fullPath.StartsWith(pathkey))
                         {
@@ -828,8 +826,7 @@ namespace RalvoRio.Lorravel
                         debugLog("INFO", "rename ok!");
                         setMirrorValue("FILE_ID", newPath, targetId);
                         setMirrorValue("FILE_ID", oldPath, "");
-                        string tmp = getMirrorValue("FILE_MODIFIEDTIME", oldPath);
-                        setMirrorValue("FILE_MODIFIEDTIME", newPath, tmp);
+                        setMirrorValue("FILE_MODIFIEDTIME", newPath, getMirrorValue("FILE_MODIFIEDTIME", oldPath));
                         setMirrorValue("FILE_MODIFIEDTIME", oldPath, "");
                         setMirrorValue("PRESENTATION", oldPath, "");
                         changePresentation(newPath, "1", isBackup);

@@ -612,7 +612,7 @@ namespace RalvoRio.Lorravel
                     {
                         if (!isInExcludeList(list_folder[idx], isBackup))
                         {
-                            bool upload_result = uploadFolder(list_folder[idx], currentID, isBackup, computeStat, false);
+                            uploadFolder(list_folder[idx], currentID, isBackup, computeStat, false);
                         }
                     }
                 }

@@ -143,7 +143,6 @@ namespace RalvoRio.Lorravel {
                 trunkcount = 1;
 
             // get fileName and get file ID
-            string displayFileName = fileName;
             fileInfo = null;
             string backupSeqStr;
             string serverFileID;
@@ -803,9 +802,7 @@ namespace RalvoRio.Lorravel {
 
                     // 4.3.4 get fileattribute
                     String fileAttributeString = "";
-                    FileInfo fileInfo1 = new FileInfo(fileFullPath);
-
-                    fileAttributeString = fileInfo1.Attributes.ToString().ToLower();
+                    fileAttributeString = new FileInfo(fileFullPath).Attributes.ToString().ToLower();
 
 
                     #endregion
