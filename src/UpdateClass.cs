@@ -640,9 +640,9 @@ public class UpdateClass
 			System.Net.ServicePointManager.Expect100Continue = false;
 			System.Net.WebProxy proxy = null;
 			string[] arraystr = proxyServer.Split(';');
-			foreach ( string str1 in arraystr) {
-				if (str1.IndexOf("http=") >= 0) {
-					proxyServer = str1.Substring(str1.IndexOf("http=") + 5);
+			foreach ( string proxyEntry in arraystr) {
+				if (proxyEntry.IndexOf("http=") >= 0) {
+					proxyServer = proxyEntry.Substring(proxyEntry.IndexOf("http=") + 5);
 					break;
 				}
 			}
@@ -677,9 +677,9 @@ public class UpdateClass
 			System.Net.ServicePointManager.Expect100Continue = false;
 			System.Net.WebProxy proxy = null;
 			string[] arraystr = proxyServer.Split(';');
-			foreach ( string str1 in arraystr) {
-				if (str1.IndexOf("http=") >= 0) {
-					proxyServer = str1.Substring(str1.IndexOf("http=") + 5);
+			foreach ( string proxyEntry in arraystr) {
+				if (proxyEntry.IndexOf("http=") >= 0) {
+					proxyServer = proxyEntry.Substring(proxyEntry.IndexOf("http=") + 5);
 					break;
 				}
 			}

@@ -701,7 +701,7 @@ namespace RalvoRio.Lorravel
 				XmlNodeList objRoot = objDoc.SelectNodes("propfind");
 				etagString=objRoot.Item(0).SelectNodes("scrip").Item(0).InnerText;
 						
-				string tt  =objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
+				string type  =objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
 				string now = Convert.ToString(Convert.ToUInt32((DateTime.Now-unix_start_time).TotalSeconds));
 				folderAttri  =objRoot.Item(0).SelectNodes("attribute").Item(0).SelectNodes("finfo").Item(0).InnerText;
 			}
@@ -750,7 +750,7 @@ namespace RalvoRio.Lorravel
 				objDoc.LoadXml(XMLOutput);
 				XmlNodeList objRoot = objDoc.SelectNodes("propfind");
 				etagString=objRoot.Item(0).SelectNodes("scrip").Item(0).InnerText;
-				string tt=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
+				string type=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
 				return objRoot.Item(0).SelectNodes("attribute").Item(0).SelectNodes("finfo").Item(0).InnerText;
 			}
 			catch
@@ -794,7 +794,7 @@ namespace RalvoRio.Lorravel
 				objDoc.LoadXml(XMLOutput);
 				XmlNodeList objRoot = objDoc.SelectNodes("propfind");
 				etagString=objRoot.Item(0).SelectNodes("scrip").Item(0).InnerText;
-				string tt=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
+				string type=objRoot.Item(0).SelectNodes("type").Item(0).InnerText;
 				return objRoot.Item(0).SelectNodes("id").Item(0).InnerText;
 			}
 			catch

@@ -575,8 +575,8 @@ namespace RalvoRio.Lorravel {
                                                     "<final>0</final>" +
                                                     "</trunk>";
                                                 }
-                                                bool loop1 = false;
-                                                while (loop1 != true)
+                                                bool trunkDone = false;
+                                                while (trunkDone != true)
                                                 {
                                                     try
                                                     {
@@ -587,7 +587,7 @@ namespace RalvoRio.Lorravel {
                                                         }
                                                         else
                                                         {
-                                                            loop1 = true;
+                                                            trunkDone = true;
                                                         }
                                                         RegistryKey rkey = Registry.CurrentUser.CreateSubKey(lorravelKeyPath + Path.DirectorySeparatorChar + userID + Path.DirectorySeparatorChar + "BackupExcluRule");
                                                         String[] ExcluKeys = rkey.GetValueNames();
@@ -596,7 +596,7 @@ namespace RalvoRio.Lorravel {
                                                         {
                                                             if (fileFullPath.ToLower().StartsWith(ExcluKeys[i].ToLower()))
                                                             {
-                                                                loop1 = true;
+                                                                trunkDone = true;
                                                                 skipFlag = true;
                                                                 break;
                                                             }
@@ -618,7 +618,7 @@ namespace RalvoRio.Lorravel {
                                                             }
                                                             if (!cleanRule)
                                                             {
-                                                                loop1 = true;
+                                                                trunkDone = true;
                                                                 skipFlag = true;
                                                             }
                                                         }
